@@ -1,0 +1,8 @@
+namespace GARVIDEX.TSV.BusinessLogicComponents
+{
+    public enum ManagementType
+    {
+        Automatic = 0,
+        Unmanaged = 1,
+    }
+}

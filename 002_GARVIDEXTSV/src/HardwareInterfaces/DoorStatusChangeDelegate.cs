@@ -1,0 +1,4 @@
+namespace GARVIDEX.TSV.HardwareInterfaces
+{
+    public delegate void DoorStatusChangeDelegate(DoorStatusChangeEventArgs e);
+}

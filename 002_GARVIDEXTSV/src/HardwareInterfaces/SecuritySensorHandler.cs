@@ -1,0 +1,4 @@
+namespace GARVIDEX.TSV.HardwareInterfaces
+{
+    public delegate void SecuritySensorHandler(object instance, SecuritySensorArgs eventArgs);
+}

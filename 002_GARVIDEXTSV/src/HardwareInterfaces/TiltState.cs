@@ -1,0 +1,8 @@
+namespace GARVIDEX.TSV.HardwareInterfaces
+{
+    public enum TiltState
+    {
+        Tilted = 0,
+        Level = 1,
+    }
+}

@@ -1,0 +1,7 @@
+namespace GARVIDEX.TSV.BusinessLogicComponents
+{
+    public interface IPrintReceipt
+    {
+        void PrintReceipt(BLReceiptMgr mgr, BLShoppingCart cart);
+    }
+}

@@ -1,0 +1,11 @@
+using GARVIDEX.TSV.Configuration;
+using GARVIDEX.TSV.DatabaseComponents;
+using GARVIDEX.TSV.IndexPositions;
+
+namespace GARVIDEX.TSV.BusinessLogicComponents
+{
+    /// <summary>
+    /// Carries identity events such as IdentityType outcomes to listeners.
+    /// </summary>
+    public delegate void IdentityEventDelegate(object owner, IdentityEventArgs e);
+}
