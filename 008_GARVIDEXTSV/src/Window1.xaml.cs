@@ -47,9 +47,9 @@ namespace GARVIDEX.TSV
         {
             Log.Info("================================================================================");
             Log.Info(String.Format("{0} {1} ({2})", Title, Description, CompanyName));
-            Log.Info("Built        : " + RetrieveLinkerTimestamp());
+            Log.Info("Built        : " + AppInfo.RetrieveLinkerTimestamp());
             Log.Info("File Version : " + FileVersion);
-            Log.Info("Version      : " + AssemblyVersion);
+            Log.Info("Version      : " + AppInfo.AssemblyVersion);
             Log.Info("Copyright    : " + CopyrightHolder);
             Log.Info("Working Dir  : " + Directory.GetCurrentDirectory());
             Log.Info("================================================================================");
@@ -65,13 +65,6 @@ namespace GARVIDEX.TSV
             }
         }
 
-        public static Version AssemblyVersion
-        {
-            // GetCallingAssembly reports the caller's version, which matches this assembly only
-            // when called from code inside it.
-            get { return Assembly.GetCallingAssembly().GetName().Version; }
-        }
-
         private static string Title
         {
             get
@@ -85,15 +78,6 @@ namespace GARVIDEX.TSV
                 // Falls back to the file name from CodeBase when the title attribute is missing or
                 // empty.
                 return System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().CodeBase);
-            }
-        }
-
-        public static string ProductName
-        {
-            get
-            {
-                object[] attributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false);
-                return (0 == attributes.Length) ? "" : ((AssemblyProductAttribute)attributes[0]).Product;
             }
         }
 
@@ -129,6 +113,29 @@ namespace GARVIDEX.TSV
         /// instance constructor runs, so App() can log.
         /// </summary>
         public static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+    }
+
+    /// <summary>
+    /// The version facts that TSVMgr reports; apart from App, so they are read without loading WPF.
+    /// </summary>
+    public static class AppInfo
+    {
+        public static Version AssemblyVersion
+        {
+            // GetCallingAssembly reports the caller's version, which matches this assembly only
+            // when called from code inside it.
+            get { return Assembly.GetCallingAssembly().GetName().Version; }
+        }
+
+        public static string ProductName
+        {
+            get
+            {
+                object[] attributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false);
+                return (0 == attributes.Length) ? "" : ((AssemblyProductAttribute)attributes[0]).Product;
+            }
+        }
 
         public static DateTime RetrieveLinkerTimestamp()
         {

@@ -399,11 +399,11 @@ public TSVMgr()
 
     private void CaptureTsvVersion()
     {
-        _productName = App.ProductName;
-        _assemblyVersion = App.AssemblyVersion.ToString();
+        _productName = AppInfo.ProductName;
+        _assemblyVersion = AppInfo.AssemblyVersion.ToString();
         // These strings are formatted with the current culture, so their text depends on the
         // machine's locale.
-        _buildDate = App.RetrieveLinkerTimestamp().ToString(
+        _buildDate = AppInfo.RetrieveLinkerTimestamp().ToString(
             System.Globalization.CultureInfo.CurrentCulture);
         _started = System.DateTime.Now.ToString(
             System.Globalization.CultureInfo.CurrentCulture);

@@ -20,8 +20,10 @@ namespace GARVIDEX.TSV.DatabaseComponents
         log4net.Config.XmlConfigurator.Configure();
         Log.Info("::DatabaseMgr()");
         Log.Info("Connection: " + WithoutPassword(TsvDbCnstr));
-        // Runs once on first use of the class and blocks until the MySQL service is running.
-        WaitForMySQL5ToStart();
+        // Runs once on first use of the class and, on Windows, blocks until the MySQL service is
+        // running; other platforms have no service controller.
+        if (BusinessLogicComponents.Helpers.IsWindows)
+            WaitForMySQL5ToStart();
     }
     #endregion Constructors
 

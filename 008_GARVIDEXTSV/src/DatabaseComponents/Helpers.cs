@@ -15,21 +15,23 @@ namespace GARVIDEX.TSV.DatabaseComponents {
         using (var cmd = conn.CreateCommand()) {
           conn.Open();
           cmd.CommandText = query;
-          cmd.Prepare();
 
           if (setParams != null)
             setParams(cmd.Parameters);
+          cmd.Prepare();
 
           // The return value is this row count. Rows read through processRows do not change it.
-          numRowsAffected = cmd.ExecuteNonQuery();
-
-          if (processRows != null) {
+          if (processRows == null)
+            numRowsAffected = cmd.ExecuteNonQuery();
+          else {
             using (var row = cmd.ExecuteReader()) {
               while (row.Read()) {
                 // A processRows callback returning false stops reading after the current row.
                 if (!processRows(row))
                   break;
               }
+              row.Close();
+              numRowsAffected = row.RecordsAffected;
             }
           }
 
