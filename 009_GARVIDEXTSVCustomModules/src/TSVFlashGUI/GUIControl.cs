@@ -24,7 +24,7 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
 			// the current culture, so its text varies by machine locale.
 			TSV.ComponentMgr.Register(currentAssembly.GetName().Name,
 									  currentAssembly.GetName().Version.ToString(),
-									  App.RetrieveLinkerTimestamp(currentAssembly.Location).ToString(CultureInfo.CurrentCulture));
+									  AppInfo.RetrieveLinkerTimestamp(currentAssembly.Location).ToString(CultureInfo.CurrentCulture));
 
 			this._bgrdWorker = new BackgroundWorker();
 
