@@ -123,6 +123,14 @@ internal sealed class CPPApiObj : CPPSerial.IPPSerial
 		MAXVALUE
 	}
 
+	// The outcomes CAuthorize tells apart after S70: a timeout is reported as ERROR.
+	public enum RESPONSE_QUERYRESULTS
+	{
+		SUCCESS	= SERIAL_COMMAND_RESULT_SUCCESS,
+		ERROR	= SERIAL_COMMAND_RESULT_TIMEOUT,
+		CANCEL	= SERIAL_COMMAND_RESULT_CANCELLED
+	}
+
 	// ------------ Command Definitions -------------
 		// messages to pinpad (CPP) to request a status update
 	private const string SERIAL_COMMAND_QUERY_AND_INIT_IDLE_PROMPT			= "S01";
