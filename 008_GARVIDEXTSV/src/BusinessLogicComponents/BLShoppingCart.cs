@@ -16,8 +16,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
     /// inventory records are held pending sale until they are vended, removed or the cart is
     /// emptied. Totals are worked out from the items; the Net forms count only what was vended
     /// (NetSubTotalPrice is summed by the vend manager). Sales tax and percentage coupons are in
-    /// percent. Surcharges come from the [SurchargeRule] classes named in the custom machine
-    /// setting surchargeRules (comma separated rule names, e.g. "FreeAbove,EWasteFee").
+    /// percent. Surcharges come from every class marked [SurchargeRule].
     /// </summary>
     public class BLShoppingCart
     {
@@ -46,11 +45,9 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                 XmlConfigurator.Configure();
                 _log.Debug("::BLShoppingCart()");
                 _pm = new ProductMgr(owner);
-                var names = _parent.CustomMachineSettings.FetchSettingByKey("surchargeRules", "").Split(',').Select(n => n.Trim());
                 foreach (var type in Assembly.GetExecutingAssembly().GetTypes().Where(t => typeof(ISurchargeRule).IsAssignableFrom(t)))
                 {
-                    var rule = (SurchargeRule)Attribute.GetCustomAttribute(type, typeof(SurchargeRule));
-                    if (rule != null && names.Contains(rule.RuleName))
+                    if (Attribute.GetCustomAttribute(type, typeof(SurchargeRule)) != null)
                         _rules.Add((ISurchargeRule)Activator.CreateInstance(type, owner));
                 }
             }
