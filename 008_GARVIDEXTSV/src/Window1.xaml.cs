@@ -65,6 +65,14 @@ namespace GARVIDEX.TSV
             }
         }
 
+        /// <summary>
+        /// The machine's serial number, as the web services know it.
+        /// </summary>
+        public static string DeviceId
+        {
+            get { return DatabaseComponents.MachineSettingsMgr.MachineSerialNumber; }
+        }
+
         public static Version AssemblyVersion
         {
             // GetCallingAssembly reports the caller's version, which matches this assembly only

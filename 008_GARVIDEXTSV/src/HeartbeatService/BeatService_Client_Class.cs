@@ -12,7 +12,7 @@ namespace GARVIDEX.TSV.HeartbeatService
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     public class BeatRequest
     {
-        [MessageBodyMemberAttribute(Name = "Beat", Namespace = "http://192.168.20.21/VmsServicesDev/", Order = 0)]
+        [MessageBodyMemberAttribute(Name = "Beat", Namespace = "http://vms-dev.example/VmsServicesDev/", Order = 0)]
         public BeatRequestBody Body;
 
         public BeatRequest()
@@ -30,7 +30,7 @@ namespace GARVIDEX.TSV.HeartbeatService
     /// </summary>
     [GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [DataContractAttribute(Namespace = "http://192.168.20.21/VmsServicesDev/")]
+    [DataContractAttribute(Namespace = "http://vms-dev.example/VmsServicesDev/")]
     public class BeatRequestBody
     {
         [DataMemberAttribute(EmitDefaultValue = false, Order = 0)]
@@ -71,7 +71,7 @@ namespace GARVIDEX.TSV.HeartbeatService
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     public class BeatResponse
     {
-        [MessageBodyMemberAttribute(Name = "BeatResponse", Namespace = "http://192.168.20.21/VmsServicesDev/", Order = 0)]
+        [MessageBodyMemberAttribute(Name = "BeatResponse", Namespace = "http://vms-dev.example/VmsServicesDev/", Order = 0)]
         public BeatResponseBody Body;
 
         public BeatResponse()

@@ -3,7 +3,7 @@ namespace GARVIDEX.TSV.HeartbeatService {
     
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
-    [System.ServiceModel.ServiceContractAttribute(Namespace="http://vms-dev.example/VmsServicesDev/", ConfigurationName="HeartbeatService.HeartbeatSoap")]
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://vms-dev.example/VmsServicesDev/", ConfigurationName="GARVIDEX.TSV.HeartbeatService.HeartbeatSoap")]
     public interface HeartbeatSoap {
         
         [System.ServiceModel.OperationContractAttribute(Action="http://vms-dev.example/VmsServicesDev/Beat", ReplyAction="*")]

@@ -10,7 +10,7 @@ namespace GARVIDEX.TSV.TransactionService
     [DebuggerStepThrough]
     [GeneratedCode("System.ServiceModel", "4.0.0.0")]
     [EditorBrowsable(EditorBrowsableState.Advanced)]
-    [DataContract(Namespace = "http://avtvms.com/")]
+    [DataContract(Namespace = "http://vms-services.example/")]
     public class AddStockRequestBody
     {
         [DataMember(EmitDefaultValue = false, Order = 0)]
@@ -45,7 +45,7 @@ namespace GARVIDEX.TSV.TransactionService
     [DebuggerStepThrough]
     [GeneratedCode("System.ServiceModel", "4.0.0.0")]
     [EditorBrowsable(EditorBrowsableState.Advanced)]
-    [DataContract(Namespace = "http://avtvms.com/")]
+    [DataContract(Namespace = "http://vms-services.example/")]
     public class AddStockResponseBody
     {
         [DataMember(Order = 0)]
@@ -64,7 +64,7 @@ namespace GARVIDEX.TSV.TransactionService
     [DebuggerStepThrough]
     [GeneratedCode("System.ServiceModel", "4.0.0.0")]
     [EditorBrowsable(EditorBrowsableState.Advanced)]
-    [DataContract(Namespace = "http://avtvms.com/")]
+    [DataContract(Namespace = "http://vms-services.example/")]
     public class ReserveTranNumberRequestBody
     {
         [DataMember(EmitDefaultValue = false, Order = 0)]
@@ -86,7 +86,7 @@ namespace GARVIDEX.TSV.TransactionService
     [MessageContract(IsWrapped = false)]
     public class ReserveTranNumberResponse
     {
-        [MessageBodyMember(Name = "ReserveTranNumberResponse", Namespace = "http://avtvms.com/", Order = 0)]
+        [MessageBodyMember(Name = "ReserveTranNumberResponse", Namespace = "http://vms-services.example/", Order = 0)]
         public ReserveTranNumberResponseBody Body;
 
         public ReserveTranNumberResponse()
