@@ -1,0 +1,83 @@
+// Replacement for EnhancedSerialPort, the outside SerialPort subclass that the kiosk's serial
+// devices use; written from those callers. Mono's SerialPort never raises DataReceived, so under
+// Mono a background reader polls BytesToRead while the port is open and raises it whenever new
+// bytes (at least ReceivedBytesThreshold, which Mono doesn't implement) have arrived. Elsewhere
+// it is SerialPort.
+using System;
+using System.IO.Ports;
+using System.Reflection;
+using System.Threading;
+
+namespace GARVIDEX.TSV.HardwareComponents
+{
+    public class EnhancedSerialPort : SerialPort
+    {
+        private static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+        private Thread _reader;
+        private int _threshold = 1;
+
+        public EnhancedSerialPort()
+        {
+        }
+
+        public EnhancedSerialPort(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits)
+            : base(portName, baudRate, parity, dataBits, stopBits)
+        {
+        }
+
+        /// <summary>
+        /// Mono's SerialPort throws NotImplementedException here, so under Mono the value is kept here.
+        /// </summary>
+        public new int ReceivedBytesThreshold
+        {
+            get { return IsMono ? _threshold : base.ReceivedBytesThreshold; }
+            set
+            {
+                if (IsMono) _threshold = value;
+                else base.ReceivedBytesThreshold = value;
+            }
+        }
+
+        public new void Open()
+        {
+            base.Open();
+            if (!IsMono) return;
+            _reader = new Thread(Poll) { IsBackground = true, Name = "EnhancedSerialPort " + PortName };
+            _reader.Start();
+        }
+
+        /// <summary>
+        /// Raises DataReceived through Mono's own OnDataReceived, on this thread, as SerialPort's
+        /// event thread does elsewhere. Bytes the handlers leave unread raise it again only once more arrive.
+        /// </summary>
+        private void Poll()
+        {
+            var raise = typeof(SerialPort).GetMethod("OnDataReceived", BindingFlags.Instance | BindingFlags.NonPublic,
+                null, new[] { typeof(SerialDataReceivedEventArgs) }, null);
+            var args = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), BindingFlags.Instance | BindingFlags.NonPublic,
+                null, new object[] { SerialData.Chars }, null);
+            int seen = 0, count;
+            while (_reader == Thread.CurrentThread)
+            {
+                try
+                {
+                    count = BytesToRead;
+                }
+                catch (Exception)
+                {
+                    return; // closed or gone
+                }
+                if (count > seen && count >= ReceivedBytesThreshold)
+                {
+                    raise.Invoke(this, new[] { args });
+                    seen = IsOpen ? BytesToRead : 0;
+                }
+                else
+                {
+                    seen = Math.Min(seen, count);
+                    Thread.Sleep(5);
+                }
+            }
+        }
+    }
+}
