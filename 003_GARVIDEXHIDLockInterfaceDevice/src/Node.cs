@@ -16,7 +16,10 @@ namespace GARVIDEX.HID.LockInterfaceDevice
         // The lock is open
         Open = 0,
         // The lock is closed
-        Closed = 1
+        Closed = 1,
+        // The lock is engaged (closed) or released (open)
+        Enabled = Closed,
+        Disabled = Open
     }
 
     /// <summary>

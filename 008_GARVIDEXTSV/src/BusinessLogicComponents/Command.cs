@@ -16,5 +16,11 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
         VEND = 0x90,
         ANNUNCIATOR_LEDS = 0x92,
         CLEAR_COIN_JAM = 0x93,
+        // No caller gives these numbers: LOCK is the lock-interface board's lock command, the vend
+        // release is VEND, and the others take free codes.
+        LOCK = 0x82,
+        ARM_VALIDATE = 0x8E,
+        RELEASE_PRODUCT = VEND,
+        LAMP_TEST = 0x91,
     }
 }

@@ -14,6 +14,11 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
         RELEASE = 4,
         GET_ID = 5,
         GLOBAL_LOCK = 6,
-        SET_CTRL_BOARDS = 7		/* same as RELEASE except also sets control board count */
+        SET_CTRL_BOARDS = 7,		/* same as RELEASE except also sets control board count */
+        // UNLOCK ends a select-and-command sequence, as RELEASE does after the annunciator poll
+        // (HIDAddressHandler.GetAnnunciatorStatus); the door latch codes take free values.
+        UNLOCK = RELEASE,
+        UNLATCH_DOOR = 8,
+        RELATCH_DOOR = 9
     }
 }

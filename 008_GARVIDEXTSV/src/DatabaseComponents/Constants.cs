@@ -4,7 +4,7 @@ namespace GARVIDEX.TSV.DatabaseComponents
 {
     /// <summary>
     /// Each value here is an event code, so it stays fixed once in use; renumbering a member
-    /// changes the code sent for it. Ranges group codes by source: 1–11 general, 50s vend
+    /// changes the code sent for it. Ranges group codes by source: 1–12 general, 50s vend
     /// management, 1000s CFE, 2000s TLS, 4000s CC, 6000s bill and coin, 7000s auto map, 8000 cup
     /// machine, 9000s CCTalk.
     /// </summary>
@@ -25,6 +25,7 @@ namespace GARVIDEX.TSV.DatabaseComponents
         TEMP_THRESHOLD_EXCEEDED = 9,
         TEMP_THRESHOLD_EXP_TIME_EXCEEDED = 10,
         HEARTBEAT_EXCEPTION = 11,
+        UNKNOWN_EVENT = 12,
 
         VEND_MGMT_VEND_FAILED = 50,
         VEND_MGMT_PAYOUT_ERROR = 51,
@@ -84,6 +85,7 @@ namespace GARVIDEX.TSV.DatabaseComponents
         TLS_CHANNELS_POWER_CONSUMPTION_DETECTOR_FAULTY      = 2021,
         TLS_BUSY_FAIL                                       = 2022,
         TLS_RESET_COMPLETE                                  = 2023,
+        TLS_UNKWNOWN_ERROR                                  = 2024,
 
         // CC Errors
         CC_CONN_FAILURE                 = 4000,

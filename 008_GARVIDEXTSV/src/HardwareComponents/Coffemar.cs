@@ -66,7 +66,14 @@ namespace GARVIDEX.TSV.HardwareComponents
             EXT_CHANGE_TUBE_EMPTY = 0x1B,
             WATER_DISTRIBUTOR_FAIL = 0x1C,
             CUP_JAM = 0x1D,
-            TEMPERATURE_SENSOR_FAIL = 0x1E
+            TEMPERATURE_SENSOR_FAIL = 0x1E,
+            // The same codes 3 to 8 by number, as ProtShake names them
+            Err3 = 0x03,
+            Err4 = 0x04,
+            Err5 = 0x05,
+            Err6 = 0x06,
+            Err7 = 0x07,
+            Err8 = 0x08
         }
 
         private enum CheckDispenseCodes

@@ -7,7 +7,8 @@ namespace GARVIDEX.TSV.HardwareInterfaces
   {
     Unsecured = 0,
     Secured   = 1,
-    Unopened  = 2
+    Unopened  = 2,
+    Unknown   = 3
   }
 
   /// <summary>
@@ -16,7 +17,8 @@ namespace GARVIDEX.TSV.HardwareInterfaces
   public enum TiltState
   {
     Tilted = 0,
-    Level  = 1
+    Level  = 1,
+    Unknown = 2
   }
 
   public enum SecurityEvent

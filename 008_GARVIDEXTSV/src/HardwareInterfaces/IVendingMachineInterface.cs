@@ -30,7 +30,10 @@ namespace GARVIDEX.TSV.HardwareInterfaces {
     Map,
     WriteMap,
     WriteMapError,
-    End
+    End,
+    // The save at the end of an automap reports under the WriteMap codes.
+    CompleteSaveSuccessful = WriteMap,
+    CompleteSaveFailed = WriteMapError
   }
 
   /// <summary>

@@ -58,6 +58,16 @@ namespace GARVIDEX.TSV.HardwareInterfaces
                 DiagnosticResponse = 0xFF,
             }
 
+            /// <summary>
+            /// The command a cashless event came with: RESET is the Reset command; Control is the
+            /// Poll command, which unsolicited replies such as BeginSession and EndSession carry.
+            /// </summary>
+            public enum Command : byte
+            {
+                RESET = 0,
+                Control = 2,
+            }
+
             public static class Reset
             {
                 /// <summary>
