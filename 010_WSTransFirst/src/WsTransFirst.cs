@@ -57,7 +57,9 @@ namespace WSTransFirst
             InvalidAmount,
             ZipMatchFailed,
             Cvv2MatchFailed,
-            CommsError
+            CommsError,
+            DeclinedPickup,
+            DeclinedInsufficientFunds
         }
 
         public class AuthRespDesc

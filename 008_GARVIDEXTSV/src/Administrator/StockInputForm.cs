@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Drawing;
 using log4net.Config;
 using log4net.Ext.GARVIDEX;
-using GARVIDEX.TSV.ModuleManagement;
+using Module = GARVIDEX.TSV.ModuleManagement.Module;
 
 namespace GARVIDEX.TSV.Administrator
 {

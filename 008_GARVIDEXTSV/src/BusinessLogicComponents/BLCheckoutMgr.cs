@@ -6,7 +6,7 @@ using log4net.Ext.GARVIDEX;
 using System.Diagnostics;
 using GARVIDEX.TSV.HardwareComponents;
 using GARVIDEX.TSV.HardwareInterfaces;
-using GARVIDEX.TSV.HardwareInterfaces.MDBLink;
+using static GARVIDEX.TSV.HardwareInterfaces.MDBLink;
 using Cashless = GARVIDEX.TSV.HardwareInterfaces.MDBLink.Cashless;
 using System.Management;
 

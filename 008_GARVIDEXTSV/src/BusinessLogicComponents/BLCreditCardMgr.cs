@@ -8,7 +8,6 @@ using System.Threading;
 using System.Xml.Serialization;
 using GARVIDEX.TSV.HardwareComponents;
 using GARVIDEX.TSV.HardwareInterfaces;
-using GARVIDEX.TSV.InterfaceDefs;
 using log4net;
 using log4net.Ext.GARVIDEX;
 using System.Text.RegularExpressions;
@@ -476,7 +475,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                     // on.
                     bool valid = _processor.ValidCCDetails(CcDetails);
                     if (valid) _parent.CheckoutManager.BCreditCardPaymentEnabled = false;
-                    OnCardProcessingEvent(valid ? CardEventId.CARD_PROCESSING : CardEventId.CARD_INPUT_INVALID);
+                    OnCardProcessingEvent(valid ? CardEventId.CARD_PROCESSING : CardEventId.CARD_INVALID_READ);
 
                     // With auth on demand, only the validation event is raised. Authorization is
                     // left to a later explicit call.

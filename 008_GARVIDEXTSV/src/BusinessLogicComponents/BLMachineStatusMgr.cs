@@ -7,18 +7,6 @@ using System.Threading;
 
 namespace GARVIDEX.TSV.BusinessLogicComponents
 {
-    public enum DoorLockStatus
-    {
-        DoorUnlocked
-        , DoorLocked
-    }
-
-    public enum DoorStatus {
-        UNKNOWN,
-        CLOSED,
-        OPEN
-    }
-
     //This class represents the BLMachineStatusMgr Business Logic module
     /// <summary>
     /// Public class BLMachineStatusMgr.

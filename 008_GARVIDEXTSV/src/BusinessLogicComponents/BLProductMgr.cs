@@ -111,7 +111,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
             if (!vprod.IsEmpty)
                 vprod.InventoryCount = Math.Max(0, vprod.InventoryCount - 1);
 
-            vprod.Result = vprod.InventoryCount > 0 ? ProductValidationResultEnums.VALID_PRODUCT : ProductValidationResultEnums.OUT_OF_STOCK;
+            vprod.Result = vprod.InventoryCount > 0 ? ProductValidationResultEnums.AVAILABLE : ProductValidationResultEnums.OUT_OF_STOCK;
         }
         private void UpInventory(ProductValidationResult vprod)
         {
@@ -127,7 +127,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
             if (!vprod.IsEmpty)
                 vprod.InventoryCount++;
 
-            vprod.Result = vprod.InventoryCount > 0 ? ProductValidationResultEnums.VALID_PRODUCT : ProductValidationResultEnums.OUT_OF_STOCK;
+            vprod.Result = vprod.InventoryCount > 0 ? ProductValidationResultEnums.AVAILABLE : ProductValidationResultEnums.OUT_OF_STOCK;
         }
         /// <summary>
         /// Adjusts every cached coil entry for the product plus its id entry. Coil entries and the
@@ -218,7 +218,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                 result.InventoryCount = _parent.VendManager.CorrectInventoryForCoil(result);
                 _log.DebugFormat("InventoryCount = {0}", result.InventoryCount);
                 result.Result = result.InventoryCount > 0
-                                    ? ProductValidationResultEnums.VALID_PRODUCT
+                                    ? ProductValidationResultEnums.AVAILABLE
                                     : ProductValidationResultEnums.OUT_OF_STOCK;
                 // Admin calls and machines without MagicInventory take the corrected count as it
                 // stands.
@@ -470,7 +470,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
             // Bundle count is the lowest result of member stock divided by quantity per bundle.
             // For example, members with 7/2 and 10/3 give min(3, 3) = 3.
             prod.InventoryCount = CalculateMinGroupInventoryLevel(prod.ProductId);
-            prod.Result = (prod.InventoryCount > 0 ? ProductValidationResultEnums.VALID_PRODUCT : ProductValidationResultEnums.OUT_OF_STOCK);
+            prod.Result = (prod.InventoryCount > 0 ? ProductValidationResultEnums.AVAILABLE : ProductValidationResultEnums.OUT_OF_STOCK);
             return prod;
         }
 

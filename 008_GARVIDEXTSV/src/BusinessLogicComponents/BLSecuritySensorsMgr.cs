@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using GARVIDEX.TSV.DataObjects;
 using GARVIDEX.TSV.HardwareInterfaces;
 using GARVIDEX.TSV.DatabaseComponents;
 using log4net.Ext.GARVIDEX;

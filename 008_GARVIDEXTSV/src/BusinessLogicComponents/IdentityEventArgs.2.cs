@@ -1,6 +1,4 @@
-using GARVIDEX.TSV.Configuration;
 using GARVIDEX.TSV.DatabaseComponents;
-using GARVIDEX.TSV.IndexPositions;
 
 namespace GARVIDEX.TSV.BusinessLogicComponents
 {

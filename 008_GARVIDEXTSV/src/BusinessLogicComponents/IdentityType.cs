@@ -46,6 +46,8 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
         /// Go back to the prior state and wait to see if they come back for a
         /// logged in event.
         /// </summary>
-        LoggingOut
+        LoggingOut,
+
+        ServiceAdvancedIdentity
     }
 }

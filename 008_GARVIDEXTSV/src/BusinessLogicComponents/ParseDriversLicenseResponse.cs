@@ -1,7 +1,6 @@
 using System;
 using log4net.Config;
 using log4net.Ext.GARVIDEX;
-using GARVIDEX.TSV.dexService;
 using GARVIDEX.TSV.DatabaseComponents;
 
 namespace GARVIDEX.TSV.BusinessLogicComponents

@@ -1,8 +1,6 @@
 using log4net.Config;
 using log4net.Ext.GARVIDEX;
-using GARVIDEX.TSV.dexService;
 using GARVIDEX.TSV.DatabaseComponents;
-using GARVIDEX.VMS.webPayflowPro;
 
 namespace GARVIDEX.TSV.BusinessLogicComponents
 {

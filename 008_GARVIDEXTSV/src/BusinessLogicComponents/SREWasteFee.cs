@@ -62,7 +62,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
 
             // get only non-service items that were vended or may have been vended
             var applicableItems = cart.Items
-                .Where(ci => ci.ShoppingCartItemType != ShoppingCartItemType.Service)
+                .Where(ci => ci.ShoppingCartItemType != ShoppingCartItemTypes.SERVICE)
                 .Where(ci => ci.VendResult == VendResultEnums.SUCCESS
                     || ci.VendResult == VendResultEnums.UNKNOWN
                     || ci.VendResult == VendResultEnums.VEND_PENDING)

@@ -1,7 +1,4 @@
-using GARVIDEX.TSV.BusinessLogicComponents.Properties;
-using GARVIDEX.TSV.Configuration;
 using GARVIDEX.TSV.DatabaseComponents;
-using GARVIDEX.TSV.DoorComponent;
 using GARVIDEX.TSV.HardwareComponents;
 using GARVIDEX.TSV.HardwareInterfaces;
 

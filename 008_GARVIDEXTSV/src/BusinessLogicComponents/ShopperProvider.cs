@@ -34,7 +34,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents {
       Shopper found = match;
       // A known name asks for a password only when checkPassword is set; an unknown name is
       // reported with a placeholder Shopper with id 0 carrying the typed name.
-      OnValidationComplete(match != null ? new ValidationCompleteArgs(_checkPassword ? ValidationType.ASK_PASSWORD : ValidationType.VALID, found) : new ValidationCompleteArgs(ValidationType.UNKNOWN, new Shopper(0) { ShopperName = userId }));
+      OnValidationComplete(match != null ? new ValidationCompleteArgs(_checkPassword ? ValidationType.KNOWN : ValidationType.VALID, found) : new ValidationCompleteArgs(ValidationType.UNKNOWN, new Shopper(0) { ShopperName = userId }));
     }
 
     public void CheckValidShopper(string userName, string secret) {

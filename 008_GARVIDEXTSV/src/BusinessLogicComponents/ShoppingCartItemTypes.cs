@@ -8,6 +8,8 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
         GROUP_HEADER,
         DEPRECATED_GROUP_ITEM,
         ITEM,
-        DROP_SHIP
+        DROP_SHIP,
+        SPECIALS_ITEM,
+        SERVICE
     }
 }

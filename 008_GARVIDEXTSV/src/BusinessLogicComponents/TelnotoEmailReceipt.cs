@@ -5,7 +5,6 @@ namespace GARVIDEX.TSV.BusinessLogicComponents {
     using System.Net;
     using System.Reflection;
     using GARVIDEX.TSV.DatabaseComponents;
-    using GARVIDEX.TSV.COMInterop;
     /// <summary>
     /// Class to produce the receipt email to send to a customer.
     /// </summary>

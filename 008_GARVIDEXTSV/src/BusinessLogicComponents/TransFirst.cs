@@ -22,7 +22,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents {
       string merchantGatewayId, merchantRegistrationKey;
       _tsv.MachineSettings.FetchProcessorSettings(out merchantGatewayId, out merchantRegistrationKey);
       _tf = new WSTransFirst.WsTransFirst(
-        parent.MachineSettings.CcProcessorMode == CCProcessorMode.Certification ? WSTransFirst.WsTransFirst.Mode.Cert : WSTransFirst.WsTransFirst.Mode.Prod,
+        parent.MachineSettings.CcProcessorMode == CCProcessorMode.Certification ? WSTransFirst.WsTransFirst.Mode.Certification : WSTransFirst.WsTransFirst.Mode.Production,
         _tsv.MachineSettings.CcProcessorTimeout
       ) {
         MerchantGatewayID = merchantGatewayId,
@@ -87,14 +87,14 @@ namespace GARVIDEX.TSV.BusinessLogicComponents {
       }
 
       switch (authResponseCode) {
-        case WSTransFirst.WsTransFirst.AuthRespClass.NoError:
+        case WSTransFirst.WsTransFirst.AuthRespClass.Approved:
           result.TransactionId = tranNr;
         // Only approved authorizations are written to the database and get a real tranId.
         tranId = _tsv.Notification.AddCardTransaction(VMSTenderType.CREDIT_CARD, tmpTrackSegment, totalPrice, true, result.TransactionId);
           _log.Debug("Wrote APPROVED Card Auth Transaction to database");
           result.Result = ProcessCreditCardResultEnums.SUCCESS;
           break;
-        case WSTransFirst.WsTransFirst.AuthRespClass.DeclinedDenied:
+        case WSTransFirst.WsTransFirst.AuthRespClass.Declined:
           result.Result = ProcessCreditCardResultEnums.DECLINED;
           break;
         case WSTransFirst.WsTransFirst.AuthRespClass.DeclinedPickup:
@@ -111,17 +111,17 @@ namespace GARVIDEX.TSV.BusinessLogicComponents {
         case WSTransFirst.WsTransFirst.AuthRespClass.InvalidAmount:
           _log.ErrorFormat("TransFirst considers authorization amount {0:C} is invalid", totalPrice);
           break;
-        case WSTransFirst.WsTransFirst.AuthRespClass.AVSFailure:
+        case WSTransFirst.WsTransFirst.AuthRespClass.ZipMatchFailed:
           _log.Debug("Failed authorization due to zip code");
           TryVoidAuth(tranNr);
           result.Result = ProcessCreditCardResultEnums.DECLINED;
           break;
-        case WSTransFirst.WsTransFirst.AuthRespClass.CVVFailure:
+        case WSTransFirst.WsTransFirst.AuthRespClass.Cvv2MatchFailed:
           _log.Debug("Failed authorization due to CVV2");
           TryVoidAuth(tranNr);
           result.Result = ProcessCreditCardResultEnums.DECLINED;
           break;
-        case WSTransFirst.WsTransFirst.AuthRespClass.ConnectionFailed:
+        case WSTransFirst.WsTransFirst.AuthRespClass.CommsError:
           result.ErrorMessage = "Network connection before credit card transaction test failed";
           result.Result = ProcessCreditCardResultEnums.NO_CONNECTION;
           break;

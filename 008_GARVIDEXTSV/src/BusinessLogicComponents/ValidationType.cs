@@ -1,9 +1,6 @@
 using GARVIDEX.TSV.DatabaseComponents;
-using GARVIDEX.TSV.BusinessLogicComponents.Properties;
-using GARVIDEX.TSV.DoorComponent;
 using GARVIDEX.TSV.HardwareComponents;
 using GARVIDEX.TSV.HardwareInterfaces;
-using GARVIDEX.TSV.Configuration;
 
 namespace GARVIDEX.TSV.BusinessLogicComponents
 {

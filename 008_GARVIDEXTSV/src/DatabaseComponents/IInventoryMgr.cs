@@ -1,5 +1,4 @@
 using System.Data;
-using GARVIDEX.TSV.Configuration;
 
 namespace GARVIDEX.TSV.DatabaseComponents
 {

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using log4net.Ext.GARVIDEX;
 using MySql.Data.MySqlClient;
-using GARVIDEX.TSV.Controller;
 
 namespace GARVIDEX.TSV.DatabaseComponents
 {

@@ -454,7 +454,7 @@ namespace GARVIDEX.TSV.DatabaseComponents
             { "CCProcessorConfigFilePath",       v => { CcProcessorConfigFilePath = v; } },
             { "CCProcessorHostID",               v => { CcProcessorHostId = Convert.ToInt32(v); } },
             { "CCTerminalComPort",               v => { CcTerminalComPort = v; } },
-            { "CCProcessorMode",                 v => { CcProcessorMode = Regex.IsMatch(v, "^(cert|test)", RegexOptions.IgnoreCase) ? CCProcessorMode.Test : CCProcessorMode.Production; } },
+            { "CCProcessorMode",                 v => { CcProcessorMode = Regex.IsMatch(v, "^(cert|test)", RegexOptions.IgnoreCase) ? CCProcessorMode.Certification : CCProcessorMode.Production; } },
             { "CCTestCardNumber",                v => { CcTestCardNumber = v; } },
             { "CCTestExpirationDate",            v => { CcTestExpirationDate = v; } },
             { "CCProcessorTimeout",              v => { CcProcessorTimeout = Convert.ToInt32(v); } },

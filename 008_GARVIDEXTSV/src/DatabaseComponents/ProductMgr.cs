@@ -207,7 +207,7 @@ namespace GARVIDEX.TSV.DatabaseComponents
                 res = LoadProductValidationResult(prod);
                 // OfficialCount is the inventory count, with DB null treated as 0. A product is
                 // therefore valid only when at least one unit is in stock.
-                res.Result = res.OfficialCount > 0 ? ProductValidationResultEnums.VALID_PRODUCT : ProductValidationResultEnums.NO_INVENTORY;
+                res.Result = res.OfficialCount > 0 ? ProductValidationResultEnums.AVAILABLE : ProductValidationResultEnums.OUT_OF_STOCK;
             });
             
             return res;

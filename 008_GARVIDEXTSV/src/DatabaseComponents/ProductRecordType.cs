@@ -1,4 +1,3 @@
-using GARVIDEX.TSV.Configuration;
 
 namespace GARVIDEX.TSV.DatabaseComponents
 {

@@ -2,7 +2,8 @@ using log4net.Ext.GARVIDEX;
 using GARVIDEX.TSV.DatabaseComponents;
 using GARVIDEX.TSV.BusinessLogicComponents;
 using GARVIDEX.TSV.HardwareInterfaces;
-using GARVIDEX.TSV.HardwareInterfaces.MDBLink.Cashless;
+using static GARVIDEX.TSV.HardwareInterfaces.MDBLink.Cashless;
+using Helpers = GARVIDEX.TSV.BusinessLogicComponents.Helpers;
 using System;
 using System.Threading;
 using System.Reflection;
@@ -432,9 +433,9 @@ namespace GARVIDEX.TSV.HardwareComponents
             Expect(response, Response.ReaderConfigData);
             _readerFeatureLevel = response.Data[0];
             _currencyType = response.Data[1].ToString("X2") + response.Data[2].ToString("X2");
-            // The currency counts as Fixed when the first hex digit of the two currency bytes is
-            // 0, and Random otherwise.
-            _currencyCodeType = _currencyType[0] == '0' ? CurrencyCodeType.Fixed : CurrencyCodeType.Random;
+            // The first hex digit of the two currency bytes is 0 for an international telephone
+            // code, and otherwise taken as ISO 4217.
+            _currencyCodeType = _currencyType[0] == '0' ? CurrencyCodeType.InternationalTelephoneCode : CurrencyCodeType.ISO_4217;
             _scaleFactor = response.Data[3];
             _decimalPlaces = response.Data[4];
             // Holds 10^decimal places, computed as an integer product. With 2 decimal places it is

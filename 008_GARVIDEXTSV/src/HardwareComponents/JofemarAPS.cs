@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Reflection;
 using GARVIDEX.TSV.DatabaseComponents;
-using GARVIDEX.TSV.UtilComponents;
 using GARVIDEX.TSV.HardwareInterfaces;
 using log4net;
 using log4net.Ext.GARVIDEX;

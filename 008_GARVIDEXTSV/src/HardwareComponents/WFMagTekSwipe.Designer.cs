@@ -196,7 +196,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                 {
                     Log.Debug("Using card data for CC Auth");
 
-                    RetailLib.GetCardInfo(track2, ref _creditCardNumber, ref _cardExpirationMonth, ref _cardExpirationYear);
+                    RetailLib.GetCardInfo(track2, out _creditCardNumber, out _cardExpirationMonth, out _cardExpirationYear);
                     _bCardDataChanged = true;
 
                     OnCardDataChanged();

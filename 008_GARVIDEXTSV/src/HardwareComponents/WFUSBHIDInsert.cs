@@ -101,7 +101,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                     // Card number and expiry come from track 2 only; in this branch the stored
                     // track fields are refreshed afterwards, so they stay stale until this call
                     // returns.
-                    TelveVan.RetailLib.GetCardInfo(track2, ref _creditCardNumber, ref _cardExpirationMonth, ref _cardExpirationYear);
+                    TelveVan.RetailLib.GetCardInfo(track2, out _creditCardNumber, out _cardExpirationMonth, out _cardExpirationYear);
 
                     _track1 = axUSBHIDInsert1.GetTrack(ref _one);
                     _track2 = axUSBHIDInsert1.GetTrack(ref _two);

@@ -240,7 +240,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             _track3 = strTk3;
             // Card number and expiry are taken from the trimmed track 2, so a track that fails the
             // pattern gives them from an empty string.
-            TelveVan.RetailLib.GetCardInfo(strTk2, ref _creditCardNumber, ref _cardExpirationMonth, ref _cardExpirationYear);
+            TelveVan.RetailLib.GetCardInfo(strTk2, out _creditCardNumber, out _cardExpirationMonth, out _cardExpirationYear);
 
             _bCardDataChanged = true;
             OnCardDataChanged();

@@ -6,7 +6,7 @@ namespace GARVIDEX.TSV.HardwareComponents
     using System.IO.Ports;
     using System.Text;
     using GARVIDEX.TSV.HardwareInterfaces;
-    using GARVIDEX.TSV.HardwareInterfaces.MDBLink.Cashless;
+    using static GARVIDEX.TSV.HardwareInterfaces.MDBLink.Cashless;
     using GARVIDEX.TSV.BusinessLogicComponents;
     using log4net.Ext.GARVIDEX;
     using System.Collections.Generic;

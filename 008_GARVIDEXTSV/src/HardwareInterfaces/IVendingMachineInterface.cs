@@ -5,10 +5,6 @@ namespace GARVIDEX.TSV.HardwareInterfaces {
   public delegate void VmsEventDelegate(object source, VmsEventArgs e);
   public delegate void InRetailStatusChangeDelegate(InRetailEventArgs e);
   public delegate void MapStatusDelegate(object source, MapStatusArgs e);
-  /// <summary>
-  /// This is a separate type from the JofemarMessageReceived in HardwareComponents, and KeyPress
-  /// uses this one.
-  /// </summary>
   public delegate void JofemarMessageReceived(object sender, JofemarMessageReceivedArgs e);
 
   /// <summary>

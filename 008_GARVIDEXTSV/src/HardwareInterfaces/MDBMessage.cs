@@ -1,7 +1,7 @@
 namespace GARVIDEX.TSV.HardwareInterfaces
 {
     using System;
-    using GARVIDEX.TSV.HardwareInterfaces.MDBLink.Cashless;
+    using static GARVIDEX.TSV.HardwareInterfaces.MDBLink.Cashless;
 
     /// <summary>
     /// Event args for a message receieved from a device

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using GARVIDEX.LockDevice;
 using GARVIDEX.TSV.Administrator;
 using GARVIDEX.TSV.BusinessLogicComponents;
 using log4net;

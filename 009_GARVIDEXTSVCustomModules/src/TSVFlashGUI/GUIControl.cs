@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
-using GARVIDEX.TSV.ModuleManagement;
+using Module = GARVIDEX.TSV.ModuleManagement.Module;
 
 namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
 {

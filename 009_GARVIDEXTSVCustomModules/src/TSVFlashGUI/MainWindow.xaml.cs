@@ -15,7 +15,7 @@ using GARVIDEX.TSV.CustomModules.FlashResponse;
 using GARVIDEX.TSV.DatabaseComponents;
 using GARVIDEX.TSV.HardwareComponents;
 using GARVIDEX.TSV.HardwareInterfaces;
-using GARVIDEX.TSV.HardwareInterfaces.MDBLink;
+using static GARVIDEX.TSV.HardwareInterfaces.MDBLink;
 using GARVIDEX.TSV.couponService;
 using Timer = System.Timers.Timer;
 using System.Threading;
@@ -189,7 +189,7 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
         {
             // For login and advanced service identity, the previous shopper ID is sent. For every
             // other identity type, the new shopper ID is sent.
-            Player.CallFlash("identityEvent", e.IdentityType.ToString(), e.IdentityType == IdentityType.Login || e.IdentityType == IdentityType.ServiceAdvancedIdentity ? e.PreviousShopperId : e.NewShopperId);
+            Player.CallFlash("identityEvent", e.IdentityType.ToString(), e.IdentityType == IdentityType.LoggedIn || e.IdentityType == IdentityType.ServiceAdvancedIdentity ? e.PreviousShopperId : e.NewShopperId);
         }
 
         /// <summary>
@@ -201,11 +201,11 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
         {
             switch (e.Mode)
             {
-                case BLMaintenanceMgr.ServiceStatusMode.InService:
+                case BLMaintenanceMgr.ServiceStatusMode.IN_SERVICE:
                     // Service status changes are sent with up to 3 attempts.
                     Player.CallFlashRetries(3, "inService", e.Reason.ToString());
                     break;
-                case BLMaintenanceMgr.ServiceStatusMode.OutOfService:
+                case BLMaintenanceMgr.ServiceStatusMode.OUT_OF_SERVICE:
                     Player.CallFlashRetries(3, "outOfService", e.Reason.ToString());
                     break;
                 default:
@@ -285,10 +285,10 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
         {
             switch (e.SecurityEvent)
             {
-                case SecurityEvent.DoorChange:
+                case SecurityEvent.DoorStatusChange:
                     Player.CallFlash("doorStatus", e.DoorLockState.ToString().ToUpper());
                     break;
-                case SecurityEvent.TiltChange:
+                case SecurityEvent.TiltStatusChange:
                     Player.CallFlash("tiltStatus", e.TiltState.ToString().ToUpper());
                     break;
                 default:
@@ -306,15 +306,15 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
         {
             switch (e.Operation)
             {
-                case CrudOperation.Create:
-                case CrudOperation.Update:
-                case CrudOperation.Delete:
+                case CrudOperation.CREATE:
+                case CrudOperation.UPDATE:
+                case CrudOperation.DELETE:
                     // Read operations are not reported. Only create, update and delete reach
                     // flash, with the shopper name and the success flag.
                     Player.CallFlash("crudComplete", e.Operation.ToString(), e.Poco.ShopperName,
                                  e.Success.ToString());
                     break;
-                case CrudOperation.Read:
+                case CrudOperation.READ:
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -621,7 +621,7 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
                     {
                         // it has been too long.  take the vending machine out of service
                         _controller.Log.Info("15 min exceeded. Take machine out of service");
-                        _controller.TSV.Notification.ReportEvent(VMSEventType.OutOfServiceHeartBeatTimeout);
+                        _controller.TSV.Notification.ReportEvent(VMSEventType.HEARTBEAT_EXCEPTION, 0, null);
                         SetMachineOutOfService("Sorry - Out of Service");
                     }
                     else
@@ -1321,12 +1321,12 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
                             case "addToCartByCoil":
                                 _controller.Log.Info($"addToCartByCoil({firstParam})");
                                 pri = _controller.TSV.ShoppingCart.AddProductByProductCoil(firstParam);
-                                if (pri.Result == ProductValidationResultEnums.ItemNotAvailable)
+                                if (pri.Result == ProductValidationResultEnums.OUT_OF_STOCK)
                                 {
                                     // When the coil item is not available, the last cart item is
                                     // marked as a specials item. This assumes the add placed a new
                                     // item at the end of the cart.
-                                    _controller.TSV.ShoppingCart.Items[_controller.TSV.ShoppingCart.Items.Count - 1].ShoppingCartItemType = ShoppingCartItemTypes.SpecialsItem;
+                                    _controller.TSV.ShoppingCart.Items[_controller.TSV.ShoppingCart.Items.Count - 1].ShoppingCartItemType = ShoppingCartItemTypes.SPECIALS_ITEM;
                                 }
                                 break;
                             case "addToCartByProductID":
@@ -1349,7 +1349,7 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
                                 pri = _controller.TSV.ShoppingCart.AddProductByProductSelection(firstParam);
                                 // Selection adds always mark the last cart item as a specials
                                 // item. An empty cart here would throw.
-                                _controller.TSV.ShoppingCart.Items[_controller.TSV.ShoppingCart.Items.Count - 1].ShoppingCartItemType = ShoppingCartItemTypes.SpecialsItem;
+                                _controller.TSV.ShoppingCart.Items[_controller.TSV.ShoppingCart.Items.Count - 1].ShoppingCartItemType = ShoppingCartItemTypes.SPECIALS_ITEM;
                                 break;
                             default:
                                 _controller.Log.Error("Unknown method addToCartBySelection." + method);
@@ -1878,7 +1878,7 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
                                 guiMode = GuiMode.OutOfService;
                                 break;
                             default:
-                                guiMode = GuiMode.Undefined;
+                                guiMode = GuiMode.Other;
                                 break;
                         }
                         try
@@ -1920,9 +1920,9 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
                         break;
                     case "getDoorState":
                         {
-                            // With no security sensor manager, the door reads as Locked and the
+                            // With no security sensor manager, the door reads as Secured and the
                             // tilt reads as Level.
-                            var doorState = DoorLockState.Locked;
+                            var doorState = DoorLockState.Secured;
                             if (_controller.TSV.SecuritySensorsManager != null)
                             {
                                 doorState = _controller.TSV.SecuritySensorsManager.GetDoorState();
@@ -2338,7 +2338,7 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
                     // Product IDs that no longer resolve to a product are dropped. The indexes
                     // stay consecutive because attCount only moves forward for kept products.
                     IEnumerable<ProductValidationResult> prodIdldViewPage = prodArray.Select(prodId => _controller.TSV.Product.ValidateProductByProductId(prodId)).Where(prod =>
-                                                                                                                                                                prod.Result != ProductValidationResultEnums.ProductNotFound
+                                                                                                                                                                prod.Result != ProductValidationResultEnums.INVALID_PRODUCT
                                                                                                                                                                 );
 
                     foreach (ProductValidationResult prod in prodIdldViewPage)
@@ -2633,11 +2633,11 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
             }
             switch (e.Response)
             {
-                case Cashless.Response.CashlessBeginSession:
+                case Cashless.Response.BeginSession:
                     // Funds are sent in cents and truncated. For example, 1.259 becomes 125.
                     Player.CallFlash("cashlessBeginSession", ((int)(e.FundsAvailable.Funds * 100)).ToString());
                     break;
-                case Cashless.Response.CashlessEndSession:
+                case Cashless.Response.EndSession:
                     Player.CallFlash("cashlessEndSession");
                     break;
             }
@@ -2717,7 +2717,7 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
                             ArString("description", prod.ProductDescription),
                             ArString("imagePath", prod.ImagePath),
                             ArNumber("price", prod.Price),
-                            ArNumber("stockCount", prod.ShoppingCartItemType == ShoppingCartItemTypes.SpecialsItem ? 10 : GetStockCountByProductId(prod.ProductId)),
+                            ArNumber("stockCount", prod.ShoppingCartItemType == ShoppingCartItemTypes.SPECIALS_ITEM ? 10 : GetStockCountByProductId(prod.ProductId)),
                             ArNumber("productID", prod.ProductId),
                             ArString("productCategory", prod.ProductCategory),
                             ArNumber("machineID", prod.MachineId),
@@ -2782,7 +2782,7 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
                                  ArString("description", prod.ProductDescription),
                                  ArString("imagePath", prod.ImagePath),
                                  ArNumber("price", prod.Price),
-                                 ArNumber("stockCount", prod.ShoppingCartItemType == ShoppingCartItemTypes.SpecialsItem ? 10 : GetStockCountByProductId(prod.ProductId)),
+                                 ArNumber("stockCount", prod.ShoppingCartItemType == ShoppingCartItemTypes.SPECIALS_ITEM ? 10 : GetStockCountByProductId(prod.ProductId)),
                                  ArNumber("productID", prod.ProductId),
                                  ArString("productCategory", prod.ProductCategory),
                                  ArNumber("machineID", prod.MachineId),

@@ -1,4 +1,4 @@
-namespace GARVIDEX.TSV.BusinessLogicComponents.Plugins
+namespace GARVIDEX.TSV.BusinessLogicComponents
 {
     /// <summary>
     /// Encapsulates information about the drop sensor.

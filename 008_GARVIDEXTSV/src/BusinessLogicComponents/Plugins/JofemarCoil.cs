@@ -1,4 +1,4 @@
-namespace GARVIDEX.TSV.BusinessLogicComponents.Plugins
+namespace GARVIDEX.TSV.BusinessLogicComponents
 {
     /// <summary>
     /// JofemarCoil is used to describe the coil used in a drive system for merchandise data

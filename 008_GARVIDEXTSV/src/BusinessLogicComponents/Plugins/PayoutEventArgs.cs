@@ -1,4 +1,4 @@
-namespace GARVIDEX.TSV.BusinessLogicComponents.Plugins
+namespace GARVIDEX.TSV.BusinessLogicComponents
 {
     using System;
 

@@ -6,19 +6,17 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using GARVIDEX.HID.Device.LockInterface;
-using GARVIDEX.GARVIRA.BusinessLogicComponents;
-using GARVIDEX.GARVIRA.DatabaseComponents;
-using GARVIDEX.GARVIRA.HardwareInterfaces;
-using GARVIDEX.GARVIRA.TemperatureControlDevice;
+using GARVIDEX.TSV.DatabaseComponents;
+using GARVIDEX.TSV.HardwareInterfaces;
 using log4net.Config;
 using log4net.Ext.GARVIDEX;
-using VMCMapManager;
 using System.IO.Ports;
 using System.Runtime.CompilerServices; 
 
-namespace GARVIDEX.GARVIRA.HardwareComponents
+namespace GARVIDEX.TSV.HardwareComponents
 {
+    // Imported here, not above, so that Tuple<,> binds to BusinessLogicComponents.Tuple before System.Tuple.
+    using GARVIDEX.TSV.BusinessLogicComponents;
     /// <summary>
     /// Communication abstraction to the Jofemar TOOLS machines
     /// </summary>
@@ -1162,7 +1160,7 @@ namespace GARVIDEX.GARVIRA.HardwareComponents
                                      TotalTraysMapped = totalValidTraysTrayMapped,
                                      TotalChannelsMapped = totalChannelsMapped
                                  };
-            OnMapEvent(success ? HardwareInterfaces.MapStatus.CompleteSaveSuccessful : HardwareInterfaces.MapStatus.CompleteSaveFailed, mapInfo);
+            OnMapEvent(success ? HardwareInterfaces.MapStatus.WriteMap : HardwareInterfaces.MapStatus.WriteMapError, mapInfo);
             OnMapEvent(HardwareInterfaces.MapStatus.End, mapInfo);
         }
 
