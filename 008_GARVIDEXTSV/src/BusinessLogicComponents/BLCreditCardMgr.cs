@@ -8,6 +8,7 @@ using System.Threading;
 using System.Xml.Serialization;
 using GARVIDEX.TSV.HardwareComponents;
 using GARVIDEX.TSV.HardwareInterfaces;
+using GARVIDEX.TSV.InterfaceDefs;
 using log4net;
 using log4net.Ext.GARVIDEX;
 using System.Text.RegularExpressions;

@@ -26,10 +26,7 @@ namespace GARVIDEX.TSV.HardwareInterfaces {
     Map,
     WriteMap,
     WriteMapError,
-    End,
-    // The save at the end of an automap reports under the WriteMap codes.
-    CompleteSaveSuccessful = WriteMap,
-    CompleteSaveFailed = WriteMapError
+    End
   }
 
   /// <summary>
