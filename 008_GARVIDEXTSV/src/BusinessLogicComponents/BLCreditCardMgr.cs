@@ -27,10 +27,12 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
         readonly IAVTLog _log = GARVIDEXLogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
 
-        private readonly USBInsert _cardReader;
-        private readonly MagTekSwipe _cardSwipe;
+        // USBInsert, MagTekSwipe and WPFUSBHIDInsert are WPF controls: held and made late-bound,
+        // so this manager loads where WPF does not.
+        private readonly dynamic _cardReader;
+        private readonly dynamic _cardSwipe;
         private readonly IMagStripeReader _iMagStripeReader;
-        private readonly WPFUSBHIDInsert _magTekInsertHid;
+        private readonly dynamic _magTekInsertHid;
         private readonly TenderRetailMgr _tender;
 
         public CreditCardDetails CcDetails;
@@ -109,9 +111,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                     case CCReaderTypeEnums.MAGTEK_INSERT:
                         try
                         {
-                            _cardReader = new USBInsert();
-                            _cardReader.Enable();
-                            _cardReader.CardDataChanged += cardReader_CardDataChanged;
+                            _cardReader = NewInsertReader();
                         }
                         catch (Exception ex)
                         {
@@ -119,9 +119,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                         }
                         break;
                     case CCReaderTypeEnums.MAGTEK_SWIPE:
-                        _cardSwipe = new MagTekSwipe();
-                        _cardSwipe.Enable();
-                        _cardSwipe.CardDataChanged += cardSwipe_CardDataChanged;
+                        _cardSwipe = NewSwipeReader();
                         break;
                     case CCReaderTypeEnums.MAGTEK_DYNAMAG:
                         // The two hex arguments are passed to the universal reader as is. The
@@ -140,8 +138,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                         _tender = new TenderRetailMgr();
                         break;
                     case CCReaderTypeEnums.MAGTEK_INSERT_HID:
-                        _magTekInsertHid = new WPFUSBHIDInsert();
-                        _magTekInsertHid.CardDataChanged += magTekInsertHID_CardDataChanged;
+                        _magTekInsertHid = NewInsertHid();
                         break;
                     case CCReaderTypeEnums.MAGTEK_STRIPE_PIC:
                         break;
@@ -438,6 +435,29 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
         {
             BillingZip = null;
             Cvv2 = null;
+        }
+
+        private object NewInsertReader()
+        {
+            var reader = new USBInsert();
+            reader.Enable();
+            reader.CardDataChanged += cardReader_CardDataChanged;
+            return reader;
+        }
+
+        private object NewSwipeReader()
+        {
+            var swipe = new MagTekSwipe();
+            swipe.Enable();
+            swipe.CardDataChanged += cardSwipe_CardDataChanged;
+            return swipe;
+        }
+
+        private object NewInsertHid()
+        {
+            var insert = new WPFUSBHIDInsert();
+            insert.CardDataChanged += magTekInsertHID_CardDataChanged;
+            return insert;
         }
 
         private void cardSwipe_CardDataChanged()

@@ -311,14 +311,10 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
             set { MachineSettingsMgr.FlashFilePath = value; }
         }
 
-        /// <summary>
-        /// The setter writes FlashFilePath, not VmcPlatform, so assigning here changes the flash
-        /// file path and the getter keeps returning the old platform.
-        /// </summary>
         public string VmcPlatform
         {
             get { return MachineSettingsMgr.VmcPlatform; }
-            set { MachineSettingsMgr.FlashFilePath = value; }
+            set { MachineSettingsMgr.VmcPlatform = value; }
         }
 
         public String VmcControlComPort

@@ -16,7 +16,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
     /// inventory records are held pending sale until they are vended, removed or the cart is
     /// emptied. Totals are worked out from the items; the Net forms count only what was vended
     /// (NetSubTotalPrice is summed by the vend manager). Sales tax and percentage coupons are in
-    /// percent. Surcharges come from every class marked [SurchargeRule].
+    /// percent. Surcharges come from the [SurchargeRule] rules SRFlatRate, SRFreeAbove and SREWasteFee.
     /// </summary>
     public class BLShoppingCart
     {
@@ -45,11 +45,9 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                 XmlConfigurator.Configure();
                 _log.Debug("::BLShoppingCart()");
                 _pm = new ProductMgr(owner);
-                foreach (var type in Assembly.GetExecutingAssembly().GetTypes().Where(t => typeof(ISurchargeRule).IsAssignableFrom(t)))
-                {
-                    if (Attribute.GetCustomAttribute(type, typeof(SurchargeRule)) != null)
-                        _rules.Add((ISurchargeRule)Activator.CreateInstance(type, owner));
-                }
+                _rules.Add(new SRFlatRate(owner));
+                _rules.Add(new SRFreeAbove(owner));
+                _rules.Add(new SREWasteFee(owner));
             }
             catch (Exception ex)
             {
