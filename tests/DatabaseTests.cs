@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using MySql.Data.MySqlClient;
 using Xunit;
+using static TSV.Tests.Db;
 
 namespace TSV.Tests
 {
@@ -12,49 +13,6 @@ namespace TSV.Tests
     /// </summary>
     public class DatabaseTests
     {
-        static readonly string ConnectionString = Environment.GetEnvironmentVariable("MySQLConnectionStr")
-            ?? "Server=127.0.0.1;Port=3306;Database=tsv;Uid=tsv;Pwd=tsv";
-
-        static MySqlCommand Command(MySqlConnection conn, string sp, (string, object)[] args)
-        {
-            var cmd = new MySqlCommand(sp, conn) { CommandType = CommandType.StoredProcedure };
-            foreach (var a in args) cmd.Parameters.AddWithValue(a.Item1, a.Item2);
-            return cmd;
-        }
-
-        static DataTable Sp(string sp, params (string, object)[] args)
-        {
-            using (var conn = new MySqlConnection(ConnectionString))
-            {
-                conn.Open();
-                var table = new DataTable();
-                new MySqlDataAdapter(Command(conn, sp, args)).Fill(table);
-                return table;
-            }
-        }
-
-        static int NonQuery(string sp, params (string, object)[] args)
-        {
-            using (var conn = new MySqlConnection(ConnectionString))
-            {
-                conn.Open();
-                return Command(conn, sp, args).ExecuteNonQuery();
-            }
-        }
-
-        /// <summary>Runs one command; the new SQL of a test takes its values as parameters.</summary>
-        static int Sql(string sql, params (string, object)[] args)
-        {
-            using (var conn = new MySqlConnection(ConnectionString))
-            {
-                conn.Open();
-                var cmd = new MySqlCommand(sql, conn);
-                foreach (var a in args) cmd.Parameters.AddWithValue(a.Item1, a.Item2);
-                cmd.ExecuteNonQuery();
-                return (int)cmd.LastInsertedId;
-            }
-        }
-
         [Fact]
         public void SettingsAreSeededAndKept()
         {
