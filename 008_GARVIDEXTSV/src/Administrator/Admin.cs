@@ -8,6 +8,7 @@ namespace GARVIDEX.TSV.Administrator
 {
     /// <summary>
     /// The local admin window: one button per machine opens that machine's MerchandisingForm.
+    /// It shows the AdminLogin2 image as its background.
     /// The constructor shows the window and returns when it is closed.
     /// </summary>
     public class Admin : Form
@@ -22,10 +23,10 @@ namespace GARVIDEX.TSV.Administrator
             Height = screenHeight;
             Left = xScreenCoord;
             Top = yScreenCoord;
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill };
-            for (int machineId = 1; machineId <= owner.TSV.MachineSettings.MachineCount; machineId++)
+            TopMost = true;
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, BackgroundImage = Properties.Resources.AdminLogin2, BackgroundImageLayout = ImageLayout.Stretch };
+            foreach (int id in owner.TSV.VendManager.Vmc.MachineIds())
             {
-                int id = machineId;
                 var machine = new Button { Text = "Machine " + id, Width = 200, Height = 80 };
                 machine.Click += (s, e) => new MerchandisingForm(owner, id, screenWidth, screenHeight, xScreenCoord, yScreenCoord).ShowDialog(this);
                 buttons.Controls.Add(machine);

@@ -949,14 +949,14 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
                         _controller.TSV.IdentityMgr.DisableLogin();
                         break;
                     case "createShopper":
-                        var cs = new Shopper { ShopperName = args[0].Trim(), FirstName = args[1].Trim(), MiddleName = args[2].Trim(), LastName = args[3].Trim(), EmailAddress = args[4].Trim() };
+                        var cs = new Shopper(0) { ShopperName = args[0].Trim(), FirstName = args[1].Trim(), MiddleName = args[2].Trim(), LastName = args[3].Trim(), EmailAddress = args[4].Trim() };
                         string cspassword = args[5].Trim();
                         _controller.Log.Info(string.Format("createShopper({0},{1},{2},{3},{4},{5}", cs.ShopperName,
                         cs.FirstName, cs.MiddleName, cs.LastName, cs.EmailAddress, new string('*', cspassword.Length)));
                         _controller.TSV.IdentityMgr.Crud.CreateWithSecret(cs, cspassword);
                         break;
                     case "updateShopper":
-                        var us = new Shopper { ShopperName = args[0].Trim(), FirstName = args[1].Trim(), MiddleName = args[2].Trim(), LastName = args[3].Trim(), EmailAddress = args[4].Trim() };
+                        var us = new Shopper(0) { ShopperName = args[0].Trim(), FirstName = args[1].Trim(), MiddleName = args[2].Trim(), LastName = args[3].Trim(), EmailAddress = args[4].Trim() };
                         _controller.Log.Info(string.Format("updateShopper({0},{1},{2},{3},{4}", us.ShopperName, us.FirstName,
                         us.MiddleName, us.LastName, us.EmailAddress));
                         ((ICrud<Shopper>)_controller.TSV.IdentityMgr.Crud).Update(us);
