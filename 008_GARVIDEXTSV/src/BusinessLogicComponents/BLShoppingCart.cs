@@ -16,7 +16,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
     /// inventory records are held pending sale until they are vended, removed or the cart is
     /// emptied. Totals are worked out from the items; the Net forms count only what was vended
     /// (NetSubTotalPrice is summed by the vend manager). Sales tax and percentage coupons are in
-    /// percent. Surcharges come from the [SurchargeRule] rules SRFlatRate, SRFreeAbove and SREWasteFee.
+    /// percent. Surcharges come from the [SurchargeRule] rules SRFlatRate or SRFreeAbove, and SREWasteFee.
     /// </summary>
     public class BLShoppingCart
     {
@@ -45,8 +45,9 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                 XmlConfigurator.Configure();
                 _log.Debug("::BLShoppingCart()");
                 _pm = new ProductMgr(owner);
-                _rules.Add(new SRFlatRate(owner));
-                _rules.Add(new SRFreeAbove(owner));
+                // One shipping rule: the flat rate, or FreeAbove when shipFreeAbove waives it.
+                _rules.Add(string.IsNullOrEmpty(owner.CustomMachineSettings.FetchSettingByKey("shipFreeAbove", null))
+                    ? (ISurchargeRule)new SRFlatRate(owner) : new SRFreeAbove(owner));
                 _rules.Add(new SREWasteFee(owner));
             }
             catch (Exception ex)
