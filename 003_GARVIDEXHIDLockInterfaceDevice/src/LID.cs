@@ -209,6 +209,8 @@ namespace GARVIDEX.HID.LockInterfaceDevice
         public Byte[] ReadData( Byte pCommand, Byte[] pSendData, int? pAddress )
         {
             var data = _device.ReadData();
+            if ( data == null )
+                return null;
 
             Log.Debug( "RX: " + BitConverter.ToString( data ));
 

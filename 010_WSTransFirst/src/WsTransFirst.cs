@@ -327,7 +327,7 @@ namespace WSTransFirst
                 tranNr = null;
                 return AuthRespClass.CommsError;
             }
-            catch (EndpointNotFoundException)
+            catch (Exception x) when (x is EndpointNotFoundException || x is WebException)
             {
                 reasonDescription = "Web exception communicating with TransFirst web service";
                 tranNr = null;
@@ -544,7 +544,7 @@ namespace WSTransFirst
                 _log.Error("Request to TransFirst timed out", x);
                 return VoidAuthStatus.Busy;
             }
-            catch (EndpointNotFoundException)
+            catch (Exception x) when (x is EndpointNotFoundException || x is WebException)
             {
                 _log.Error("WebException communicating to TransFirst");
                 return VoidAuthStatus.Busy;
@@ -628,7 +628,7 @@ namespace WSTransFirst
                 _log.Error("Settlment void equest to TransFirst timed out", x);
                 return VoidSettlementStatus.Busy;
             }
-            catch (EndpointNotFoundException)
+            catch (Exception x) when (x is EndpointNotFoundException || x is WebException)
             {
                 _log.Error("WebException communicating to TransFirst");
                 return VoidSettlementStatus.Busy;
