@@ -57,6 +57,19 @@ namespace TSV.Tests
             }
         }
 
+        /// <summary>The rows of one query, its values as parameters.</summary>
+        internal static DataTable Rows(string sql, params (string, object)[] args)
+        {
+            using (var conn = new MySqlConnection(ConnectionString))
+            {
+                var cmd = new MySqlCommand(sql, conn);
+                foreach (var a in args) cmd.Parameters.AddWithValue(a.Item1, a.Item2);
+                var table = new DataTable();
+                new MySqlDataAdapter(cmd).Fill(table);
+                return table;
+            }
+        }
+
         /// <summary>A product in stock on a coil of machine 1, as the planogram and stock jobs leave it.</summary>
         internal static int SeedProduct(string coil, decimal price, int qty)
         {

@@ -287,7 +287,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                 {
                     // After the removal, the delta is the negative of the count read before it.
                     // For example, a count of 7 is sent as -7.
-                    _parent.Notification.AddStockQty(coilNumber, pivr.ProductName, quantity * -1, pivr.OfficialCount, reasonCode, -1);
+                    _parent.Notification.AddStockQty(coilNumber, pivr.ProductName, quantity * -1, 0, reasonCode, -1);
                 }
                 catch (Exception ex)
                 {
