@@ -533,10 +533,9 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                 _log.Info(String.Format("DOB {0}-{1}-{2}", _parent.CreditCard.DlDetails.DobMonth, _parent.CreditCard.DlDetails.DobDay, _parent.CreditCard.DlDetails.DobYear));
                 _log.Info(String.Format("DL Expiration {0}-{1}", _parent.CreditCard.DlDetails.ExpMonth, _parent.CreditCard.DlDetails.ExpYear));
 
-                // The license stores a two-digit year and a month. The license is treated as valid
-                // through the last day of that month. For example, ExpYear 25 and ExpMonth 6 give
-                // a limit of 2025-06-30 00:00.
-                DateTime expiration = new DateTime(_parent.CreditCard.DlDetails.ExpYear+ 2000, _parent.CreditCard.DlDetails.ExpMonth, 1);
+                // The license is treated as valid through the last day of its expiry month. For
+                // example, ExpYear 2025 and ExpMonth 6 give a limit of 2025-06-30 00:00.
+                DateTime expiration = new DateTime(_parent.CreditCard.DlDetails.ExpYear, _parent.CreditCard.DlDetails.ExpMonth, 1);
                 expiration = expiration.AddMonths(1);
                 expiration = expiration.AddDays(-1);
 
@@ -1025,8 +1024,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                 }
 
                 // The DlMagStripe input is sent only in age-verification mode. DlDetails must be
-                // set at that point. Here ExpYear is used as a full year, while
-                // ProcessCardDataChanged adds 2000 to it.
+                // set at that point.
                 if (_simpleInput != null && DoingAgeVerification)
                 {
                     SimpleInputArgs args = new SimpleInputArgs(SensorDataType.DlMagStripe);

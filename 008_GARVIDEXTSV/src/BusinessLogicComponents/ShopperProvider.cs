@@ -131,6 +131,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents {
       } else {
         try {
           shopper.ChangeSecret(secret);
+          _shoppers.Update(shopper);
           success = true;
         } catch (Exception ex) {
           _log.Error("Failed to change secret for shopper " + name, ex);

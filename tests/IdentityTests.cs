@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
+using GARVIDEX.TSV.BusinessLogicComponents;
+using GARVIDEX.TSV.DatabaseComponents;
+using GARVIDEX.TSV.HardwareInterfaces;
+using Xunit;
+using static TSV.Tests.Db;
+
+namespace TSV.Tests
+{
+    /// <summary>
+    /// Shopper accounts and age checks as MainWindow calls them, with a GUI that records what reaches it.
+    /// </summary>
+    public class IdentityTests : IClassFixture<IdentityTests.Kiosk>
+    {
+        public class Gui : StubGui, IGui
+        {
+            public readonly List<string> Seen = new List<string>();
+            public new void IdentityEvent(object o, IdentityEventArgs e) { lock (Seen) Seen.Add(e.IdentityType + " " + e.NewShopperId); }
+            public new void OnCrudComplete(object o, CrudCompleteArgs<Shopper> e) { lock (Seen) Seen.Add(e.Operation + " " + e.Success); }
+            public new void ReportAgeVerificationResult(string res) { lock (Seen) Seen.Add(res); }
+        }
+
+        public class Kiosk
+        {
+            public readonly TSVMgr Tsv;
+            public readonly Gui Gui = new Gui();
+
+            public Kiosk()
+            {
+                foreach (var (key, value) in new[] { ("IdentityProvider", "LocalDB"), ("IdentityDevice", "Login:Barcode,AgeVerification:MagStripe"),
+                             ("CCReaderType", "MAGTEKSWIPEDYNAMAG"), ("LoginInactivityTimeout", "1000") })
+                    NonQuery("UpdateMachineSettings", ("in_key", key), ("in_value", value));
+                Tsv = new TSVMgr();
+                Tsv.GuiManager.InstallGui(Gui);
+            }
+        }
+
+        /// <summary>A barcode reader as the Opticon hands on a scan.</summary>
+        private class Scanner : ISimpleInput
+        {
+            public event SimpleInputHandler InputEvent;
+            public void Enable() { }
+            public void Disable() { }
+            public SensorDataType SensorDataType => SensorDataType.SimpleBarcode;
+            public string DeviceName => "scanner";
+            public bool SupportsAgeVerification => false;
+            public void Scan(string code)
+            {
+                var args = new SimpleInputArgs(SensorDataType.SimpleBarcode);
+                args.SetValue("Barcode", code);
+                InputEvent(this, args);
+            }
+        }
+
+        private readonly BLIdentityMgr _identity;
+        private readonly Kiosk _kiosk;
+        private readonly List<string> _seen;
+
+        public IdentityTests(Kiosk kiosk)
+        {
+            _kiosk = kiosk;
+            _identity = kiosk.Tsv.IdentityMgr;
+            _seen = kiosk.Gui.Seen;
+            _identity.Logout();
+            lock (_seen) _seen.Clear();
+        }
+
+        private string CreateShopper(string secret)
+        {
+            var name = "Shopper" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            _identity.Crud.CreateWithSecret(new Shopper(0) { ShopperName = name, FirstName = "Ann", MiddleName = "", LastName = "Lee", EmailAddress = "ann@example.com" }, secret);
+            return name.ToLowerInvariant();
+        }
+
+        [Fact]
+        public void CreatedShopperLogsInWithItsPasswordOnly()
+        {
+            var name = CreateShopper("pw1");
+            _identity.Login(name, "wrong");
+            Assert.False(_identity.IsLoggedIn);
+            _identity.Login(name, "pw1");
+            Assert.True(_identity.IsLoggedIn);
+            Assert.Equal("ann@example.com", _identity.GetLoggedInShopper().EmailAddress);
+            _identity.Logout();
+            Assert.Equal(new[] { "CREATE True", "FailedAttempt " + name, "LoggedIn " + name, "LoggingOut " }, _seen);
+        }
+
+        [Fact]
+        public void ChangedPasswordAndUpdateAreStored()
+        {
+            var name = CreateShopper("old");
+            _identity.Crud.ChangePassword(name, "new");
+            ((ICrud<Shopper>)_identity.Crud).Update(new Shopper(0) { ShopperName = name, FirstName = "Bo", MiddleName = "", LastName = "Lee", EmailAddress = "bo@example.com" });
+            _identity.Login(name, "old");
+            Assert.False(_identity.IsLoggedIn);
+            _identity.Login(name, "new");
+            Assert.Equal("bo@example.com", _identity.GetLoggedInShopper().EmailAddress);
+            Assert.Equal(new[] { "CREATE True", "UPDATE True", "UPDATE True", "FailedAttempt " + name, "LoggedIn " + name }, _seen);
+        }
+
+        [Fact]
+        public void InactiveLoginExpiresUnlessKicked()
+        {
+            var name = CreateShopper("pw");
+            _identity.Login(name, "pw");
+            Thread.Sleep(600);
+            _identity.KickWatchdog();
+            Thread.Sleep(600);
+            Assert.True(_identity.IsLoggedIn);
+            Thread.Sleep(1500);
+            Assert.False(_identity.IsLoggedIn);
+            Assert.Contains("LoginExpired ", _seen);
+        }
+
+        [Fact]
+        public void KnownBarcodeLogsInAndUnknownIsRefused()
+        {
+            var name = CreateShopper("pw");
+            var scanner = new Scanner();
+            _identity.RegisterSensor(scanner);
+            scanner.Scan("nobody-" + name);
+            Assert.False(_identity.IsLoggedIn);
+            scanner.Scan(name);
+            Assert.True(_identity.IsLoggedIn);
+            Assert.Equal(new[] { "CREATE True", "UnknownShopper nobody-" + name, "LoggedIn " + name }, _seen);
+        }
+
+        [Fact]
+        public void LicenceSwipeIsCheckedForAgeAndExpiry()
+        {
+            var tsv = _kiosk.Tsv;
+            tsv.CustomMachineSettings.UpdateCustomMachineSettingByKey("ageRequirement", "21");
+            var swipe = typeof(BLCreditCardMgr).GetMethod("ProcessCardData", BindingFlags.NonPublic | BindingFlags.Instance);
+            var now = DateTime.Now;
+            Action<DateTime, DateTime> licence = (expiry, birth) => swipe.Invoke(tsv.CreditCard,
+                new object[] { "%CAANYTOWN^LEE$ANN^1 MAIN ST?", ";6360141234567=" + expiry.ToString("yyMM") + birth.ToString("yyyyMMdd") + "?" });
+
+            tsv.CheckoutManager.DisablePaymentDevice();
+            _identity.EnableAgeVerification();
+            licence(now.AddYears(3), now.AddYears(-30));
+            licence(now.AddYears(3), now.AddYears(-17));
+            licence(now.AddMonths(-2), now.AddYears(-30));
+            _identity.DisableAgeVerification();
+            licence(now.AddYears(3), now.AddYears(-30));
+            Assert.Equal(new[] { "AGE_REQUIREMENT_MET", "AGE_REQUIREMENT_NOT_MET", "DRIVERS_LICENSE_EXPIRED" }, _seen);
+        }
+    }
+}
