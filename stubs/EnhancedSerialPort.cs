@@ -2,10 +2,13 @@
 // devices use; written from those callers. Mono's SerialPort never raises DataReceived, so under
 // Mono a background reader polls BytesToRead while the port is open and raises it whenever new
 // bytes (at least ReceivedBytesThreshold, which Mono doesn't implement) have arrived. Elsewhere
-// it is SerialPort.
+// it is SerialPort. Mono's Open also sets DTR and RTS, which a pseudo-terminal refuses; then the
+// port is opened as Mono's SerialPortStream opens it, without those signals.
 using System;
+using System.IO;
 using System.IO.Ports;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 
 namespace GARVIDEX.TSV.HardwareComponents
@@ -40,7 +43,24 @@ namespace GARVIDEX.TSV.HardwareComponents
 
         public new void Open()
         {
-            base.Open();
+            try
+            {
+                base.Open();
+            }
+            catch (IOException) when (IsMono && !IsOpen)
+            {
+                const BindingFlags any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
+                var type = typeof(SerialPort).Assembly.GetType("System.IO.Ports.SerialPortStream");
+                var stream = FormatterServices.GetUninitializedObject(type);
+                var fd = (int)type.GetMethod("open_serial", any).Invoke(null, new object[] { PortName });
+                if (fd == -1 || !(bool)type.GetMethod("set_attributes", any).Invoke(null, new object[] { fd, BaudRate, Parity, DataBits, StopBits, Handshake }))
+                    throw;
+                type.GetField("fd", any).SetValue(stream, fd);
+                type.GetField("read_timeout", any).SetValue(stream, ReadTimeout);
+                type.GetField("write_timeout", any).SetValue(stream, WriteTimeout);
+                typeof(SerialPort).GetField("stream", any).SetValue(this, stream);
+                typeof(SerialPort).GetField("is_open", any).SetValue(this, true);
+            }
             if (!IsMono) return;
             _reader = new Thread(Poll) { IsBackground = true, Name = "EnhancedSerialPort " + PortName };
             _reader.Start();

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.Serialization;
 using System.Threading;
 using GARVIDEX.TSV.BusinessLogicComponents;
-using GARVIDEX.TSV.HardwareInterfaces;
 using Xunit;
 
 namespace TSV.Tests
@@ -50,29 +47,31 @@ namespace TSV.Tests
         {
             using (var machine = new StandIn())
             {
+                File.WriteAllText("81_map.txt", "");
                 Setting("VMCControlCOMPort", machine.Port);
                 Setting("DropSensorAttached", "JofemarV3_Tools_Multi.0=5000");
-                // Only the parts of TSVMgr that JofemarV3 reads, without its database start-up.
-                var tsv = (TSVMgr)FormatterServices.GetUninitializedObject(typeof(TSVMgr));
-                tsv.MachineSettings = new BLMachineSettingsMgr();
-                tsv.ComponentMgr = new BLComponentMgr(tsv);
-                File.WriteAllText("81_map.txt", "");
-                var vmc = VmcFactory.CreateVmcByPlatformName(tsv, "JofemarV3_Tools_Multi");
-                vmc.AutoMap(0);
-                Assert.Equal(new[] { "1", "2" }, vmc.FetchValidTrays(0));
-                vmc.VendProduct(0, "11");
-                Assert.True(vmc.CheckDropSensor(0, 5000));
-                vmc.Deliver(0);
-                Assert.True(vmc.WaitForUnblockedDropSensor(0, 10000, id => { }));
-                Assert.Contains("vend tray 3 channel 0, 4 left", machine.Lines());
+                Setting("VMCPlatform", "JofemarV3_Tools_Multi");
+                try
+                {
+                    var vmc = new TSVMgr().VendManager.Vmc;
+                    vmc.AutoMap(0);
+                    Assert.Equal(new[] { "1", "2" }, vmc.FetchValidTrays(0));
+                    vmc.VendProduct(0, "11");
+                    Assert.True(vmc.CheckDropSensor(0, 5000));
+                    vmc.Deliver(0);
+                    Assert.True(vmc.WaitForUnblockedDropSensor(0, 10000, id => { }));
+                    Assert.Contains("vend tray 3 channel 0, 4 left", machine.Lines());
+                }
+                finally
+                {
+                    Setting("VMCPlatform", "TestVMC"); // the seed's, which other tests expect
+                }
             }
         }
 
         static void Setting(string key, string value)
         {
-            // As FetchMachineSettings applies a row of MachineSettings.
-            typeof(TSVMgr).Assembly.GetType("GARVIDEX.TSV.DatabaseComponents.MachineSettingsMgr")
-                .GetMethod("Set", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { key, value });
+            Db.NonQuery("UpdateMachineSettings", ("in_key", key), ("in_value", value));
         }
 
         static Process Mono(string exe, string args, string dir)
