@@ -64,6 +64,21 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
     #region Constructors
 
     /// <summary>
+    /// Under Mono, System.Web's first use (by the web service clients, coupon and gateway) swaps the
+    /// configuration system for one that doesn't read this program's .config, and its connection
+    /// string and log4net sections are gone; the swap is made here and undone.
+    /// </summary>
+    static TSVMgr()
+    {
+      if (Type.GetType("Mono.Runtime") == null) return;
+      const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+      var manager = typeof(System.Configuration.ConfigurationManager);
+      var system = manager.GetField("configSystem", hidden).GetValue(null);
+      System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(System.Web.HttpRuntime).TypeHandle);
+      manager.GetMethod("ChangeConfigurationSystem", hidden).Invoke(null, new[] { system });
+    }
+
+    /// <summary>
     /// Constructor
     /// </summary>
  // CONSTRUCTOR  /////////////////////////////////////////////////////////
