@@ -13,7 +13,7 @@ namespace GARVIDEX.TSV.DatabaseComponents
   {
       private static readonly IAVTLog Log = GARVIDEXLogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
     #region Constructors
-      internal static readonly string TsvDbCnstr;
+      private static readonly string TsvDbCnstr;
     static DatabaseMgr()
     {
         TsvDbCnstr = ConfigurationManager.ConnectionStrings["MySQLConnectionStr"].ConnectionString;

@@ -4,7 +4,7 @@ using MySql.Data.MySqlClient;
 
 namespace GARVIDEX.TSV.DatabaseComponents {
   public class Helpers {
-    private static readonly string _tsvDbCnstr = DatabaseMgr.TsvDbCnstr;
+    private static readonly string _tsvDbCnstr = ConfigurationManager.ConnectionStrings["MySQLConnectionStr"].ConnectionString;
     /// <summary>
     /// Each call opens and closes its own connection. postProcess runs while that connection is
     /// still open, so connection-scoped values such as LastInsertedId are still readable.

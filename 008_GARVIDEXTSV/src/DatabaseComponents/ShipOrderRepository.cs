@@ -41,7 +41,7 @@ namespace GARVIDEX.TSV.DatabaseComponents {
 
   public class ShipOrderRepository_MySql : IRepository<ShipOrder> {
     private readonly IAVTLog _log = GARVIDEXLogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
-    private readonly string _tsvDbCnstr = DatabaseMgr.TsvDbCnstr;
+    private readonly string _tsvDbCnstr = System.Configuration.ConfigurationManager.ConnectionStrings["MySQLConnectionStr"].ConnectionString;
 
     public ShipOrderRepository_MySql() {
       try {

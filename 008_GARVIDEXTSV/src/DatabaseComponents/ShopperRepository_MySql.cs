@@ -8,7 +8,7 @@ using System.Data;
 namespace GARVIDEX.TSV.DatabaseComponents {
 	public class ShopperRepository_MySql : IShopperRepository, IRepository<Shopper> {
 		private readonly IAVTLog _log = GARVIDEXLogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-		private readonly string _tsvDbCnstr = DatabaseMgr.TsvDbCnstr;
+		private readonly string _tsvDbCnstr = ConfigurationManager.ConnectionStrings["MySQLConnectionStr"].ConnectionString;
 
 		public ShopperRepository_MySql() {
 			try {
