@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using GARVIDEX.TSV.couponService;
 using GARVIDEX.TSV.DatabaseComponents;
@@ -23,6 +25,13 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
             XmlConfigurator.Configure();
 			_log.Debug("::BLCouponManager()");
             _parent = owner;
+            // Under Mono, System.Web's start (by the first SOAP client) hands the process's
+            // configuration to its own, which reads machine.config alone: it is started here and
+            // the kiosk's configuration put back, before another thread reads it.
+            var config = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            var own = config?.GetValue(null);
+            RuntimeHelpers.RunClassConstructor(typeof(System.Web.HttpRuntime).TypeHandle);
+            config?.SetValue(null, own);
             // CouponSvc is built on a background STA thread so the constructor does not wait for
             // it. Until it finishes, and forever if it fails, _coupon is null and service calls
             // throw. Those exceptions are caught and logged by the methods below.
