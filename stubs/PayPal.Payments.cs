@@ -1,7 +1,8 @@
 // Stand-in for PayPal.Payments (the Payflow Pro SDK), the outside card gateway client of the
 // kiosk's Payflow processor; written from that caller. It reaches no gateway: every transaction
 // is declined (result 12) unless a test's own call sets BaseTransaction.Approve, and then it is
-// approved (result 0) with matching zip and CVV2.
+// approved (result 0) with matching zip and CVV2; while a test sets BaseTransaction.Unreachable the
+// gateway can't be reached (result -1).
 using System;
 using PayPal.Payments.Common.Utility;
 using PayPal.Payments.DataObjects;
@@ -92,8 +93,15 @@ namespace PayPal.Payments.Transactions
         /// </summary>
         public static bool Approve;
 
+        /// <summary>
+        /// Set only by tests: while true no gateway answers, as with no network.
+        /// </summary>
+        public static bool Unreachable;
+
         public Response SubmitTransaction()
         {
+            if (Unreachable)
+                return new Response { TransactionResponse = new TransactionResponse { Result = -1, RespMsg = "Failed to connect to host" } };
             string match = Approve ? "Y" : "N";
             return new Response
             {

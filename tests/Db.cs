@@ -44,6 +44,19 @@ namespace TSV.Tests
             }
         }
 
+        /// <summary>Reads rows; the new SQL of a test takes its values as parameters.</summary>
+        internal static DataTable Query(string sql, params (string, object)[] args)
+        {
+            using (var conn = new MySqlConnection(ConnectionString))
+            {
+                var cmd = new MySqlCommand(sql, conn);
+                foreach (var a in args) cmd.Parameters.AddWithValue(a.Item1, a.Item2);
+                var table = new DataTable();
+                new MySqlDataAdapter(cmd).Fill(table);
+                return table;
+            }
+        }
+
         /// <summary>Runs one command; the new SQL of a test takes its values as parameters.</summary>
         internal static int Sql(string sql, params (string, object)[] args)
         {

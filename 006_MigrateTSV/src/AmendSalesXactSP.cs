@@ -14,7 +14,7 @@ namespace MigrateTSV
             Execute.Sql( @"DROP PROCEDURE IF EXISTS `tsv`.`AmendSalesTransaction`");
             // Record type 2 in syncrequest marks the row id as a salestransaction id; the update
             // and the queue insert are not wrapped in a transaction.
-            Execute.Sql( @"CREATE DEFINER=`root`@`localhost` PROCEDURE `AmendSalesTransaction`(salesTransID int, cardTransID int, transAmount decimal)
+            Execute.Sql( @"CREATE DEFINER=`root`@`localhost` PROCEDURE `AmendSalesTransaction`(salesTransID int, cardTransID int, transAmount decimal(10,2))
 BEGIN
 	UPDATE salestransaction SET CardTransID = cardTransID, TransAmount = transAmount WHERE TransID = salesTransID;
 	insert into syncrequest 

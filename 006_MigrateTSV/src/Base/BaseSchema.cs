@@ -35,7 +35,7 @@ namespace MigrateTSV
     }
 
     /// <summary>
-    /// What the kiosk needs to start: one machine, run by the test VMC.
+    /// What the kiosk needs to start and vend: one machine, run by the test VMC, no camera.
     /// </summary>
     [Migration(3)]
     public class BaseSettings : Migration
@@ -44,6 +44,8 @@ namespace MigrateTSV
         {
             Insert.IntoTable("machine").Row(new { machineID = 1, machineName = "TSV" });
             Insert.IntoTable("machinesettings").Row(new { key = "VMCPlatform", value = "TestVMC" });
+            Insert.IntoTable("custommachinesettings").Row(new { key = "bCamOnVend", value = "False" });
+            Insert.IntoTable("custommachinesettings").Row(new { key = "CameraOnCardAuth", value = "False" });
         }
 
         public override void Down()

@@ -219,9 +219,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                     {
                         ProcessCreditCardResponse processResponse = null;
                         // The queue is shared with SettleCreditCard, which appends under this same
-                        // lock. The empty-queue sleep of 10 seconds happens while the lock is
-                        // held, so SettleCreditCard can block for up to that long when it queues a
-                        // sale.
+                        // lock. The empty-queue wait of 10 seconds gives the lock up meanwhile.
                         lock (_lastChance)
                         {
                             if (_lastChance.Any())
@@ -235,7 +233,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                             }
                             else
                             {
-                                Thread.Sleep(10000);
+                                Monitor.Wait(_lastChance, 10000);
                             }
                         }
                         if(processResponse != null)
