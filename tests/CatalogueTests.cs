@@ -67,8 +67,8 @@ namespace TSV.Tests
         [Fact]
         public void AdminFormsListAndChangeTheStockOfAMachineWithReasons()
         {
-            Db.NonQuery("UpdateMachineSettings", ("in_key", "VMSManaged"), ("in_value", "True"));
-            Db.NonQuery("UpdateMachineSettings", ("in_key", "VMS2"), ("in_value", "True"));
+            Db.SetMachineSetting("VMSManaged", "True");
+            Db.SetMachineSetting("VMS2", "True");
             try
             {
                 Db.SeedProduct("721", 3m, 1);
@@ -85,8 +85,8 @@ namespace TSV.Tests
             }
             finally
             {
-                Db.NonQuery("UpdateMachineSettings", ("in_key", "VMSManaged"), ("in_value", "False"));
-                Db.NonQuery("UpdateMachineSettings", ("in_key", "VMS2"), ("in_value", "False"));
+                Db.SetMachineSetting("VMSManaged", "False");
+                Db.SetMachineSetting("VMS2", "False");
             }
         }
 

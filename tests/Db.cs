@@ -83,6 +83,12 @@ namespace TSV.Tests
             }
         }
 
+        /// <summary>A machine setting, written as the kiosk reads it at its next start.</summary>
+        internal static void SetMachineSetting(string key, string value)
+        {
+            NonQuery("UpdateMachineSettings", ("in_key", key), ("in_value", value));
+        }
+
         /// <summary>A product in stock on a coil of machine 1, as the planogram and stock jobs leave it.</summary>
         internal static int SeedProduct(string coil, decimal price, int qty)
         {

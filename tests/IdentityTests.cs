@@ -32,7 +32,7 @@ namespace TSV.Tests
             {
                 foreach (var (key, value) in new[] { ("IdentityProvider", "LocalDB"), ("IdentityDevice", "Login:Barcode,AgeVerification:MagStripe"),
                              ("CCReaderType", "MAGTEKSWIPEDYNAMAG"), ("LoginInactivityTimeout", "1000") })
-                    NonQuery("UpdateMachineSettings", ("in_key", key), ("in_value", value));
+                    SetMachineSetting(key, value);
                 Tsv = new TSVMgr();
                 Tsv.GuiManager.InstallGui(Gui);
             }

@@ -48,9 +48,9 @@ namespace TSV.Tests
             using (var machine = new StandIn())
             {
                 File.WriteAllText("81_map.txt", "");
-                Setting("VMCControlCOMPort", machine.Port);
-                Setting("DropSensorAttached", "JofemarV3_Tools_Multi.0=5000");
-                Setting("VMCPlatform", "JofemarV3_Tools_Multi");
+                Db.SetMachineSetting("VMCControlCOMPort", machine.Port);
+                Db.SetMachineSetting("DropSensorAttached", "JofemarV3_Tools_Multi.0=5000");
+                Db.SetMachineSetting("VMCPlatform", "JofemarV3_Tools_Multi");
                 try
                 {
                     var vmc = new TSVMgr().VendManager.Vmc;
@@ -64,14 +64,9 @@ namespace TSV.Tests
                 }
                 finally
                 {
-                    Setting("VMCPlatform", "TestVMC"); // the seed's, which other tests expect
+                    Db.SetMachineSetting("VMCPlatform", "TestVMC"); // the seed's, which other tests expect
                 }
             }
-        }
-
-        static void Setting(string key, string value)
-        {
-            Db.NonQuery("UpdateMachineSettings", ("in_key", key), ("in_value", value));
         }
 
         static Process Mono(string exe, string args, string dir)

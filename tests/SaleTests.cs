@@ -55,7 +55,7 @@ namespace TSV.Tests
                 ("ReportSaleToVMS", "true"), ("VMS2", "true"), ("SalesTaxRate", "10"), ("FailTestVMCVends", failCoils),
                 ("RiskApproveUnder", riskApproveUnder.ToString()), ("RiskApproveInterval", "0"), ("PrintReceipt", "true"),
                 ("SmtpServer", "127.0.0.1"), ("EmailReceiptFromAddress", "kiosk@tsv.test") })
-                Db.NonQuery("UpdateMachineSettings", ("in_key", s.Item1), ("in_value", s.Item2));
+                Db.SetMachineSetting(s.Item1, s.Item2);
             var tsv = new TSVMgr();
             tsv.GuiManager.InstallGui(_gui);
             return tsv;
@@ -192,7 +192,7 @@ namespace TSV.Tests
         public void DropShipItemIsOrderedByMail()
         {
             var product = Db.SeedProduct("161", 5.00m, 0);
-            Db.NonQuery("UpdateMachineSettings", ("in_key", "DropShipOrderEmailAddress"), ("in_value", "orders@tsv.test"));
+            Db.SetMachineSetting("DropShipOrderEmailAddress", "orders@tsv.test");
             var tsv = Kiosk();
             BaseTransaction.Approve = true;
 

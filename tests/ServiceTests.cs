@@ -30,24 +30,19 @@ namespace TSV.Tests
             settings["TSV_com_avtvms_www_CouponSvc"] = section.Settings.Get("TSV_com_avtvms_www_CouponSvc").Value.ValueXml.InnerText;
         }
 
-        static void Set(string key, string value)
-        {
-            Db.NonQuery("UpdateMachineSettings", ("in_key", key), ("in_value", value));
-        }
-
         public void Dispose()
         {
-            Set("SecuritySensors", "false");
-            Set("CleanPeriod", "Never");
-            Set("VmsCompatLevel", "2");
-            Set("HeartbeatInterval", "0");
+            Db.SetMachineSetting("SecuritySensors", "false");
+            Db.SetMachineSetting("CleanPeriod", "Never");
+            Db.SetMachineSetting("VmsCompatLevel", "2");
+            Db.SetMachineSetting("HeartbeatInterval", "0");
             new BLMachineSettingsMgr();
         }
 
         [Fact]
         public void FaultComesBackAndClearsAndTheDoorIsReleasedAndSecured()
         {
-            Set("SecuritySensors", "true");
+            Db.SetMachineSetting("SecuritySensors", "true");
             var tsv = new TSVMgr();
             var vmc = tsv.VendManager.Vmc;
 
@@ -67,8 +62,8 @@ namespace TSV.Tests
         public void CleaningComesDueAndRunsOnlyWhenIdle()
         {
             var due = DateTime.Now.AddSeconds(10);
-            Set("CleanPeriod", "Daily");
-            Set("CleanAt", due.ToString("HH:mm:ss"));
+            Db.SetMachineSetting("CleanPeriod", "Daily");
+            Db.SetMachineSetting("CleanAt", due.ToString("HH:mm:ss"));
             var busy = new TSVMgr();
             busy.MachineStatus.GuiMode = GuiMode.Other;
             var idle = new TSVMgr();
@@ -88,7 +83,7 @@ namespace TSV.Tests
             var code = "C" + Guid.NewGuid().ToString("N");
             var id = new Random().Next(1000, int.MaxValue);
             File.AppendAllText(Path.Combine(VmsData, "coupons.txt"), code + " " + id + " 10 percent once\n");
-            Set("VmsCompatLevel", "4");
+            Db.SetMachineSetting("VmsCompatLevel", "4");
             var tsv = new TSVMgr();
             Db.SeedProduct("141", 4m, 1);
             Assert.Equal(ProductValidationResultEnums.AVAILABLE, tsv.ShoppingCart.AddProductByProductCoil("141").Result);
@@ -112,9 +107,9 @@ namespace TSV.Tests
         public void HeartbeatReachesTheMonitoringServerWithTheSerialNumber()
         {
             var serial = "SN" + Guid.NewGuid().ToString("N");
-            Set("MachineSerialNumber", serial);
-            Set("VmsCompatLevel", "3");
-            Set("HeartbeatInterval", "5");
+            Db.SetMachineSetting("MachineSerialNumber", serial);
+            Db.SetMachineSetting("VmsCompatLevel", "3");
+            Db.SetMachineSetting("HeartbeatInterval", "5");
             var tsv = new TSVMgr();
 
             for (var i = 0; i < 60 && tsv.LastHeartbeatTime() == default(DateTime); i++)
