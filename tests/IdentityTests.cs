@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Threading;
 using GARVIDEX.TSV.BusinessLogicComponents;
 using GARVIDEX.TSV.DatabaseComponents;
@@ -133,19 +132,20 @@ namespace TSV.Tests
         {
             var tsv = _kiosk.Tsv;
             tsv.CustomMachineSettings.UpdateCustomMachineSettingByKey("ageRequirement", "21");
-            var swipe = typeof(BLCreditCardMgr).GetMethod("ProcessCardData", BindingFlags.NonPublic | BindingFlags.Instance);
             var now = DateTime.Now;
-            Action<DateTime, DateTime> licence = (expiry, birth) => swipe.Invoke(tsv.CreditCard,
-                new object[] { "%CAANYTOWN^LEE$ANN^1 MAIN ST?", ";6360141234567=" + expiry.ToString("yyMM") + birth.ToString("yyyyMMdd") + "?" });
+            Action<DateTime, DateTime> licence = (expiry, birth) => Devices.Swipe(tsv,
+                "%CAANYTOWN^LEE$ANN^1 MAIN ST?", ";6360141234567=" + expiry.ToString("yyMM") + birth.ToString("yyyyMMdd") + "?");
 
             tsv.CheckoutManager.DisablePaymentDevice();
             _identity.EnableAgeVerification();
-            licence(now.AddYears(3), now.AddYears(-30));
-            licence(now.AddYears(3), now.AddYears(-17));
-            licence(now.AddMonths(-2), now.AddYears(-30));
+            licence(now.AddYears(1), now.AddYears(-30));
+            licence(new DateTime(2031, 6, 1), now.AddYears(-30));
+            licence(now.AddYears(1), now.AddYears(-17));
+            licence(now.AddMonths(-1), now.AddYears(-30));
+            Devices.Swipe(tsv, "%B4111111111111111^BUYER/TEST^3012101?", ";4111111111111111=3012101?");  // a bank card: discarded
             _identity.DisableAgeVerification();
-            licence(now.AddYears(3), now.AddYears(-30));
-            Assert.Equal(new[] { "AGE_REQUIREMENT_MET", "AGE_REQUIREMENT_NOT_MET", "DRIVERS_LICENSE_EXPIRED" }, _seen);
+            licence(now.AddYears(1), now.AddYears(-30));
+            Assert.Equal(new[] { "AGE_REQUIREMENT_MET", "AGE_REQUIREMENT_MET", "AGE_REQUIREMENT_NOT_MET", "DRIVERS_LICENSE_EXPIRED" }, _seen);
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using GARVIDEX.TSV.BusinessLogicComponents;
 using GARVIDEX.TSV.DatabaseComponents;
@@ -75,8 +74,7 @@ namespace TSV.Tests
             tsv.ShoppingCart.ReceiptEmailAddress = mailTo;
             tsv.CheckoutManager.EnablePaymentDevice("PAYMENT_TYPE_CREDIT_CARD");
             tsv.CreditCard.SetCardSecurityInfo("12345", "123");
-            typeof(BLCreditCardMgr).GetMethod("ProcessCardData", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(tsv.CreditCard, new object[] { "%B4111111111111111^BUYER/TEST^3012101?", ";4111111111111111=3012101?" });
+            Devices.Swipe(tsv, "%B4111111111111111^BUYER/TEST^3012101?", ";4111111111111111=3012101?");
         }
 
         private static DataRow LastRow(string table, string key) => Db.Query($"SELECT * FROM {table} ORDER BY {key} DESC LIMIT 1").Rows[0];
@@ -104,9 +102,11 @@ namespace TSV.Tests
             var printed = new ManualResetEvent(false);
             tsv.ReceiptManager.ReceiptPrintingEvent += (o, e) => { if (e.DeviceEnableState == DeviceEnableState.Disabled) printed.Set(); };
             BaseTransaction.Approve = true;
+            var cards = Count("cardtransaction");
 
             Pay(tsv, "buyer1@tsv.test", coils);
             _gui.Expect("CARD_PROCESSING", "CARD_PROCESSING", "CARD_APPROVED");
+            Assert.Equal(cards + 1, Count("cardtransaction"));
             tsv.CheckoutManager.StartMultiVendTimer();
             _gui.Expect("VEND_SUCCESS");
 

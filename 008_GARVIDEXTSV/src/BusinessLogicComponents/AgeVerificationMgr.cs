@@ -129,11 +129,11 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                                     // "15" after it gives expiry 2025/12 and a birth date of
                                     // 1990-04-15.
                                     var s = track.Substring(eqstart, 4);
-                                    // A two-digit year goes through the culture calendar's
-                                    // TwoDigitYearMax, so "25" becomes 2025 and not 1925.
+                                    // The two-digit year is one of 2000-2099, so "31" becomes
+                                    // 2031 and not 1931.
                                     var exp = DateTime.ParseExact(s, "yyMM",
                                         System.Globalization.CultureInfo.InvariantCulture);
-                                    expYear = exp.Year;
+                                    expYear = 2000 + exp.Year % 100;
                                     _log.Info("EXP Year [" + expYear + "]");
                                     expMonth = exp.Month;
                                     _log.Info("EXP Month [" + expMonth + "]");
@@ -176,7 +176,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                                     var s = track.Substring(eqstart, 4);
                                     var exp = DateTime.ParseExact(s, "yyMM",
                                         System.Globalization.CultureInfo.InvariantCulture);
-                                    expYear = exp.Year;
+                                    expYear = 2000 + exp.Year % 100;
                                     _log.Info("EXP Year [" + expYear + "]");
                                     expMonth = exp.Month;
                                     _log.Info("EXP Month [" + expMonth + "]");

@@ -123,14 +123,12 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                         break;
                     case CCReaderTypeEnums.MAGTEK_DYNAMAG:
                         // The two hex arguments are passed to the universal reader as is. The
-                        // handler parses the tracks and then raises OnCardDataChanged.
-                        // ProcessCardData also raises it, so this reader fires that event twice
+                        // handler parses the tracks; ProcessCardData raises OnCardDataChanged once
                         // for each swipe.
                         _iMagStripeReader = new MagTekSwipeUniversal(0x0801, 0x0002);
                         _iMagStripeReader.CardDataChanged += (object sender, EventArgs e) =>
                             {
                                 ProcessCardData(_iMagStripeReader.Track1, _iMagStripeReader.Track2);
-                                OnCardDataChanged();
                             };
                         _iMagStripeReader.Enable();
                         break;
