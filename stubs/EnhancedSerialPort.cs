@@ -1,9 +1,10 @@
 // Replacement for EnhancedSerialPort, the outside SerialPort subclass that the kiosk's serial
 // devices use; written from those callers. Mono's SerialPort never raises DataReceived, so under
 // Mono a background reader polls BytesToRead while the port is open and raises it whenever new
-// bytes (at least ReceivedBytesThreshold, which Mono doesn't implement) have arrived. Elsewhere
-// it is SerialPort. Mono's Open also sets DTR and RTS, which a pseudo-terminal refuses; then the
-// port is opened as Mono's SerialPortStream opens it, without those signals.
+// bytes (at least ReceivedBytesThreshold, which Mono doesn't implement) have arrived, and
+// ReadExisting returns at once what is buffered. Elsewhere it is SerialPort. Mono's Open also
+// sets DTR and RTS, which a pseudo-terminal refuses; then the port is opened as Mono's
+// SerialPortStream opens it, without those signals.
 using System;
 using System.IO;
 using System.IO.Ports;
@@ -41,6 +42,15 @@ namespace GARVIDEX.TSV.HardwareComponents
             }
         }
 
+        /// <summary>
+        /// Mono's SerialPort waits ReadTimeout on an empty buffer and throws TimeoutException; under
+        /// Mono this returns the bytes buffered now, "" when there are none, as SerialPort does elsewhere.
+        /// </summary>
+        public new string ReadExisting()
+        {
+            return IsMono && BytesToRead == 0 ? "" : base.ReadExisting();
+        }
+
         public new void Open()
         {
             try
@@ -51,10 +61,11 @@ namespace GARVIDEX.TSV.HardwareComponents
             {
                 const BindingFlags any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
                 var type = typeof(SerialPort).Assembly.GetType("System.IO.Ports.SerialPortStream");
-                var stream = FormatterServices.GetUninitializedObject(type);
                 var fd = (int)type.GetMethod("open_serial", any).Invoke(null, new object[] { PortName });
                 if (fd == -1 || !(bool)type.GetMethod("set_attributes", any).Invoke(null, new object[] { fd, BaudRate, Parity, DataBits, StopBits, Handshake }))
                     throw;
+                // Made only now: its finalizer closes its fd, which is 0 until set.
+                var stream = FormatterServices.GetUninitializedObject(type);
                 type.GetField("fd", any).SetValue(stream, fd);
                 type.GetField("read_timeout", any).SetValue(stream, ReadTimeout);
                 type.GetField("write_timeout", any).SetValue(stream, WriteTimeout);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using GARVIDEX.TSV.BusinessLogicComponents;
 using GARVIDEX.TSV.DatabaseComponents;
-using GARVIDEX.TSV.HardwareInterfaces;
 using Xunit;
 using static TSV.Tests.Db;
 
@@ -22,36 +21,22 @@ namespace TSV.Tests
             public new void ReportAgeVerificationResult(string res) { lock (Seen) Seen.Add(res); }
         }
 
-        public class Kiosk
+        public class Kiosk : IDisposable
         {
             public readonly TSVMgr Tsv;
             public readonly Gui Gui = new Gui();
+            internal readonly OpticonScanner Scanner = new OpticonScanner();
 
             public Kiosk()
             {
                 foreach (var (key, value) in new[] { ("IdentityProvider", "LocalDB"), ("IdentityDevice", "Login:Barcode,AgeVerification:MagStripe"),
-                             ("CCReaderType", "MAGTEKSWIPEDYNAMAG"), ("LoginInactivityTimeout", "1000") })
+                             ("OpticonBarcodePort", Scanner.Port), ("CCReaderType", "MAGTEKSWIPEDYNAMAG"), ("LoginInactivityTimeout", "1000") })
                     SetMachineSetting(key, value);
                 Tsv = new TSVMgr();
                 Tsv.GuiManager.InstallGui(Gui);
             }
-        }
 
-        /// <summary>A barcode reader as the Opticon hands on a scan.</summary>
-        private class Scanner : ISimpleInput
-        {
-            public event SimpleInputHandler InputEvent;
-            public void Enable() { }
-            public void Disable() { }
-            public SensorDataType SensorDataType => SensorDataType.SimpleBarcode;
-            public string DeviceName => "scanner";
-            public bool SupportsAgeVerification => false;
-            public void Scan(string code)
-            {
-                var args = new SimpleInputArgs(SensorDataType.SimpleBarcode);
-                args.SetValue("Barcode", code);
-                InputEvent(this, args);
-            }
+            public void Dispose() => Scanner.Dispose();
         }
 
         private readonly BLIdentityMgr _identity;
@@ -115,16 +100,21 @@ namespace TSV.Tests
         }
 
         [Fact]
-        public void KnownBarcodeLogsInAndUnknownIsRefused()
+        public void ScannedBarcodeOfAKnownShopperLogsInAndUnknownIsRefused()
         {
             var name = CreateShopper("pw");
-            var scanner = new Scanner();
-            _identity.RegisterSensor(scanner);
+            var scanner = _kiosk.Scanner;
+            _identity.EnableLogin();
             scanner.Scan("nobody-" + name);
+            Assert.True(Devices.Until(() => _seen.Count == 2), "no answer to the scan");
             Assert.False(_identity.IsLoggedIn);
             scanner.Scan(name);
+            Assert.True(Devices.Until(() => _seen.Count == 3), "no answer to the scan");
             Assert.True(_identity.IsLoggedIn);
+            _identity.DisableLogin();
             Assert.Equal(new[] { "CREATE True", "UnknownShopper nobody-" + name, "LoggedIn " + name }, _seen);
+            Devices.Until(() => scanner.Commands.Length == 11);
+            Assert.Equal(new[] { "C01", "+F", "D5", "C1", "Z2", "[D1Z", "Z3", "S1", "S7", "S8", "Y" }, scanner.Commands);
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using GARVIDEX.TSV.BusinessLogicComponents;
 using Xunit;
 
@@ -90,24 +89,17 @@ namespace TSV.Tests
             }
         }
 
-        sealed class StandIn : IDisposable
+        sealed class StandIn : Pty
         {
-            readonly Process _socat, _machine;
+            readonly Process _machine;
             readonly List<string> _lines = new List<string>();
-            readonly string _name;
-            public readonly string Port;
 
             public StandIn()
             {
-                _name = Path.Combine(Path.GetTempPath(), "jof" + Guid.NewGuid().ToString("N"));
-                Port = _name + "B";
-                _socat = Process.Start(new ProcessStartInfo("socat",
-                    string.Format("pty,raw,echo=0,ignoreeof,link={0}A pty,raw,echo=0,ignoreeof,link={0}B", _name)) { UseShellExecute = false });
-                for (var i = 0; i < 100 && !File.Exists(Port); i++) Thread.Sleep(50);
-                _machine = Mono("JofemarStandIn.exe", _name + "A", Bin);
+                _machine = Mono("JofemarStandIn.exe", Device, Bin);
                 _machine.OutputDataReceived += (o, e) => { lock (_lines) if (e.Data != null) _lines.Add(e.Data); };
                 _machine.BeginOutputReadLine();
-                for (var i = 0; i < 100 && !Lines().Any(); i++) Thread.Sleep(50);
+                Devices.Until(() => Lines().Any());
             }
 
             public string[] Lines()
@@ -115,12 +107,10 @@ namespace TSV.Tests
                 lock (_lines) return _lines.ToArray();
             }
 
-            public void Dispose()
+            public override void Dispose()
             {
                 _machine.Kill();
-                _socat.Kill();
-                File.Delete(_name + "A");
-                File.Delete(Port);
+                base.Dispose();
             }
         }
     }
