@@ -46,8 +46,6 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
         /// Go back to the prior state and wait to see if they come back for a
         /// logged in event.
         /// </summary>
-        LoggingOut,
-
-        ServiceAdvancedIdentity
+        LoggingOut
     }
 }

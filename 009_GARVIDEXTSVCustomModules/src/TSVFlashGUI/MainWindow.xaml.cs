@@ -187,9 +187,9 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
         /// <param name="e"></param>
         public void IdentityEvent(object o, IdentityEventArgs e)
         {
-            // For login and advanced service identity, the previous shopper ID is sent. For every
-            // other identity type, the new shopper ID is sent.
-            Player.CallFlash("identityEvent", e.IdentityType.ToString(), e.IdentityType == IdentityType.LoggedIn || e.IdentityType == IdentityType.ServiceAdvancedIdentity ? e.PreviousShopperId : e.NewShopperId);
+            // A login that expired and a logout carry no new shopper, so the previous shopper ID is
+            // sent. For every other identity type, the new shopper ID is sent.
+            Player.CallFlash("identityEvent", e.IdentityType.ToString(), e.IdentityType == IdentityType.LoginExpired || e.IdentityType == IdentityType.LoggingOut ? e.PreviousShopperId : e.NewShopperId);
         }
 
         /// <summary>
