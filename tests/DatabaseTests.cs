@@ -87,6 +87,15 @@ namespace TSV.Tests
         }
 
         [Fact]
+        public void MerchandisingRecordsComeOneTrayAtATime()
+        {
+            foreach (var coil in new[] { "11", "12", "21", "22", "31" }) SeedProduct(coil, 1m, 1, 9);
+            var rows = new GARVIDEX.TSV.BusinessLogicComponents.TSVMgr().InventoryControl.FetchMerchandisingProductRecordsByMachineId(9);
+            Assert.Equal(new[] { "11 12", "21 22", "31", null, null, null, null, null, null, null },
+                rows.Select(r => r == null ? null : string.Join(" ", r.Select(m => m.CoilNumber))));
+        }
+
+        [Fact]
         public void SaleIsRecordedAndQueuedForSync()
         {
             using (var conn = new MySqlConnection(ConnectionString))

@@ -89,8 +89,8 @@ namespace TSV.Tests
             NonQuery("UpdateMachineSettings", ("in_key", key), ("in_value", value));
         }
 
-        /// <summary>A product in stock on a coil of machine 1, as the planogram and stock jobs leave it.</summary>
-        internal static int SeedProduct(string coil, decimal price, int qty)
+        /// <summary>A product in stock on a coil of machine 1 (or another), as the planogram and stock jobs leave it.</summary>
+        internal static int SeedProduct(string coil, decimal price, int qty, int machine = 1)
         {
             var product = Sql("INSERT INTO product (productName, price, productCategoryID, IsGroup) VALUES (@name, @price, NULL, 0)",
                 ("@name", "Product " + Guid.NewGuid().ToString("N")), ("@price", price));
@@ -98,7 +98,7 @@ namespace TSV.Tests
             using (var conn = new MySqlConnection(ConnectionString))
             {
                 conn.Open();
-                var cmd = Command(conn, "ChangePlanogram", new (string, object)[] { ("in_machineID", 1), ("in_coilNumber", coil),
+                var cmd = Command(conn, "ChangePlanogram", new (string, object)[] { ("in_machineID", machine), ("in_coilNumber", coil),
                     ("in_productID", product), ("in_capacity", 10), ("in_selection", DBNull.Value), ("in_userID", 0) });
                 cmd.Parameters.Add("@rv", MySqlDbType.Int32).Direction = ParameterDirection.ReturnValue;
                 cmd.ExecuteNonQuery();
