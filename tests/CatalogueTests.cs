@@ -77,7 +77,8 @@ namespace TSV.Tests
 
                 tsv.InventoryControl.AddProductToMachineByCoil(1, "721", 4, 1);
                 tsv.InventoryControl.RemoveProductFromMachineByCoil(1, "721", 2, 2);
-                var record = tsv.InventoryControl.FetchMerchandisingProductRecordsByMachineId(1)[0].Single(r => r.CoilNumber == "721");
+                var record = tsv.InventoryControl.FetchMerchandisingProductRecordsByMachineId(1)
+                    .Where(row => row != null).SelectMany(row => row).Single(r => r.CoilNumber == "721");
                 Assert.Equal((5, 3f), (record.Quantity, record.Price));
                 tsv.InventoryControl.ZeroOutCoil("721", 4);
                 var changes = Db.Rows("SELECT reasonCode, qtyDelta, finalQuantity FROM coilqty WHERE coilNumber = @c ORDER BY coilQtyID", ("@c", "721"));
