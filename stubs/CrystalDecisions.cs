@@ -1,6 +1,6 @@
 // Stand-in for CrystalDecisions.CrystalReports.Engine.ReportDocument, the outside report
 // renderer and printer that the kiosk's CrystalReceipt uses; written from that caller. It renders
-// and prints nothing.
+// and prints nothing; Printed keeps the data of the last report sent to the printer.
 using System.Data;
 
 namespace CrystalDecisions.CrystalReports.Engine
@@ -18,12 +18,18 @@ namespace CrystalDecisions.CrystalReports.Engine
         {
         }
 
+        private DataSet _data;
+
+        public static DataSet Printed { get; private set; }
+
         public void SetDataSource(DataSet dataSet)
         {
+            _data = dataSet;
         }
 
         public void PrintToPrinter(int nCopies, bool collated, int startPageN, int endPageN)
         {
+            Printed = _data;
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using CrystalDecisions.CrystalReports.Engine;
 using GARVIDEX.TSV.BusinessLogicComponents;
 using GARVIDEX.TSV.DatabaseComponents;
 using PayPal.Payments.Transactions;
@@ -52,7 +53,7 @@ namespace TSV.Tests
             foreach (var s in new[] { ("CCReaderType", "MAGTEKSWIPEDYNAMAG"), ("CCProcessor", "payflow"),
                 ("CCMerchantID", "vendor/user"), ("CCMerchantKey", "key"), ("DummyCC", dummyCc.ToString()),
                 ("ReportSaleToVMS", "true"), ("VMS2", "true"), ("SalesTaxRate", "10"), ("FailTestVMCVends", failCoils),
-                ("RiskApproveUnder", riskApproveUnder.ToString()), ("RiskApproveInterval", "0"), ("PrintReceipt", "true"),
+                ("RiskApproveUnder", riskApproveUnder.ToString()), ("RiskApproveInterval", "0"), ("PrintReceipt", "false"),
                 ("SmtpServer", "127.0.0.1"), ("EmailReceiptFromAddress", "kiosk@tsv.test") })
                 Db.SetMachineSetting(s.Item1, s.Item2);
             var tsv = new TSVMgr();
@@ -122,7 +123,12 @@ namespace TSV.Tests
             var mail = Mail("buyer1@tsv.test").Replace("=\n", "");
             Assert.All(names, n => Assert.Contains("Product:" + n, mail));
             Assert.Matches(@"\nTotal \S+4\.40\n", mail);
+
+            tsv.ReceiptManager.RequestReceipt(true); // the shopper asks for a printed receipt after the vend
             Assert.True(printed.WaitOne(10000), "receipt not printed");
+            Assert.Equal(sale["TransID"], ReportDocument.Printed.Tables["SummaryData"].Rows[0]["SalesTransactionID"]);
+            tsv.ShoppingCart.EmptyCart(0);
+            Assert.Null(tsv.ShoppingCart.TransactionNumber);
         }
 
         [Fact]

@@ -57,9 +57,16 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
         }
 
         #region Totals
+        private int? _transactionNumber;
+
+        /// <summary>
+        /// The sale's number: the notifier's while the sale is reported, then the one the vend
+        /// manager hands on before it clears the notifier's, until the cart is emptied.
+        /// </summary>
         public int? TransactionNumber
         {
-            get { return _parent.Notification.SalesTransactionId; }
+            get { return _parent.Notification.SalesTransactionId ?? _transactionNumber; }
+            set { _transactionNumber = value; }
         }
 
         public decimal SalesTaxRate
@@ -332,6 +339,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
             ReceiptEmailAddress = null;
             DropShipInfo = null;
             ShipOrder.Clear();
+            TransactionNumber = null;
         }
 
         /// <summary>

@@ -1360,6 +1360,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
           _parent.ReceiptManager.EmailReceipt.EmailReceiptFromMachine();
           _parent.ReceiptManager.RequestReceipt(false);
 
+          _parent.ShoppingCart.TransactionNumber = _parent.Notification.SalesTransactionId;
           //we've reported the sale, lets discard the client transaction id stored in the notification manager
           _parent.Notification.ResetSalesTransactionId();
 
