@@ -28,5 +28,6 @@ namespace GARVIDEX.TSV.DatabaseComponents
         INVALID_PRODUCT,
         SHOPPING_CART_MAX_ITEM_COUNT_EXCEEDED,
         SHOPPING_CART_MAX_VALUE_EXCEEDED,
+        ItemNotAvailable,
     }
 }

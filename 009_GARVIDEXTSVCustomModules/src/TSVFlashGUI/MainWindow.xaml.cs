@@ -1321,7 +1321,7 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
                             case "addToCartByCoil":
                                 _controller.Log.Info($"addToCartByCoil({firstParam})");
                                 pri = _controller.TSV.ShoppingCart.AddProductByProductCoil(firstParam);
-                                if (pri.Result == ProductValidationResultEnums.OUT_OF_STOCK)
+                                if (pri.Result == ProductValidationResultEnums.ItemNotAvailable)
                                 {
                                     // When the coil item is not available, the last cart item is
                                     // marked as a specials item. This assumes the add placed a new
