@@ -113,7 +113,8 @@ namespace TSV.Tests
         public void CoinReturnRefundsTheCreditAndANoteRejectIsReported()
         {
             var paid = CurrentPaid();
-            var rejects = Db.Query("SELECT * FROM event WHERE eventTypeID = @t", ("@t", (int)VMSEventType.BC_NOTE_REJECT_NOTE)).Rows.Count;
+            Func<int> rejects = () => Db.Query("SELECT * FROM event WHERE eventTypeID = @t", ("@t", (int)VMSEventType.BC_NOTE_REJECT_NOTE)).Rows.Count;
+            var before = rejects();
 
             Insert(200, 200);
             StandInQueueEvent(0xC8);
@@ -121,8 +122,7 @@ namespace TSV.Tests
             Assert.Equal(200, CurrentPaid() - paid);
 
             StandInQueueEvent(0x102);
-            Assert.True(Devices.Until(() => Db.Query("SELECT * FROM event WHERE eventTypeID = @t",
-                ("@t", (int)VMSEventType.BC_NOTE_REJECT_NOTE)).Rows.Count == rejects + 1), "note reject not reported");
+            Assert.True(Devices.Until(() => rejects() == before + 1), "note reject not reported");
         }
     }
 }

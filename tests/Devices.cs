@@ -108,9 +108,10 @@ namespace TSV.Tests
                         if (b != 0x1b) command.Append((char)b);
                         continue;
                     }
-                    lock (_commands) _commands.Add(command.ToString());
-                    if (command.ToString() == "Z3") Send("\rMODEL = NLV-3101\rEND\r");
+                    var text = command.ToString();
                     command.Clear();
+                    lock (_commands) _commands.Add(text);
+                    if (text == "Z3") Send("\rMODEL = NLV-3101\rEND\r");
                 }
             }
             catch (Exception)

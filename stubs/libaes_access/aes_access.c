@@ -29,7 +29,7 @@ typedef struct {
 #pragma pack(pop)
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static int enabled, inhibited, indicators;
+static int enabled, inhibited;
 static int value_in, paid, hopper, payout_left, pay_status = PAY_FINISHED;
 static int events[QUEUE], first, count, index_out;
 
@@ -74,9 +74,10 @@ int LastPayStatus(void)
     return status;
 }
 
-void IndicatorOn(int output) { pthread_mutex_lock(&lock); indicators |= 1 << output; pthread_mutex_unlock(&lock); }
+/* The unit's lights: nothing reads them back. */
+void IndicatorOn(int output) { }
 
-void IndicatorOff(int output) { pthread_mutex_lock(&lock); indicators &= ~(1 << output); pthread_mutex_unlock(&lock); }
+void IndicatorOff(int output) { }
 
 /* Returns the next queued event's code, 0 (IMHEI_NULL) when the queue is empty. */
 int NextEvent(EventDetailBlock *edb)
