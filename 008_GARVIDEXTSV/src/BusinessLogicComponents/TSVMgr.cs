@@ -64,6 +64,22 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
     #region Constructors
 
     /// <summary>
+    /// Under Mono, System.Web's first use (by the coupon client, which is built on a thread of its
+    /// own) replaces the application's configuration system, for every thread, with one that
+    /// doesn't read this program's .config: the connection string and the log4net section are
+    /// gone. Here, on the thread that builds the kiosk and before any of its threads start,
+    /// System.Web's default configuration is marked as set up already, so that first use leaves
+    /// the configuration system as it is.
+    /// </summary>
+    static TSVMgr()
+    {
+      if (Type.GetType("Mono.Runtime") == null) return;
+      var web = typeof(System.Web.HttpRuntime).Assembly;
+      var defaults = web.GetType("System.Web.Configuration.Web20DefaultConfig").GetMethod("GetInstance").Invoke(null, null);
+      typeof(System.Web.Configuration.WebConfigurationManager).GetField("config", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, defaults);
+    }
+
+    /// <summary>
     /// Constructor
     /// </summary>
  // CONSTRUCTOR  /////////////////////////////////////////////////////////

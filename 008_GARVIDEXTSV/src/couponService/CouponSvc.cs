@@ -1,8 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
-using System.Configuration;
-using System.Reflection;
 using System.Web.Services;
 using System.Web.Services.Description;
 using System.Web.Services.Protocols;
@@ -18,15 +16,8 @@ namespace GARVIDEX.TSV.couponService
     [WebServiceBinding(Name = "CouponSvcSoap", Namespace = "http://vms-dev.example/VmsServicesDev/")]
     public partial class CouponSvc : SoapHttpClientProtocol
     {
-        // Under Mono the base constructor starts the web runtime, which puts its own configuration
-        // system, blind to the kiosk's config file, in place of the application's. This field is
-        // set before the base constructor runs and the constructor puts it back.
-        private static readonly FieldInfo ConfigSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
-        private readonly object _configSystem = ConfigSystem?.GetValue(null);
-
         public CouponSvc()
         {
-            ConfigSystem?.SetValue(null, _configSystem);
             Url = Properties.Settings.Default.TSV_com_avtvms_www_CouponSvc;
         }
 
