@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -112,6 +113,95 @@ namespace TSV.Tests
                     command.Clear();
                     lock (_commands) _commands.Add(text);
                     if (text == "Z3") Send("\rMODEL = NLV-3101\rEND\r");
+                }
+            }
+            catch (Exception)
+            {
+                // the pair is gone
+            }
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            _in.Dispose();
+            _out.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// A Waferstar MDB adapter (setting MDBCOMPort) with a level-2 cashless reader at 0x10 on a
+    /// pty. The kiosk writes each request as bytes (address plus command, sub-command, data); the
+    /// adapter answers it with the reader's reply, and hands on what the reader says when polled
+    /// after that as a line led by its address; lines are hex, ended by CR LF. The reader approves
+    /// a vend whose price its card's funds cover, and takes the price off them.
+    /// </summary>
+    internal sealed class MdbReader : Pty
+    {
+        private readonly FileStream _in, _out;
+        private readonly List<string> _requests = new List<string>();
+        private int _funds;
+
+        public MdbReader()
+        {
+            _in = new FileStream(Device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            _out = new FileStream(Device, FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
+            new Thread(Listen) { IsBackground = true }.Start();
+        }
+
+        /// <summary>The requests so far, in hex ("10", "14-01", ...).</summary>
+        public string[] Requests
+        {
+            get { lock (_requests) return _requests.ToArray(); }
+        }
+
+        /// <summary>A card holding cents begins a session.</summary>
+        public void Card(int cents)
+        {
+            _funds = cents;
+            Polled(0x03, (byte)(cents >> 8), (byte)cents);
+        }
+
+        private void Send(params byte[] line)
+        {
+            var bytes = Encoding.ASCII.GetBytes(BitConverter.ToString(line).Replace('-', ' ') + "\r\n");
+            _out.Write(bytes, 0, bytes.Length);
+            _out.Flush();
+        }
+
+        private void Polled(params byte[] answer)
+        {
+            Thread.Sleep(200);
+            Send(new byte[] { 0x10 }.Concat(answer).ToArray());
+        }
+
+        private void Listen()
+        {
+            var buffer = new byte[64];
+            try
+            {
+                for (int n; (n = _in.Read(buffer, 0, buffer.Length)) > 0; )
+                {
+                    var request = BitConverter.ToString(buffer, 0, n);
+                    lock (_requests) _requests.Add(request);
+                    if (request.StartsWith("11-00"))
+                    {
+                        Send(0x01, 2, 0x18, 0x40, 1, 2, 5, 0x02); // config: level 2, US dollars, scale 1, 2 decimals, 5 s, multivend
+                        continue;
+                    }
+                    Send(0x00);
+                    if (request == "10") Polled(0x00); // just reset
+                    else if (request == "13-04") Polled(0x07); // end session
+                    else if (request.StartsWith("13-00"))
+                    {
+                        var price = buffer[2] << 8 | buffer[3];
+                        if (price > _funds) Polled(0x06); // vend denied
+                        else
+                        {
+                            _funds -= price;
+                            Polled(0x05, buffer[2], buffer[3]); // vend approved
+                        }
+                    }
                 }
             }
             catch (Exception)
