@@ -230,11 +230,11 @@ namespace Aardvark
         public static extern int SystemStatus();
 
         /// <summary>
-        /// The event object is marshalled In only, so the native side's writes are not guaranteed
-        /// to be copied back into a blittable-incompatible object.
+        /// The event object is marshalled In and Out, so the native side's writes are copied back
+        /// into a blittable-incompatible object.
         /// </summary>
         [DllImport("aesimhei.dll", EntryPoint = "_NextEvent@4")]
-        public static extern UInt32 NextEvent([In]MHE.Event EventDetails);
+        public static extern UInt32 NextEvent([In, Out]MHE.Event EventDetails);
 
         [DllImport("aesimhei.dll", EntryPoint = "_AvailableValue@0")]
         public static extern int AvailableValue();
@@ -274,7 +274,7 @@ namespace Aardvark
         [DllImport("aesimhei.dll", EntryPoint = "_BarcodeAccept@0")]
         public static extern void BarcodeAccept();
 
-        [DllImport("aesimhei.dll", EntryPoint = "BarcodeReturn_@0")]
+        [DllImport("aesimhei.dll", EntryPoint = "_BarcodeReturn@0")]
         public static extern void BarcodeReturn();
 
         [DllImport("aesimhei.dll", EntryPoint = "_EscrowEnable@0")]
@@ -302,14 +302,14 @@ namespace Aardvark
         public static extern void WriteAcceptorDetails(UInt32 SerialNumber, [Out] IntPtr Snapshot);
 
         /// <summary>
-        /// The dispenser object is passed In only, so fields the native side fills may not be
+        /// The dispenser object is passed In and Out, so fields the native side fills are
         /// visible afterwards.
         /// </summary>
         [DllImport("aesimhei.dll", EntryPoint = "_ReadDispenserDetails@8")]
-        public static extern int ReadDispenserDetails(int Number, [In] MHE.Dispenser Snapshot);
+        public static extern int ReadDispenserDetails(int Number, [In, Out] MHE.Dispenser Snapshot);
 
         [DllImport("aesimhei.dll", EntryPoint = "_WriteDispenserDetails@8")]
-        public static extern void WriteDispenserDetails(int Number, [Out] MHE.Dispenser Snapshot);
+        public static extern void WriteDispenserDetails(int Number, [In] MHE.Dispenser Snapshot);
 
         [DllImport("aesimhei.dll", EntryPoint = "_USBDriverStatus@0")]
         public static extern int USBDriverStatus();
