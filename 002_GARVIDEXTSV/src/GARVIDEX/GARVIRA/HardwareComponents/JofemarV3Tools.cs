@@ -1171,8 +1171,8 @@ namespace GARVIDEX.TSV.HardwareComponents
         {
             var channelStatus = CHANNEL_STATUS.UNKNOWN;
             // Each of the MAP_CHANNEL_MAX_RETRIES attempts can wait up to 5 s. If all of them
-            // fail, the status stays UNKNOWN and is reported as an invalid channel rather than
-            // thrown.
+            // time out, the timeout is thrown. Other failures leave the status UNKNOWN, and it is
+            // reported as an invalid channel.
             for (var retry = 0; retry < MAP_CHANNEL_MAX_RETRIES; retry++)
             {
                 try
@@ -1186,6 +1186,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                 catch (Exception ex)
                 {
                     Log.Debug("Fail/retry DetectChannel " + ex.Message, ex);
+                    if (ex is TimeoutException && retry == MAP_CHANNEL_MAX_RETRIES - 1) throw;
                 }
             }
 
@@ -1514,6 +1515,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                             throw new ArgumentOutOfRangeException("Unknown responseType" + responseType);
                     }
                     Log.DebugFormat("TX[{0}] {1} {2}", (REQUEST)_request[(int)RequestIndex.Type], Encoding.ASCII.GetString(message), BitConverter.ToString(message));
+                    _waitResponse.Reset();
                     _controlPort.Write(message, 0, message.Length);
                     _lastMessageSent = DateTime.Now.Ticks;
                     // A timeout throws at once without retrying. Only a NAK leads to another
