@@ -668,8 +668,9 @@ namespace GARVIDEX.HID.LockInterfaceDevice
             if ( delayMS < 25 || delayMS > 500 )
                 throw new Exception( "Lock all delay range 25 to 500ms" );
 
-            // The first node that fails stops the loop and its exception is swallowed, so the
-            // nodes after it are left unchanged and the caller gets no error.
+            // A node that fails does not stop the loop, so the nodes after it are still tried,
+            // and the first error is thrown to the caller at the end.
+            Exception firstError = null;
             foreach ( var node in Bays )
             {
                 try
@@ -678,11 +679,15 @@ namespace GARVIDEX.HID.LockInterfaceDevice
                     // The delay follows every successful node, including the last one.
                     Thread.Sleep( delayMS );
                 }
-                catch
+                catch ( Exception ex )
                 {
-                    break;
+                    if ( firstError == null )
+                        firstError = ex;
                 }
             }
+
+            if ( firstError != null )
+                throw new Exception( "Error occurred: Failed to lock all nodes", firstError );
         }
 
         /// <summary>
@@ -694,6 +699,7 @@ namespace GARVIDEX.HID.LockInterfaceDevice
             if ( delayMS < 25 || delayMS > 500 )
                 throw new Exception( "Unlock all delay range 25 to 500ms" );
 
+            Exception firstError = null;
             foreach ( var node in Bays )
             {
                 try
@@ -701,11 +707,15 @@ namespace GARVIDEX.HID.LockInterfaceDevice
                     node.Unlock();
                     Thread.Sleep( delayMS );
                 }
-                catch
+                catch ( Exception ex )
                 {
-                    break;
+                    if ( firstError == null )
+                        firstError = ex;
                 }
             }
+
+            if ( firstError != null )
+                throw new Exception( "Error occurred: Failed to unlock all nodes", firstError );
         }
 
         #endregion
