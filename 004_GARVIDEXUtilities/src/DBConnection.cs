@@ -29,7 +29,7 @@ namespace GARVIDEX.Utilities {
 		/// <returns>a data reader</returns>
 		public static IDataReader ExecuteReader(string commandText) {
 			MySqlConnection conn = GetNewConnection ();
-			// If Open or the command fails, the connection is not closed here.
+			// If Open or the command fails, the connection is closed before rethrowing.
 			try {
 				conn.Open ();
 				MySqlCommand command = new MySqlCommand (commandText, conn);
@@ -37,6 +37,7 @@ namespace GARVIDEX.Utilities {
 				// the reader to close it.
 				return command.ExecuteReader (CommandBehavior.CloseConnection);
 			} catch (Exception ex) {
+				conn.Close ();
 				// Rethrowing keeps only the message; the original type and stack trace are lost.
 				throw new Exception(ex.Message);
 			}
