@@ -42,7 +42,7 @@ namespace QuaviRen
         /// </summary>
         private const int E_FAIL = unchecked((int)0x80004005); // Operation Failed exception result code
 
-        readonly WindowsFormsHost _host = new WindowsFormsHost();
+        WindowsFormsHost _host = new WindowsFormsHost();
 
         /// <summary>
         /// This is set while a FlashCall handler runs. It is cleared afterwards, by Refresh, or by
@@ -73,7 +73,9 @@ namespace QuaviRen
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
             Log.Debug("UserControl_Unloaded()");
+            FlashPlayerGrid.Children.Remove(_host);
             _host.Dispose();
+            _host = new WindowsFormsHost();
         }
 
         //Called when Flash fires this user control
