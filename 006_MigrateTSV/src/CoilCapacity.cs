@@ -142,7 +142,8 @@ DECLARE myProductID INTEGER;
 
 SELECT ProductID INTO myProductID
 FROM viewCoils C
-WHERE C.selection = in_selection;
+WHERE C.selection = in_selection
+LIMIT 1;
 
 CALL UpdateEffectiveProduct(myProductID);
 
