@@ -20,6 +20,7 @@ namespace MigrateGARVIRA {
             Execute.Sql("DROP FUNCTION IF EXISTS `garvira`.`BigToInt`");
 
             Execute.Sql("CREATE FUNCTION `garvira`.`BigToInt`(n BIGINT) RETURNS INTEGER\r\n" +
+                "DETERMINISTIC NO SQL\r\n" +
                 "BEGIN\r\nRETURN n;\r\nEND");
 
             Execute.Sql("DROP VIEW IF EXISTS `garvira`.`viewsynctodo`");
@@ -39,8 +40,8 @@ namespace MigrateGARVIRA {
                 + "SELECT * FROM productoverride PO\r\n"
                 + "WHERE       PO.effectiveDate <= CURDATE()\r\n"
                 + "\tAND COALESCE(PO.terminationDate, CURDATE()) >= CURDATE()\r\n"
-                + "\tAND COALESCE(PO.startHour, HOUR(CURDATE())) <= HOUR(CURDATE())\r\n"
-                + "\tAND COALESCE(PO.endHour, HOUR(CURDATE())) >= HOUR(CURDATE())");
+                + "\tAND COALESCE(PO.startHour, HOUR(NOW())) <= HOUR(NOW())\r\n"
+                + "\tAND COALESCE(PO.endHour, HOUR(NOW())) >= HOUR(NOW())");
 
             Execute.Sql("DROP TABLE IF EXISTS `garvira`.`effectiveproduct`");
 
@@ -113,6 +114,7 @@ namespace MigrateGARVIRA {
                 "WHERE p.productID = in_productID\r\n" +
                 "ON DUPLICATE KEY\r\n" +
                 "UPDATE \tprice = VALUES(price),\r\n" +
+                "\tlistPrice = VALUES(listPrice),\r\n" +
                 "\tproductName = VALUES(productName),\r\n" +
                 "\tproductDescription = VALUES(productDescription),\r\n" +
                 "\tsku = VALUES(sku),\r\n" +
@@ -419,11 +421,12 @@ namespace MigrateGARVIRA {
                 "\tP.ProductCategoryID AS ProductCategoryID, \r\n" +
                 "\tP.categoryName AS CategoryName,\r\n" +
                 "\tP.DropShipID AS DropShipID,\r\n" +
-                "\tBigToInt(SUM(C.CoilQty)) AS InventoryCount,\r\n" +
+                "\t(SELECT BigToInt(SUM(C3.CoilQty)) FROM viewonlycoils C3 WHERE C3.ProductID = P.ProductID) AS InventoryCount,\r\n" +
                 "\tC.InventoryID AS InventoryID,\r\n" +
                 "\tP.IsGroup AS IsGroup\r\n" +
                 "FROM viewproducts P\r\n" +
-                "LEFT JOIN viewonlycoils C ON C.ProductID = P.ProductID\r\n" +
+                "LEFT JOIN viewonlycoils C ON C.CoilID = (SELECT C2.CoilID FROM viewonlycoils C2 WHERE C2.ProductID = P.ProductID\r\n" +
+                "    ORDER BY CASE WHEN C2.CoilQty = 0 THEN 9999 ELSE C2.CoilQty END ASC LIMIT 1)\r\n" +
                 "WHERE P.productID = in_productID\r\n" +
                 "ORDER BY coilOrder asc\r\n" +
                 "LIMIT 1\r\n;\r\n\r\n" +
