@@ -205,8 +205,8 @@ internal sealed class CPPApiObj : CPPSerial.IPPSerial
 	}
 	
 	/// <summary>
-	/// m_bIsOpen is set before base.Open, so a failed open still leaves the object marked open and
-	/// later Open calls return true.
+	/// m_bIsOpen is set only after base.Open succeeds, so a failed open leaves the object marked
+	/// closed and a later Open call tries again.
 	/// </summary>
 	public override bool Open()
 	{
@@ -214,12 +214,11 @@ internal sealed class CPPApiObj : CPPSerial.IPPSerial
 		{
 			if (false == m_bIsOpen)
 			{
-				m_bIsOpen = true;
-
 				if (false == base.Open ())
 				{
 					return false;
 				}
+				m_bIsOpen = true;
 			}
 			else
 			{
@@ -1310,7 +1309,7 @@ internal sealed class CPPApiObj : CPPSerial.IPPSerial
 	/// <summary>
 	/// Called once per received byte; the byte is appended to m_strReceived before the state
 	/// switch, so the buffer holds the raw reply including STX, ETX and LRC until an ACK in the
-	/// CMD_SENT state clears it for additional data.
+	/// CMD_SENT state clears it.
 	/// </summary>
 	protected override void OnRxChar(byte c)
 	{
@@ -1345,6 +1344,7 @@ internal sealed class CPPApiObj : CPPSerial.IPPSerial
 							// SendString.
 							SendChar(SERIAL_COMMAND_CHARACTER_ACK);
 							m_nState = SERIAL_STATE_IDLE;
+							m_strReceived = "";
 							m_nCommandResult = SERIAL_COMMAND_RESULT_SUCCESS;
 						}
 						break;
@@ -1356,10 +1356,14 @@ internal sealed class CPPApiObj : CPPSerial.IPPSerial
 						if (0 == m_nRetryCount)
 						{
 							m_nRetryCount++;
-							// This resend runs on the receive callback and blocks it for the whole
-							// wait period plus the 50 ms pause, while the outer SendString keeps
+							// This resend runs on the receive callback without waiting, so it blocks
+							// it only for the 50 ms pause, while the outer SendString keeps
 							// polling the same m_nCommandResult.
-							SendString(m_strCommand, true, m_bWaitingForResult, m_bExpectingAddlData, m_nWaitForMilliseconds);
+							bool bWaiting = m_bWaitingForResult;
+							int nWaitMilli = m_nWaitForMilliseconds;
+							SendString(m_strCommand, true, false, m_bExpectingAddlData, 0);
+							m_bWaitingForResult = bWaiting;
+							m_nWaitForMilliseconds = nWaitMilli;
 						}
 						else
 						{
