@@ -307,7 +307,7 @@ namespace TelveVan
 			int iResult;
 			if (str.IndexOf('.') < 0)
 			{
-				iResult = Convert.ToInt32(str);
+				iResult = Convert.ToInt32(str) * 100;
 			}
 			else if (str.IndexOf('.') == 0)
 			{
@@ -315,7 +315,7 @@ namespace TelveVan
 			}
 			else if (str.IndexOf('.') == (str.Length - 1))
 			{
-				iResult = Convert.ToInt32(str.Substring(0, str.Length - 1));
+				iResult = Convert.ToInt32(str.Substring(0, str.Length - 1)) * 100;
 			}
 			else
 			{
