@@ -149,6 +149,11 @@ namespace GARVIDEX.TSV.Administrator
             {
                 _productRowCount = 10;
             }
+            // A machine with fewer than two rows still gets one page.
+            if (_productRowCount < 2)
+            {
+                _productRowCount = 2;
+            }
             // Each page pairs two machine rows. Any other odd count drops its last row, since the
             // integer division rounds down.
             Array.Resize(ref _pages, _productRowCount / 2);
