@@ -11,7 +11,7 @@ namespace GARVIDEX.TSV.Administrator
 {
     /// <summary>
     /// Keypad form that adds or removes stock for one coil of one machine. It closes after ADD or
-    /// SUB whether or not the change went through.
+    /// SUB only when the change went through; otherwise it shows a message and stays open.
     /// </summary>
     public class StockInputForm : System.Windows.Forms.Form
     {
@@ -142,10 +142,11 @@ namespace GARVIDEX.TSV.Administrator
             catch (Exception err)
             {
                 log.Info("Caught Exception in btAdd_Click(): " + err.Message);
+                MessageBox.Show(this, "Stock was not added: " + err.Message, "ADD", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
             }
 
-			// Runs on success and on failure alike, so staff see no error. A failed entry shows
-			// only as an Info line in the log.
+			// Runs only on success; a failed entry shows a message above and the form stays open.
 			this.Close();
         }
 
@@ -167,6 +168,8 @@ namespace GARVIDEX.TSV.Administrator
             catch (Exception err)
             {
                 log.Info("Caught Exception in lblZero_Click(): " + err.Message);
+                MessageBox.Show(this, "Stock was not removed: " + err.Message, "SUB", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
             }
 
 			this.Close();
