@@ -179,10 +179,19 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                 }
             }
 
-            // ResetMDB is outside the try blocks, so an Init or Enable failure here escapes Start
-            // and is only caught by the constructor.
+            // An Init or Enable failure here is logged and leaves MdbReady false; the next
+            // credit-card enable retries ResetMDB.
             if (CashlessDevice != null)
-                ResetMDB();
+            {
+                try
+                {
+                    ResetMDB();
+                }
+                catch (Exception ex)
+                {
+                    _log.Error("Failed to reset MDB " + ex.Message, ex);
+                }
+            }
 
             // The timer is created unarmed; it fires only after StartMultiVendTimer.
             _startVendTimer = new Timer(startVendTimer_Elapsed);
