@@ -94,13 +94,14 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
             // twice per tick.
             _productDoorCycleTimer.Elapsed += productDoorCycleTimer_Elapsed;
 
+            // The device handle is opened whenever any relay is configured.
+            if (_aduRelayDoorLock != "" || _aduRelayProductDoorClose != "" || _aduRelayProductDoorOpen != "")
+                _hAdu8Pin = OpenAduDeviceByProductId(200, 500);
+
             if (_aduRelayDoorLock != "")
             {
                 _log.Info("Lock Door");
 
-                // The device handle is opened only when a main door lock relay is configured;
-                // otherwise later relay writes use a zero handle.
-                _hAdu8Pin = OpenAduDeviceByProductId(200, 500);
                 // "sk" engages a relay and "rk" releases it; the count of 3 bytes sends only the
                 // first 3 characters, so a relay setting longer than one character is cut off.
                 WriteAduDevice(_hAdu8Pin, "sk" + _aduRelayDoorLock, 3, out UiWritten1, 500);
