@@ -108,6 +108,7 @@ namespace TSV.Tests
             scanner.Scan("nobody-" + name);
             Assert.True(Devices.Until(() => _seen.Count == 2), "no answer to the scan");
             Assert.False(_identity.IsLoggedIn);
+            Assert.True(_identity.IsAnonymousUser());
             scanner.Scan(name);
             Assert.True(Devices.Until(() => _seen.Count == 3), "no answer to the scan");
             Assert.True(_identity.IsLoggedIn);

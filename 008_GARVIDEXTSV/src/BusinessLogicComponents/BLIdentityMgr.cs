@@ -279,6 +279,7 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                     // ShopperName. SetState only clears it if the prior state was logged in.
                     SetState(IdentityState.Anonymous);
                     // Throw away the unknown barcode.
+                    ClearLoginCredential();
                     break;
                 case ValidationType.VALID:
                     // The state is set before LoggedInShopper is assigned. For a moment the
