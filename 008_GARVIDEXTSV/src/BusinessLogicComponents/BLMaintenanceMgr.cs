@@ -174,17 +174,24 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
 
         private static void CleanCb(Object o)
         {
+            BLMaintenanceMgr me = o as BLMaintenanceMgr;
             try
             {
-                BLMaintenanceMgr me = o as BLMaintenanceMgr;
                 me.Clean();
             }
             catch (Exception err)
             {
                 Log.Error("Exception during cleaning cycle " + err.Message, err);
-                // The exception is rethrown on a thread-pool thread after logging. No next run is
-                // scheduled on this path.
-                throw;
+                // The exception is not rethrown on the thread-pool thread; the next regular run
+                // is scheduled instead.
+                try
+                {
+                    me.ScheduleNextClean(me.NextCleaningTime());
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("Scheduling next cleaning cycle failed " + ex.Message, ex);
+                }
             }
         }
 
@@ -210,22 +217,28 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                 // only after every machine has been tried.
                 OnServiceStatusEvent(ServiceStatusMode.OUT_OF_SERVICE, ServiceStatusReason.CLEANING);
             
-                // iterate through all machine id's defined for this VMC
-                foreach (var machine in vmc.MachineIds())
+                try
                 {
-                    Log.Debug("Clean machine id #" + machine);
-                    // A failure on one machine is logged and the loop continues, so the remaining
-                    // machines are still cleaned and service is restored.
-                    try
+                    // iterate through all machine id's defined for this VMC
+                    foreach (var machine in vmc.MachineIds())
                     {
-                        _container.VendManager.Vmc.Clean(machine);
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.Error(String.Format("Cleaning Machine ID #{0} failed. ", machine) + ex.Message, ex);
+                        Log.Debug("Clean machine id #" + machine);
+                        // A failure on one machine is logged and the loop continues, so the remaining
+                        // machines are still cleaned and service is restored.
+                        try
+                        {
+                            _container.VendManager.Vmc.Clean(machine);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Error(String.Format("Cleaning Machine ID #{0} failed. ", machine) + ex.Message, ex);
+                        }
                     }
                 }
-                OnServiceStatusEvent(ServiceStatusMode.IN_SERVICE, ServiceStatusReason.OPERATIONAL);
+                finally
+                {
+                    OnServiceStatusEvent(ServiceStatusMode.IN_SERVICE, ServiceStatusReason.OPERATIONAL);
+                }
                 // finally schedule the next cleaning cycle
                 ScheduleNextClean(NextCleaningTime());
                 return;
