@@ -94,7 +94,9 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                 .FirstOrDefault(el => el.Attribute("name").Value.Equals("vend"));
 
             // retrieve element <fileName auditId=?>
-            foreach (XElement el in e.Descendants("files").FirstOrDefault().Descendants("fileName"))
+            foreach (XElement el in e == null
+                         ? Enumerable.Empty<XElement>()
+                         : e.Descendants("files").Take(1).Descendants("fileName"))
             {
                 // The auditId attribute is optional; a missing one leaves AuditId null rather than
                 // throwing.
