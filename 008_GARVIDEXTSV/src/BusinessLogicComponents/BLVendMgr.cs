@@ -1145,9 +1145,9 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
             break;
         }
 
-        // Post-vend processing runs once, after the last item. It may run twice if a must-vend
-        // failure was also the last item.
-        if (_parent.ShoppingCart.GetNextItemToVend(out isLastItemForMachine) < 0)
+        // Post-vend processing runs once, after the last item, unless a must-vend failure has
+        // already run it.
+        if (!_failVendRemainder && _parent.ShoppingCart.GetNextItemToVend(out isLastItemForMachine) < 0)
         {
           Vending = false;
           DoPostVendProcessing();
