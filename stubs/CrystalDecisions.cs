@@ -1,6 +1,7 @@
 // Stand-in for CrystalDecisions.CrystalReports.Engine.ReportDocument, the outside report
 // renderer and printer that the kiosk's CrystalReceipt uses; written from that caller. It renders
 // and prints nothing; Printed keeps the data of the last report sent to the printer.
+using System;
 using System.Data;
 
 namespace CrystalDecisions.CrystalReports.Engine
@@ -10,7 +11,7 @@ namespace CrystalDecisions.CrystalReports.Engine
         public string PrinterName { get; set; }
     }
 
-    public class ReportDocument
+    public class ReportDocument : IDisposable
     {
         public PrintOptions PrintOptions { get; } = new PrintOptions();
 
@@ -30,6 +31,14 @@ namespace CrystalDecisions.CrystalReports.Engine
         public void PrintToPrinter(int nCopies, bool collated, int startPageN, int endPageN)
         {
             Printed = _data;
+        }
+
+        public void Close()
+        {
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

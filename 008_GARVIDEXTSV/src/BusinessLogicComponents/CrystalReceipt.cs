@@ -96,12 +96,15 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
                     _log.Error("Exception while generating printer enable event", ecep);
                 }
 
-                CrystalDecisions.CrystalReports.Engine.ReportDocument report = new CrystalDecisions.CrystalReports.Engine.ReportDocument();
-                report.Load(receiptTemplate);
-                report.SetDataSource(receipt);
-                report.PrintOptions.PrinterName = DatabaseComponents.MachineSettingsMgr.ReceiptPrinterName;
-                // Prints one collated copy.
-                report.PrintToPrinter(1, true, 0, 0);
+                using (CrystalDecisions.CrystalReports.Engine.ReportDocument report = new CrystalDecisions.CrystalReports.Engine.ReportDocument())
+                {
+                    report.Load(receiptTemplate);
+                    report.SetDataSource(receipt);
+                    report.PrintOptions.PrinterName = DatabaseComponents.MachineSettingsMgr.ReceiptPrinterName;
+                    // Prints one collated copy.
+                    report.PrintToPrinter(1, true, 0, 0);
+                    report.Close();
+                }
 
                 // This always blocks the calling thread for the full 4 seconds. The disable event
                 // is raised only after that.
