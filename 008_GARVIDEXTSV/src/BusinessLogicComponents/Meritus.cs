@@ -136,9 +136,9 @@ namespace GARVIDEX.TSV.BusinessLogicComponents {
       // Starts as UNKNOWN_ERROR so any path that never reads a ResponseMessage reports failure.
       ret.Result = ProcessCreditCardResultEnums.UNKNOWN_ERROR;
       string cardNumber = ccDetails.CardNumber;
-      // The amount is sent as decimal.ToString() with the current culture, e.g. 12.50m gives
-      // "12.50" under a culture that uses a dot.
-      String transactionAmount = totalPrice.ToString();
+      // The amount is sent as decimal.ToString() with the invariant culture, e.g. 12.50m gives
+      // "12.50" whatever the kiosk's culture.
+      String transactionAmount = totalPrice.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
       string baseUrl = "https://webservice.paymentxp.com/wh/WebHost.aspx?" +
         "TransactionType=" + "CreditCardAuthorization" + "&";
