@@ -226,9 +226,8 @@ public TSVMgr()
                   IdentityMgr =
                       new BLIdentityMgr(this, shopperProvider, shopperProvider);
                   break;
-              // With an unknown provider IdentityMgr stays null, so the AddIdentityDevice callback
-              // below throws if any identity device is configured, and the outer catch skips the
-              // webcam, playlist and vend activation.
+              // With an unknown provider IdentityMgr stays null, so configured identity devices
+              // are not added and construction carries on.
               default:
                   _log.Error("Unknown identity store provider " + MachineSettingsMgr.IdentityProvider);
                   break;
@@ -236,7 +235,10 @@ public TSVMgr()
 
           MachineSettingsMgr.GetIdentityDevices(
               (identityService, identityDeviceClass) =>
-                  IdentityMgr.AddIdentityDevice(identityService, identityDeviceClass));
+              {
+                  if (IdentityMgr != null)
+                      IdentityMgr.AddIdentityDevice(identityService, identityDeviceClass);
+              });
 
     // Convert.ToBoolean on an empty setting throws FormatException, so both flags must be set to
     // "true" or "false" in the custom settings for the camera code to run.
