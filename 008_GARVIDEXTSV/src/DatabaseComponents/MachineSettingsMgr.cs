@@ -446,7 +446,7 @@ namespace GARVIDEX.TSV.DatabaseComponents
                 {
                     var tokens = v.Split(',');
                     CartGroupItemMax.Clear();
-                    foreach (var pair in tokens.Select(pair => pair.Split(new [] { '=' }, 2)))
+                    foreach (var pair in tokens.Select(pair => pair.Split(new [] { '=' }, 2)).Where(pair => pair.Length == 2))
                         CartGroupItemMax[pair[0]] = int.Parse(pair[1]);
                 } },
             { "CCMerchantID",                    v => { CcMerchantId = v; } },
@@ -460,7 +460,7 @@ namespace GARVIDEX.TSV.DatabaseComponents
             { "CCProcessorTimeout",              v => { CcProcessorTimeout = Convert.ToInt32(v); } },
             { "ChillCycleMinutes",               v =>
                 {
-                    var minuteStrings = v.Split(',');
+                    var minuteStrings = v.Split(new [] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     ChillCycleMinutes = minuteStrings.Select(i => Convert.ToInt32(i)).ToArray();
                 } },
             { "ChillDutyCycle",                  v => { ChillDutyCycle = v.Split(',').Select(Convert.ToSingle).ToArray(); } },
@@ -524,7 +524,7 @@ namespace GARVIDEX.TSV.DatabaseComponents
             { "FullestCoilFirst",                v => { FullestCoilFirst = Convert.ToBoolean(v); } },
             { "FailTestVMCVends",                v =>
                 {
-                    var vendStrings = v.Split(',');
+                    var vendStrings = v.Split(new [] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     FailTestVMCVends = vendStrings.Select(i => Convert.ToInt32(i)).ToArray();
                 } },
 
@@ -778,7 +778,14 @@ namespace GARVIDEX.TSV.DatabaseComponents
                     var key = row["key"].ToString();
                     var value = row["value"].ToString();
 
-                    Set(key, value);
+                    try
+                    {
+                        Set(key, value);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error("Caught Exception loading machine setting " + key + " [" + ex.Message + "]", ex);
+                    }
                 }
             }
             catch (Exception ex)
