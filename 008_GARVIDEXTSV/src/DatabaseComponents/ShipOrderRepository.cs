@@ -52,8 +52,8 @@ namespace GARVIDEX.TSV.DatabaseComponents {
     }
 
     /// <summary>
-    /// Returns the first matching row only, or null when nothing matches. A NULL in any read column
-    /// throws from the Get* calls.
+    /// Returns the first matching row only, or null when nothing matches. A NULL in address2 or
+    /// shippingAmount reads as null; a NULL in any other read column throws from the Get* calls.
     /// </summary>
     private ShipOrder QueryReadOne(string query, Action<MySqlParameterCollection> setParams) {
       ShipOrder shipOrder = null;
@@ -63,14 +63,14 @@ namespace GARVIDEX.TSV.DatabaseComponents {
             ShipOrderId = row.GetInt32("shipOrderID"),
             Name = row.GetString("name"),
             Address1 = row.GetString("address1"),
-            Address2 = row.GetString("address2"),
+            Address2 = row.IsDBNull(row.GetOrdinal("address2")) ? null : row.GetString("address2"),
             City = row.GetString("city"),
             State = row.GetString("state"),
             Zip = row.GetString("zip"),
             Email = row.GetString("email"),
             Phone = row.GetString("phone"),
             ShipMethod = row.GetString("shipMethod"),
-            ShipAmount = row.GetDecimal("shippingAmount"),
+            ShipAmount = row.IsDBNull(row.GetOrdinal("shippingAmount")) ? (decimal?)null : row.GetDecimal("shippingAmount"),
             ShipToken = row.GetString("shipToken"),
             IsCancelled = row.GetBoolean("isCancelled")
           };
