@@ -63,13 +63,15 @@ namespace TSV.Tests
         public void CreatedShopperLogsInWithItsPasswordOnly()
         {
             var name = CreateShopper("pw1");
-            _identity.Login(name, "wrong");
+            // A second account under a name in use is refused, and its password opens nothing.
+            _identity.Crud.CreateWithSecret(new Shopper(0) { ShopperName = name, FirstName = "Cy", MiddleName = "", LastName = "Lee", EmailAddress = "cy@example.com" }, "pw2");
+            _identity.Login(name, "pw2");
             Assert.False(_identity.IsLoggedIn);
             _identity.Login(name, "pw1");
             Assert.True(_identity.IsLoggedIn);
             Assert.Equal("ann@example.com", _identity.GetLoggedInShopper().EmailAddress);
             _identity.Logout();
-            Assert.Equal(new[] { "CREATE True", "FailedAttempt " + name, "LoggedIn " + name, "LoggingOut " }, _seen);
+            Assert.Equal(new[] { "CREATE True", "CREATE False", "FailedAttempt " + name, "LoggedIn " + name, "LoggingOut " }, _seen);
         }
 
         [Fact]

@@ -81,6 +81,10 @@ namespace GARVIDEX.TSV.DatabaseComponents {
 			        p.AddWithValue("@IsDeleted", false);
 		        },
 				null, pp => { newId = (int) pp.LastInsertedId; });
+		    // Nothing is inserted while an active shopper has the name.
+		    if (newId <= 0) {
+		        throw new Exception("Shopper name " + o.ShopperName + " is already in use");
+		    }
 		    Shopper shopper = new Shopper(newId)
 		    {
 		        ShopperName = o.ShopperName,
