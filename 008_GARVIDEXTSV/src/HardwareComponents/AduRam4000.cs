@@ -28,6 +28,11 @@ namespace GARVIDEX.TSV.HardwareComponents
         private readonly Timer _inRetailPollTimer = new Timer();
 
         /// <summary>
+        /// Set to 1 while a poll is running, so a tick that arrives meanwhile is skipped.
+        /// </summary>
+        private int _pollInProgress = 0;
+
+        /// <summary>
         /// Starts true, so an off light on the first poll is reported as leaving power-save right
         /// away.
         /// </summary>
@@ -62,8 +67,8 @@ namespace GARVIDEX.TSV.HardwareComponents
             Initialize();
 
             _inRetailPollTimer.Enabled = false;
-            // The timer fires every 200 ms while enabled. Elapsed handlers can overlap if one poll
-            // outlasts the interval.
+            // The timer fires every 200 ms while enabled. A tick that arrives while a poll is still
+            // running is skipped.
             _inRetailPollTimer.Interval = 200;
             _inRetailPollTimer.Elapsed += inRetailPollTimer_Elapsed;
 
@@ -328,6 +333,9 @@ namespace GARVIDEX.TSV.HardwareComponents
         /// <param name="e"></param>
         void inRetailPollTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            if (System.Threading.Interlocked.CompareExchange(ref _pollInProgress, 1, 0) != 0)
+                return;
+
             // reget state of in retail...
             try
             {
@@ -462,6 +470,10 @@ namespace GARVIDEX.TSV.HardwareComponents
                 // Any device or parse failure skips the rest of this tick, including the door
                 // check, and the next tick tries again.
                 log.Error("Failed " + ex.Message, ex);
+            }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref _pollInProgress, 0);
             }
         }
     }
