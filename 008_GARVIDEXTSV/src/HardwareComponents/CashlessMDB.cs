@@ -189,14 +189,13 @@ namespace GARVIDEX.TSV.HardwareComponents
             {
                 if (e.Response != null)
                 {
-                    ushort price;
+                    uint price;
                     var r = new CashlessEventArgs(e.Command, e.Response.Value);
                     switch ((Response)e.Response.Value)
                     {
                         case Response.BeginSession:
-                            // Only 16-bit prices are handled here. At feature level 3 or above,
-                            // BeginSession throws NotSupportedException inside the link callback,
-                            // so no event is raised for it.
+                            // Prices are 16-bit below feature level 3 and 32-bit at level 3 or
+                            // above.
                             var priceBits = PriceBits();
                             switch (priceBits)
                             {
@@ -206,6 +205,11 @@ namespace GARVIDEX.TSV.HardwareComponents
                                     price = e.Data.Length >= 2
                                         ? Helpers.Get16BE(e.Data, 0)
                                         : (ushort) ToFixed(20.00M);
+                                    break;
+                                case 32:
+                                    price = e.Data.Length >= 4
+                                        ? Helpers.Get32BE(e.Data, 0)
+                                        : ToFixed(20.00M);
                                     break;
                                 default:
                                     throw new NotSupportedException();
