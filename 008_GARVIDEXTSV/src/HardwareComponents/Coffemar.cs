@@ -480,7 +480,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             char reqType = (justCheck ? REQ_CHECK_AVAILABLE : REQ_DISPENSE);
             // When a VendCoil property is set, it replaces the requested location. The request
             // fields are product, cup flag (1 or 0) and sugar level.
-            string result = Transaction(FormatRequest(reqType, new[] {_vendCoil ?? Convert.ToInt32(location), (_dispenseCup ? 1 : 0), _sugarLevel}), DEFAULT_TIMEOUT);
+            string result = Transaction(FormatRequest(reqType, new[] {_vendCoil ?? Convert.ToInt32(location), (_dispenseCup ? 1 : 0), _sugarLevel}), 1, DEFAULT_TIMEOUT);
             string opPayload = result.Substring(3, result.Length-3);
             int[] resultCodes = opPayload.Split(new[] {SEPARATOR}).Select(int.Parse).ToArray();
             switch ((CheckDispenseCodes)resultCodes[0])
@@ -503,9 +503,9 @@ namespace GARVIDEX.TSV.HardwareComponents
                 case CheckDispenseCodes.FAIL_OR_REFUSE:
                     var ecs = HandleErrors(justCheck, (CheckDispenseCodes) resultCodes[0], out errorMsg);
                     _log.Error(errorMsg);
-                    // A refusal throws only for a real dispense with at least one fatal code. A
-                    // check returns normally, so CanVendProduct reports true.
-                    if (!OnlyNonFatalCodes(ecs) && !justCheck)
+                    // A refusal throws for a dispense or a check with at least one fatal code,
+                    // so CanVendProduct reports false.
+                    if (!OnlyNonFatalCodes(ecs))
                         throw new Exception(errorMsg);
                     break;
                 default:
