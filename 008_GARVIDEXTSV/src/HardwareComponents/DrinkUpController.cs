@@ -26,7 +26,7 @@ namespace GARVIDEX.TSV.HardwareComponents
         protected readonly IAVTLog Log = GARVIDEXLogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         private sioStates _ioState = sioStates.SioIdle;
-        private readonly byte[] _rxbuf = new byte[256];
+        private readonly byte[] _rxbuf = new byte[257];
         private readonly byte[] _cmdPoll = { 0x04, 0xFD, 0xFF, 0x40 };          // Poll current status; includes both parts of the SETUP STATUS message according to the protocol
         private readonly byte[] _cmdKeyn1 = { 0x05, 0xFD, 0xFF, 0x44, 0x00 };   // Key N pressed
         private readonly byte[] _cmdKeyn2 = { 0x05, 0xFD, 0xFF, 0x44, 0x01 };   // Key N pressed
@@ -214,7 +214,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                         case sioStates.SioWaitSize:
                             _rxbuf[1] = readByte;
                             _rxidx = 2;
-                            _ioState = sioStates.SioWaitData;
+                            _ioState = readByte > 1 ? sioStates.SioWaitData : sioStates.SioWaitCheck;
                             break;
 
                         // Read all of response packet
@@ -222,14 +222,14 @@ namespace GARVIDEX.TSV.HardwareComponents
                             // Each byte after the length byte is stored in order. A length byte L
                             // means data fills _rxbuf[2]..[L], and the checksum byte follows.
                             // Example: L = 10 puts data in slots 2..10 and the checksum in slot
-                            // 11. The buffer is 256 bytes, so the checksum index L+1 stays within
+                            // 11. The buffer is 257 bytes, so the checksum index L+1 stays within
                             // range for any length byte.
                             _rxbuf[_rxidx] = readByte;
                             _rxidx++;
                             // The switch happens once the byte at index L has been stored, so the
                             // next byte read is treated as the checksum. With a length byte of 0
-                            // or 1 this test never matches, and every later byte is written to the
-                            // next index.
+                            // or 1 this state is skipped, and the byte after the length is taken
+                            // as the checksum.
                             if (_rxidx == _rxbuf[1] + 1)            // Test for last data byte of packet, not including checksum
                                 _ioState = sioStates.SioWaitCheck;
                             break;
@@ -335,12 +335,12 @@ namespace GARVIDEX.TSV.HardwareComponents
                         break;
                     }
                    
-                    // After a timeout, rv stays true from the successful write, so callers treat a
-                    // command with no reply as success. For a poll, that means the old _rxbuf
-                    // contents are decoded again.
+                    // After a timeout, rv is set false, so callers treat a command with no
+                    // reply as a failure and the old _rxbuf contents are not decoded again.
                     if (_respTimeout)                           // Else message timeout
                     {
                         Log.Error("DrinkUp: SendCommand Response timeout");
+                        rv = false;
                         break;
                     }
                 }
