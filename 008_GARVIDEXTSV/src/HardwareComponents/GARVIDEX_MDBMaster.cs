@@ -200,10 +200,10 @@ namespace GARVIDEX.TSV.HardwareComponents
           break;
         case SerialPinChange.CtsChanged:
           Log.Debug("CTS Changed");
-          // The queued frame is written only on this pin change. _bMessageInQueue is never
-          // cleared, so every later CTS change sends the last frame again.
+          // The queued frame is written only on this pin change, and only once.
           if (_bMessageInQueue)
           {
+            _bMessageInQueue = false;
             Log.Info("Send Data");
             System.Threading.Thread.Sleep(150);
             _controlPort.Write(_mdbMessage, 0, _mdbMessage.Length);
@@ -239,9 +239,18 @@ namespace GARVIDEX.TSV.HardwareComponents
         if (s != " " && s.Length > 0)
         {
           System.Array.Resize(ref cashlessMessage, i + 1);
-          cashlessMessage[i++] = HexToByte(s);
+          try
+          {
+            cashlessMessage[i++] = HexToByte(s);
+          }
+          catch (System.FormatException)
+          {
+            Log.Error("Message hex is not valid:" + s);
+            return;
+          }
         }
       }
+      if (i == 0) return;
       ProcessMdbMessage(cashlessMessage);
     }
 
