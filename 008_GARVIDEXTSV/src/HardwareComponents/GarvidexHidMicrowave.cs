@@ -419,8 +419,8 @@ namespace GARVIDEX.TSV.HardwareComponents
 
     /// <summary>
     /// Refuses to start unless both doors read Shut. cookTime is cast to byte, so only 0..255
-    /// seconds carry over; 300 becomes 44. A failure to send the cook command is logged, not
-    /// thrown, and WaitCook then decides the outcome.
+    /// seconds carry over; 300 becomes 44. A failure to send the cook command is logged and
+    /// rethrown.
     /// </summary>
     public void StartCook(int cookTime)
     {
@@ -439,6 +439,7 @@ namespace GARVIDEX.TSV.HardwareComponents
       catch (Exception e)
       {
         _log.Error("Failed to start the microwave", e);
+        throw;
       }
     }
 
