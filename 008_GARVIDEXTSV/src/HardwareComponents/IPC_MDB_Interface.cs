@@ -152,6 +152,7 @@ namespace GARVIDEX.TSV.HardwareComponents
         readonly System.Timers.Timer                _pollTimer;
         readonly Int32                              _ipcHandle;
         bool                                        _bCoinMechSetupComplete;
+        bool                                        _bCoinMechHasDollars;//set when the coin mech setup response names a dollar channel
         bool                                        _bBillAcceptorSetupComplete;
         bool                                        _bGotAck;
 
@@ -309,7 +310,7 @@ namespace GARVIDEX.TSV.HardwareComponents
 
         /// <summary>
         /// amount is in cents, as the division by 100.0 in the log line shows. Coins are chosen
-        /// greedily: quarters first, then dimes, then nickels. Example: 65 with one quarter in the
+        /// greedily: dollars first, then quarters, then dimes, then nickels. Example: 65 with one quarter in the
         /// tube gives 2 quarters capped to 1, balance 40, 4 dimes, balance 0.
         /// </summary>
         public void Payout(int amount)
@@ -333,13 +334,21 @@ namespace GARVIDEX.TSV.HardwareComponents
             // happens on this path.
             if (totalValue >= amount)
             {
-                int numQuarters = amount / 25;
+                // Without a dollar channel the index stays 0, another coin's channel, so no
+                // dollars are paid.
+                int numDollars = _bCoinMechHasDollars ? amount / 100 : 0;
+                if (numDollars > _coinMechChannelCount[_coinMechDollarsChannel])
+                {
+                    numDollars = _coinMechChannelCount[_coinMechDollarsChannel];
+                }
+                Log.Info("numDollars: " + numDollars);
+                int numQuarters = (amount - numDollars * 100) / 25;
                 if (numQuarters > _coinMechChannelCount[_coinMechQuartersChannel])
                 {
                     numQuarters = _coinMechChannelCount[_coinMechQuartersChannel];
                 }
                 Log.Info("numQuarters: " + numQuarters);
-                int balance = amount - numQuarters * 25;
+                int balance = amount - numDollars * 100 - numQuarters * 25;
                 Log.Info("balance: " + balance);
 
                 if (balance > 0)
@@ -354,11 +363,15 @@ namespace GARVIDEX.TSV.HardwareComponents
                     Log.Info("balance: " + balance);
                 }
 
-                // Unlike quarters and dimes, the nickel count is not capped by the tube count
+                // As with quarters and dimes, the nickel count is capped by the tube count
                 // here.
                 if (balance > 0)
                 {
                     numNickles = balance / 5;
+                    if (numNickles > _coinMechChannelCount[_coinMechNickelChannel])
+                    {
+                        numNickles = _coinMechChannelCount[_coinMechNickelChannel];
+                    }
                     Log.Info("numNickles: " + numNickles);
                     balance -= numNickles * 5;
                     Log.Info("balance: " + balance);
@@ -371,6 +384,10 @@ namespace GARVIDEX.TSV.HardwareComponents
                     Log.Error("Error: Balance remaining:" + balance);
                 }
 
+                for (int i = 0; i < numDollars; i++)
+                {
+                    DispenseCoin(_coinMechDollarsChannel);
+                }
                 for (int i = 0; i < numQuarters; i++)
                 {
                     DispenseCoin(_coinMechQuartersChannel);
@@ -803,6 +820,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                                                 break;
                                             case 100:
                                                 _coinMechDollarsChannel = i;
+                                                _bCoinMechHasDollars = true;
                                                 Log.Info("Dollars are in channel: " + i);
                                                 break;
                                             default:
@@ -837,9 +855,8 @@ namespace GARVIDEX.TSV.HardwareComponents
         /// <summary>
         /// Byte 4 is the controller's running event number, and event bytes start at index 5. Only
         /// the events added since _lastCoinMechEventNo are read, from the highest index down to 5.
-        /// Example: last 3, now 5 gives i = 6 then 5. The difference is taken as int, so after the
-        /// byte wraps (last 250, now 2) it is negative and the loop reads nothing, though the new
-        /// number is still stored.
+        /// Example: last 3, now 5 gives i = 6 then 5. The difference is taken modulo 256, so after
+        /// the byte wraps (last 250, now 2) it is 8 and the new events are still read.
         /// </summary>
         void ProcessCoinPollResponse(byte[] message)
         {
@@ -849,7 +866,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                 if (eventNo != _lastCoinMechEventNo)
                 {
                     DumpIpcMessage("Coin Mech Poll", message);
-                    for (int i = (eventNo - _lastCoinMechEventNo) + 4; i >= 5; i--)
+                    for (int i = (byte)(eventNo - _lastCoinMechEventNo) + 4; i >= 5; i--)
                     {
                         switch (message[i])
                         {
@@ -893,10 +910,11 @@ namespace GARVIDEX.TSV.HardwareComponents
                                 var denom =
                                     (_coinMechChannels[message[i] - IPC_CMD_COIN_MECH_POLL] * _coinMechScale / (Math.Pow(10, _coinMechNumDecimalPlaces))) * 100;
                                 Log.Info("CM:Credit received on channel: " + (message[i] - IPC_CMD_COIN_MECH_POLL) + " for: " + denom);
-                                // Every coin credit event adds to the balance whatever its routing
-                                // byte says, including the reject routing.
-                                _creditBalance += (int)denom;
-                                if (_cashInserted != null)
+                                // A coin credit event adds to the balance unless its routing
+                                // byte says the coin was routed to reject.
+                                if (message[i - 1] != IPC_COIN_MECH_COIN_ROUTED_REJECT)
+                                    _creditBalance += (int)denom;
+                                if (_cashInserted != null && message[i - 1] != IPC_COIN_MECH_COIN_ROUTED_REJECT)
                                 {
                                     var args = new GARVIDEX.TSV.HardwareInterfaces.CreditBalanceChangedEventArgs(_creditBalance, (int)denom, false);
                                     var handler = new CashInsertedDelegate(HandleCashInserted);
@@ -999,7 +1017,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             {
                 DumpIpcMessage("Bill Acceptor Poll", message);
 
-                for (int i = (eventNo - _lastBillAcceptorEventNo) + 4; i >= 5; i--)
+                for (int i = (byte)(eventNo - _lastBillAcceptorEventNo) + 4; i >= 5; i--)
                 {
                     switch (message[i])
                     {
