@@ -641,9 +641,10 @@ namespace GARVIDEX.TSV.HardwareComponents
                 catch (TimeoutException ex)
                 {
                     Log.Error("TIMED OUT waiting for channel response. Using cached value. " + ex.Message, ex);
-                    // Looks up only channels seeded at construction; any other channel throws
-                    // here.
-                    return _lastChannelInfo[HashMidChannel(machineId, channel)];
+                    // Looks up only channels seeded at construction or read before; any other
+                    // channel throws here.
+                    lock (_lastChannelInfo)
+                        return _lastChannelInfo[HashMidChannel(machineId, channel)];
                 }
                 catch (Exception ex)
                 {
@@ -651,6 +652,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                     if (retry+1 >= CHANNEL_INFO_RETRIES)
                         throw;
                     // else retry.
+                    continue;
                 }
                 // Leaves after the first attempt that did not throw.
                 break;      // normal loop exit
@@ -667,6 +669,8 @@ namespace GARVIDEX.TSV.HardwareComponents
                 Jammed = ZeroOne2Bool(results[4]),
                 TrayPhotocellOK = results[5].Equals("00"),
             };
+            lock (_lastChannelInfo)
+                _lastChannelInfo[HashMidChannel(machineId, channel)] = ret;
             Log.DebugFormat("Detected: {0} Empty: {1} TrayPhotocellOK: {2}",
                             ret.Detected, ret.Empty, ret.TrayPhotocellOK);
             return ret;
