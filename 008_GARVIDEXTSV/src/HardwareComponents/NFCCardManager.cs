@@ -116,10 +116,13 @@ namespace GARVIDEX.TSV.HardwareComponents
 
             for (int i = 0; readers[i] != 0; i++)
             {
+                string name = "";
                 for (; readers[i] != 0; i++)
-                    reader_name += (char)readers[i];
+                    name += (char)readers[i];
 
-                log.Info("Found Reader:" + reader_name);
+                log.Info("Found Reader:" + name);
+                if (reader_name == "")
+                    reader_name = name;
             }
             pollTimer.Enabled = true;
         }
@@ -338,7 +341,7 @@ namespace GARVIDEX.TSV.HardwareComponents
 
         public int SendAPDU()
         {
-            pioSendRequest.dwProtocol = Aprotocol; // SCARD_PROTOCOL_T0 or SCARD_PROTOCOL_T1
+            pioSendRequest.dwProtocol = Protocol; // SCARD_PROTOCOL_T0 or SCARD_PROTOCOL_T1
             pioSendRequest.cbPciLength = 8; // Length of SCARD_IO_REQUEST structure
 
             string txStr = "";
