@@ -253,11 +253,12 @@ namespace GARVIDEX.TSV.HardwareComponents
             // Wait for scan to stop
             Thread.Sleep(50);
 
-            // Data arriving while disabled is left in the port buffer, so the next enabled read
-            // will start with it.
+            // Data arriving while disabled is discarded, so the next enabled read starts with new
+            // scan data.
             if (!_scanningEnabled)
             {
                 Log.Info("Received serial data event when scanning was disabled");
+                Flush();
                 return;
             }
 
@@ -434,8 +435,14 @@ namespace GARVIDEX.TSV.HardwareComponents
         ~OpticonNLV3101()
         {
             // The finalizer calls the same Dispose, which logs and may write Disable commands to
-            // the port.
-            Dispose();
+            // the port. Any exception is caught so it cannot escape the finalizer thread.
+            try
+            {
+                Dispose();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         public void Dispose()
