@@ -47,7 +47,7 @@ namespace GARVIDEX.TSV.HardwareComponents
 
                 string[] lines = File.ReadAllLines(_fileName);
                 // Sizes the map to the line count plus 11, e.g. 5 lines give 16 slots. A coil
-                // index at or past that length throws, and lines after it are not loaded.
+                // index at or past that length grows the map to hold it.
                 Array.Resize(ref Map, lines.GetLength(0) + 11);
 
                 foreach (string line in lines)
@@ -60,6 +60,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                     mapVar[1] = Byte.Parse(s[2]);
 
                     // A repeated index overwrites the entry from the earlier line.
+                    if (index >= Map.Length) Array.Resize(ref Map, index + 1);
                     Map[index] = mapVar;
                 }
             }
