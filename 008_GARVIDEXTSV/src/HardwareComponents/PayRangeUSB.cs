@@ -93,8 +93,8 @@ namespace GARVIDEX.TSV.HardwareComponents {
         private void StartDispatchQueue () {
             try {
                 // This single thread delivers CashlessEvent callbacks in queue order, away from
-                // the serial receive and timer threads. An exception from a handler is rethrown,
-                // which ends the loop.
+                // the serial receive and timer threads. An exception from a handler is logged,
+                // and the loop carries on.
                 _dispatchThread = new Thread (() => {
                     while (true) {
                         var e = _dispatchMessages.Dequeue ();
@@ -107,7 +107,6 @@ namespace GARVIDEX.TSV.HardwareComponents {
                             h (this, e);
                         } catch (Exception ex) {
                             _log.Error ("Failed to dispatch cashless event", ex);
-                            throw;
                         }
                     }
                 });
@@ -498,10 +497,10 @@ namespace GARVIDEX.TSV.HardwareComponents {
                         _log.ErrorFormat("Last retransmission of [{1}.${0:X2}] exhausted", request.Message[1], (MessageType) request.Message[2]);
 
                         var nextTime =  pendingQueue.Count == 0 ? Timeout.Infinite : 0;
+                        _requestRetryTimer.Change (nextTime, request.TimeoutMsec);
                         timeoutHandler = () => {
                             // The timer is rescheduled before the callback runs, so any request
                             // the callback queues is still sent.
-                            _requestRetryTimer.Change (nextTime, request.TimeoutMsec);
                             if (request.OnFinalTimeout != null) {
                                 request.OnFinalTimeout ();
                             }
@@ -559,7 +558,7 @@ namespace GARVIDEX.TSV.HardwareComponents {
             }
 
             // The checksum covers the escaped bytes from the ID up to the payload's end, leaving
-            // out SOM. This matches how the receiver accumulates.
+            // out SOM and the escape bytes. This matches how the receiver accumulates.
             next = FormatBE16Esc (Checksum (msg, 1, next), msg, next);
             msg[next++] = (byte)Frame.EOM;
             Array.Resize (ref msg, next);
@@ -573,7 +572,8 @@ namespace GARVIDEX.TSV.HardwareComponents {
         private ushort Checksum (byte[] buf, int ndx, int len) {
             ushort c = 0xFFFF;
             for (var p = ndx; p < len; p++)
-                c = AccumCRC (c, buf[p]);
+                if (buf[p] != (byte)Frame.ESC)
+                    c = AccumCRC (c, buf[p]);
 
             c ^= 0xFFFF;
             return c;
@@ -670,6 +670,7 @@ namespace GARVIDEX.TSV.HardwareComponents {
                         // Didn't get ACK, cancel the vend, return $
                         _cashlessBalance += price;
                         _vendLiability -= price;
+                        StateTransition (State.SessionIdle);
                         var pdArgs = new CashlessEventArgs (2, 6);
                         _dispatchMessages.Enqueue (pdArgs);
                     });
