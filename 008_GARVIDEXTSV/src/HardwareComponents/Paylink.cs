@@ -65,6 +65,8 @@ namespace GARVIDEX.TSV.HardwareComponents
         private int _currentValueIn;
         private int _creditBalance;
         private int _totalPayout;
+        private bool _deviceOpened;
+        private bool _enableRequested;
 
         private readonly System.Timers.Timer _pollTimer = new System.Timers.Timer();
 		public readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
@@ -175,6 +177,16 @@ namespace GARVIDEX.TSV.HardwareComponents
                 _pollTimer.Elapsed += pollTimer_Elapsed;
                 _pollTimer.Interval = 100; // ms
                 for (int i = 0; i < 8; i++) _switchStateOpen[i] = true; // initialize to open (not in use)
+
+                lock (_paylinkDriver)
+                {
+                    _deviceOpened = true;
+                    if (_enableRequested)
+                    {
+                        _paylinkDriver.EnableInterface();
+                        _pollTimer.Enabled = true;
+                    }
+                }
             }
             catch (Exception ex)
             {
@@ -186,17 +198,23 @@ namespace GARVIDEX.TSV.HardwareComponents
 		public void Enable () 
 		{		
 			Log.Info ("Enabling Paylink Interface");
-			lock (_paylinkDriver)
-				_paylinkDriver.EnableInterface();
-			_pollTimer.Enabled = true;
+			lock (_paylinkDriver) {
+				_enableRequested = true;
+				if (_deviceOpened) {
+					_paylinkDriver.EnableInterface();
+					_pollTimer.Enabled = true;
+				}
+			}
 		}
 		
 		public void Disable () 
 		{
 			Log.Info ("Disabling Paylink Interface");
 		    _pollTimer.Enabled = false;
-			lock (_paylinkDriver)
+			lock (_paylinkDriver) {
+				_enableRequested = false;
 				_paylinkDriver.DisableInterface();
+			}
 
             Thread.Sleep(200);
 			Log.Info ("Disabling Paylink Interface......");
