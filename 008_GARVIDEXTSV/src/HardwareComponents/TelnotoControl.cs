@@ -252,8 +252,8 @@ namespace GARVIDEX.TSV.HardwareComponents
         }
         public void ClearFaultMode()
         {
-            // CloseDoor returns straight away while the state is Fault, so this call only acts if
-            // the fault has already been cleared some other way.
+            // The state leaves Fault first, so CloseDoor drives the door closed.
+            Transition(DeliveryState.Idle);
             try
             {
                 CloseDoor();
