@@ -306,6 +306,7 @@ namespace GARVIDEX.TSV.HardwareComponents
 
 
         private readonly System.Timers.Timer _connectTimer = new System.Timers.Timer();
+        private DisplayCallBack _displayCallBack;
         public TenderRetailMgr()
         {
             try
@@ -400,9 +401,10 @@ namespace GARVIDEX.TSV.HardwareComponents
             _log.Info("InitializeTerminal()");
             try
             {
-                // The delegate is only held in this local; the native side may call it after this
-                // method returns, so it must not be relied on being kept alive by this code.
+                // The delegate is also held in a field because the native side may call it after
+                // this method returns.
                 DisplayCallBack cb = new DisplayCallBack(ShowCallResult);
+                _displayCallBack = cb;
 
                 CDCAResult res = new CDCAResult();
 
@@ -460,7 +462,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                 {
                     details.CardInserted = true;
 
-                    details.CardNumber = new string(res.CardNo);
+                    details.CardNumber = new string(res.CardNo).TrimEnd('\0');
                 
                     string cardExpDate = new string(res.ExpDate);
                     // The native ExpDate buffer holds the date with its two halves swapped
@@ -471,13 +473,13 @@ namespace GARVIDEX.TSV.HardwareComponents
                     string finalExpDate = cardExpDate.Substring(2, 2) + cardExpDate.Substring(0, 2);
                     details.CardExpirationDate = finalExpDate; 
                 
-                    details.CardName = new string(res.CardHolderName);
+                    details.CardName = new string(res.CardHolderName).TrimEnd('\0');
 
                     // CardType is a single ASCII digit character; casting to byte gives its code,
                     // so '1' is 49, which DecodeCardType maps.
                     details.CardType = DecodeCardType((byte)res.CardType);
                  
-                    details.Track2 = new string(res.Track2);
+                    details.Track2 = new string(res.Track2).TrimEnd('\0');
 
                 }
                 else
