@@ -16,8 +16,8 @@ namespace GARVIDEX.TSV.HardwareComponents
         public static readonly IAVTLog Log = GARVIDEXLogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
 
         /// <summary>
-        /// Created in the constructor. If creating the host or the inner control throws, this stays
-        /// null and every member below that reads it throws NullReferenceException.
+        /// Created in the constructor. If creating the host or the inner control throws, the
+        /// constructor logs the exception and rethrows it.
         /// </summary>
         private readonly WFUSBHIDInsert _insert;
         
@@ -163,6 +163,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             catch (Exception exception)
             {
                 Log.Error("Caught Error initializing USBInsert: " + exception.Message, exception);
+                throw;
             }
         }
 
