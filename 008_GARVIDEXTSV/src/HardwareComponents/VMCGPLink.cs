@@ -187,8 +187,8 @@ namespace GARVIDEX.TSV.HardwareComponents
 
 
         /// <summary>
-        /// The mode is sent in decimal but read back in hex, so they only agree below 10; for
-        /// example, mode 12 is read back as "C" (12) only if the controller echoes it in base 16.
+        /// The mode is sent and read back in hex, since the controller is in base 16; for
+        /// example, mode 12 is sent as "C" and read back as "C" (12).
         /// </summary>
         public void Mode(int modeId)
         {
@@ -196,7 +196,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             // correctly set. Retrying 3 times generally overcomes this problem...
             for (int i = 0; i < 3; i++)
             {
-                Process("mode " + modeId);
+                Process("mode " + modeId.ToString("X"));
                 byte resp = GetMode();
                 if (resp == modeId)
                 {
