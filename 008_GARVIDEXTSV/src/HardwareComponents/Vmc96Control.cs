@@ -64,16 +64,23 @@ namespace GARVIDEX.TSV.HardwareComponents
             // timer without racing a running callback.
             lock (_timer)
             {
-                // Once triggered, polling stops until RefreshDropTrigger clears the flag before
-                // the next vend.
-                if (_dropSensorTriggered)
+                // Once triggered, polling stops while the sensor reads unblocked; RefreshDropTrigger
+                // clears the flag before the next vend.
+                if (_dropSensorTriggered && !_blockedNow)
                     return;
 
                 if (!_pollDropSensor)
                     return;
                 lock (_guardDropSensor)
                 {
-                    PollDropSensor();
+                    try
+                    {
+                        PollDropSensor();
+                    }
+                    catch (TimeoutException e)
+                    {
+                        _log.Error("Drop sensor poll failed; retrying on next timer tick.", e);
+                    }
                 }
             }
         }
@@ -109,10 +116,10 @@ namespace GARVIDEX.TSV.HardwareComponents
             if (_dropSensorTriggered)
             {
                 _productDropped = true;
-                // The last status byte is treated as the sensor still being blocked;
-                // WaitForUnblockedDropSensor waits on this.
-                _blockedNow = lines[lines.Length-1] != 0;
             }
+            // The last status byte is treated as the sensor still being blocked;
+            // WaitForUnblockedDropSensor waits on this.
+            _blockedNow = lines.Length > 0 && lines[lines.Length-1] != 0;
         }
 
         public bool ClearMachineFaults(int machineId)
@@ -260,6 +267,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                 // The second poll after 50 ms can set the trigger again if the sensor is really
                 // blocked, keeping that state.
                 PollDropSensor();
+                _productDropped = false;
 
                 PollDropSensorEnabled(true);
             }
@@ -397,6 +405,7 @@ namespace GARVIDEX.TSV.HardwareComponents
 
             _pollDropSensor = false;
             _link.Dispose();
+            GC.SuppressFinalize(this);
         }
 
         public event VmsEventDelegate VmsEvent
