@@ -117,7 +117,11 @@ namespace GARVIDEX.TSV.HardwareComponents {
                 if (_dropSensorTriggered) return;
                 if (!_pollDropSensor) return;
                 lock (_guardDropSensor) {
-                    PollDropSensor();
+                    try {
+                        PollDropSensor();
+                    } catch (TimeoutException e) {
+                        _log.Error("BG task drop sensor poll failed", e);
+                    }
                 }
             }
         }
@@ -481,11 +485,14 @@ namespace GARVIDEX.TSV.HardwareComponents {
             _log.Debug("WaitForDropSensorClear(" + dropSensorTimeout + " msec)");
 
             var timeout = DateTime.Now.AddMilliseconds(dropSensorTimeout);
-            // The flag is read without the sensor lock, so the wait depends on the background
-            // timer's polling to update it.
+            // The background poll skips while the flag is latched, so the sensor is polled here
+            // under its lock to update it.
             while (_dropSensorTriggered) {
                 if (DateTime.Now > timeout) throw new TimeoutException();
                 Thread.Sleep(DropSensorPollDelay);
+                lock (_guardDropSensor) {
+                    PollDropSensor();
+                }
             }
         }
 
@@ -600,6 +607,7 @@ namespace GARVIDEX.TSV.HardwareComponents {
         }
 
         public void Dispose() {
+            GC.SuppressFinalize(this);
             // Stops the timer under its lock so no tick is left running while the hardware is
             // reset below.
             lock (_timer) {
