@@ -287,6 +287,8 @@ namespace GARVIDEX.TSV.HardwareComponents
         {
             while (_serialPort.BytesToRead != 0)
             {
+                try
+                {
                 _log.Debug("Entering ReadLine in DataReceived handler");
                 // Reads up to the LF (10) and lowercases the line so the hex parsing only has to
                 // handle a-f; the CR before the LF stays in the line and is skipped as a non-hex
@@ -340,6 +342,11 @@ namespace GARVIDEX.TSV.HardwareComponents
                 _log.Debug("[ " + BitConverter.ToString(bytes) + "]");
 
                 ProcessMessage(bytes);
+                }
+                catch (Exception ex)
+                {
+                    _log.Error("Failed to read or decode received line " + ex.Message, ex);
+                }
             }
         }
 
@@ -386,9 +393,8 @@ namespace GARVIDEX.TSV.HardwareComponents
             byte? response = msg[ofs++];
 
             byte[] data = null;
-            // Data is copied only for frames longer than two bytes, so a two-byte reply to the
-            // pending request, code plus one byte, carries no data.
-            if (msg.Length > 2)
+            // Data is copied for any bytes that follow the response code.
+            if (msg.Length > ofs)
             {
                 int dataLen = msg.Length - ofs;
                 data = new byte[dataLen];
@@ -518,9 +524,11 @@ namespace GARVIDEX.TSV.HardwareComponents
                 if (!_waitResponse.WaitOne(timeoutMsec))
                 {
                     _response = null;
-                    // On timeout, _request and _waitingFor are left set, so a later frame can
-                    // still be matched to this stale request.
-                    throw new TimeoutException(string.Format("Never received response to ${0:X2}", _request.Command));
+                    // On timeout, _request and _waitingFor are cleared, so a later frame is not
+                    // matched to this stale request.
+                    _request = null;
+                    _waitingFor = null;
+                    throw new TimeoutException(string.Format("Never received response to ${0:X2}", command));
                 }
 
                 // NAK or something not expected is handled by the polled or autonomous 
