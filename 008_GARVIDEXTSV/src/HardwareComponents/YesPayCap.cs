@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -133,6 +134,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             {
                 try
                 {
+                    _receiptStream.ReadTimeout = (int)Math.Max(1, (stopTime - DateTime.Now).TotalMilliseconds);
                     bytesRead = _receiptStream.Read(_buffer, 0, _buffer.Length);
                 }
                 catch (Exception ex)
@@ -229,7 +231,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             // gives "12.35"; the request ends with the same "99=0" field used as the response
             // Terminator.
             var request = 
-                string.Format("1={0}\n2=0\n3={1:.##}\n99=0", _trxId, _totalAmount);
+                string.Format(CultureInfo.InvariantCulture, "1={0}\n2=0\n3={1:0.##}\n99=0", _trxId, _totalAmount);
             _log.Debug("Request:\n" + request);
             var buffer = Encoding.ASCII.GetBytes(request);
             _trxStream.Write(buffer, 0, buffer.Length);
