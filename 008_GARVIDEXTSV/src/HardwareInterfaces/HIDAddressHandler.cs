@@ -70,13 +70,22 @@ namespace GARVIDEX.TSV.HardwareInterfaces
 
 
         /// <summary>
-        /// The aux argument is not sent; only the sub-command goes out as MANAGE_ADDRESS's aux
-        /// byte.
+        /// The sub-command goes out as MANAGE_ADDRESS's aux byte, followed by the aux argument
+        /// when one is given.
         /// </summary>
         public void Manage(Subcommand scmd, byte? aux = null)
         {
             // Manage with subcommand
-            Cmd(GARVIDEX.TSV.BusinessLogicComponents.Command.MANAGE_ADDRESS, (byte) scmd);
+            if (aux == null)
+            {
+                Cmd(GARVIDEX.TSV.BusinessLogicComponents.Command.MANAGE_ADDRESS, (byte) scmd);
+                return;
+            }
+
+            SendData(new byte[] {0x00, (byte) GARVIDEX.TSV.BusinessLogicComponents.Command.MANAGE_ADDRESS, (byte) scmd, aux.Value});
+            byte[] resp = ReadData();
+            if (resp == null || resp[1] != (byte) GARVIDEX.TSV.BusinessLogicComponents.Command.MANAGE_ADDRESS)
+                throw new Exception("MANAGE_ADDRESS got an unexpected reply.");
         }
 
 
