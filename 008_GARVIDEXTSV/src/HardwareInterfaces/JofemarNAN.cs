@@ -89,6 +89,7 @@ namespace GARVIDEX.TSV.HardwareInterfaces
         //if we have E.g. a poll message my message could be 6,1,53,22 and then the rest of the mesage could take 1 or 2 seconds to
         //appear. We must not continue without a full message.
         var recCount = 0;
+        count = 0;
         do
         {
           // Stops the 1024-byte buffer from overrunning when no ETX arrives. The partial message
@@ -130,7 +131,7 @@ namespace GARVIDEX.TSV.HardwareInterfaces
         Array.Resize(ref dataRead, recCount);
         Array.Copy(_recBuffer, dataRead, recCount);
         ProcessMessage(dataRead);
-      } while (count < _recBuffer.Length && _recBuffer[count] == 1);
+      } while (_controlPort.BytesToRead > 0);
     }
 
     private void connectTimer_Elapsed(object sender, ElapsedEventArgs e)
