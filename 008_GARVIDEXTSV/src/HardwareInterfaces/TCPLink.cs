@@ -163,7 +163,11 @@ namespace GARVIDEX.TSV.HardwareInterfaces
                         _client.Connect(Host, Port);
                         _stream = _client.GetStream();
                         Log.Debug("Connected to " + Host + ":" + Port);
-                        OnTCPEvent(new TCPMessage { TCPEvent = TCPEvent.Connected });
+                        try
+                        {
+                            OnTCPEvent(new TCPMessage { TCPEvent = TCPEvent.Connected });
+                        }
+                        catch { }
                     }
                     catch (Exception e)
                     {
@@ -189,7 +193,11 @@ namespace GARVIDEX.TSV.HardwareInterfaces
                         catch (Exception e)
                         {
                             Log.Error("Failed to read from stream. Re-open." + e.Message, e);
-                            OnTCPEvent(new TCPMessage { TCPEvent = TCPEvent.Disconnected });
+                            try
+                            {
+                                OnTCPEvent(new TCPMessage { TCPEvent = TCPEvent.Disconnected });
+                            }
+                            catch { }
                             CloseClient();
                             break;
                         }
