@@ -177,6 +177,9 @@ namespace GARVIDEX.TSV.ModuleManagement
 
                 GotoNextWindow(_startupWindow);
 
+                if (_currentWindow == null || !_currentWindow.IsVisible)
+                    throw new InvalidOperationException("The startup window could not be shown.");
+
                 Application.Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
             }
             catch (Exception e)
@@ -343,8 +346,10 @@ namespace GARVIDEX.TSV.ModuleManagement
         /// </summary>
         private void ShowAdmin()
         {
-            // These keys must be present and numeric; int.Parse throws otherwise, and as no catch
-            // is present the admin thread ends with an unhandled exception.
+            try
+            {
+            // These keys must be present and numeric; int.Parse throws otherwise, and the
+            // exception is logged and the admin thread ends.
             int screenHeight = int.Parse(
                 TSV.CustomMachineSettings.FetchSettingByKey("ScreenHeight", null));
             int screenWidth = int.Parse(
@@ -361,6 +366,12 @@ namespace GARVIDEX.TSV.ModuleManagement
             Admin adminForm = new Admin(this, screenWidth, screenHeight, screenXCordnate, screenYCordnate);
             Log.Info("AdminForm Closed");
             InAdminMode = false;
+            }
+            catch (Exception e)
+            {
+                InAdminMode = false;
+                Log.Error("Caught Exception in ShowAdmin(): " + e.Message, e);
+            }
 
         }
     }
