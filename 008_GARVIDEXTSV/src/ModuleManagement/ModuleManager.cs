@@ -22,14 +22,9 @@ namespace GARVIDEX.TSV.ModuleManagement
 
             try
             {
-                // CodeBase is a file URI, so the directory starts with a scheme prefix rather than
-                // a drive letter.
-                string temp = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-                temp = temp + "\\" + fileName;
-                // Cutting at "C:\" removes that prefix. The library must sit on drive C: or
-                // IndexOf returns -1 and Substring throws.
-                int pos = temp.IndexOf("C:\\", StringComparison.Ordinal);
-                string dllPath = temp.Substring(pos, temp.Length - pos);
+                // CodeBase is a file URI, so it is converted to a local path before use.
+                string dllPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+                dllPath = dllPath + "\\" + fileName;
                 
                 log.Info("Loading module: " + dllPath);
 
