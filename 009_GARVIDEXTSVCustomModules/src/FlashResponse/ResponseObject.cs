@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace GARVIDEX.TSV.CustomModules.FlashResponse
 {
@@ -41,8 +42,8 @@ namespace GARVIDEX.TSV.CustomModules.FlashResponse
             "<property id='resultCode'><number>" + ResultCode + "</number></property>" +
             "<property id='errorMessage'><string>" + ErrorMessage + "</string></property>";
             // Format ".00" gives two decimals and no leading zero below one: 0.5M gives ".50",
-            // 12.3M gives "12.30". The separator follows the current culture.
-            s += string.Format("<property id='price'><number>{0:.00}</number></property>", Price);
+            // 12.3M gives "12.30". The separator is always a period (invariant culture).
+            s += string.Format(CultureInfo.InvariantCulture, "<property id='price'><number>{0:.00}</number></property>", Price);
             s += "<property id='productName'><string>" + ProductName + "</string></property>";
             s += "</object>";
 
