@@ -906,12 +906,14 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
                         try
                         {
                             // The quantity must parse as an integer. Parse and inventory failures
-                            // are only logged, and flash still receives SUCCESS.
+                            // are logged, and flash receives ERROR.
                             _controller.TSV.InventoryControl.AddProductByCoil(_selectedItemCoil, Convert.ToInt32(_productQuantity), 3);
                         }
                         catch (Exception e)
                         {
-                            _controller.Log.Info("Caught exception in AddProductByCoil():" + e.Message);
+                            _controller.Log.Error("Caught exception in AddProductByCoil():" + e.Message, e);
+                            Player.SetReturnValue(new ResponseObject { Result = "ERROR", ErrorMessage = "An error occurred while attempting to add stock." }.ToString());
+                            break;
                         }
                         var pwResult = new ResponseObject { Result = "SUCCESS", ErrorMessage = "Stock added successfully" };
                         Player.SetReturnValue(pwResult.ToString());
@@ -1013,13 +1015,15 @@ namespace GARVIDEX.TSV.CustomModules.TSVFlashGUI
 
                         try
                         {
-                            // As in addStock, a failed removal is logged and flash still receives
-                            // SUCCESS.
+                            // As in addStock, a failed removal is logged and flash receives
+                            // ERROR.
                             _controller.TSV.InventoryControl.RemoveProductByCoil(_selectedItemCoil, Convert.ToInt32(_productQuantity), 4);
                         }
                         catch (Exception e)
                         {
-                            _controller.Log.Info("Caught exception in removeProductByCoil():" + e.Message);
+                            _controller.Log.Error("Caught exception in removeProductByCoil():" + e.Message, e);
+                            Player.SetReturnValue(new ResponseObject { Result = "ERROR", ErrorMessage = "An error occurred while attempting to remove stock." }.ToString());
+                            break;
                         }
                         var rrResult = new ResponseObject { Result = "SUCCESS", ErrorMessage = "Stock removed successfully" };
                         Player.SetReturnValue(rrResult.ToString());
