@@ -294,7 +294,7 @@ namespace WSTransFirst
 
                     // Only these AVS result codes count as a zip match. Any other code, including
                     // an empty one, fails the zip check.
-                    if (!"ABDMPYZ".Contains(rsp.authRsp.avsRslt))
+                    if (rsp.authRsp.avsRslt.Length == 0 || !"ABDMPYZ".Contains(rsp.authRsp.avsRslt))
                         return AuthRespClass.ZipMatchFailed;
                 }
                 if (cvv2 != null && authRespDesc.AuthRespClass == AuthRespClass.Approved)
