@@ -434,7 +434,7 @@ namespace GARVIDEX.TSV.HardwareComponents
 
             if (payload != null)
             {
-                Array.Copy(payload, 0, _reqBuf, len, (int) payload.Length);
+                Array.Copy(payload, 0, _reqBuf, len, payload.Length);
                 len += (byte) payload.Length;
             }
 
