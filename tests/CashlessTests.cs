@@ -86,5 +86,14 @@ namespace TSV.Tests
             Assert.Equal(new[] { "13-00-00-96-00-AD", "13-04" }, _reader.Requests.Skip(9));
             Assert.Equal(1, Db.Query("SELECT * FROM inventory WHERE coilNumber = @c", ("@c", "173")).Rows.Count);
         }
+
+        [Fact]
+        public void ReaderThatNeverReportsItsResetIsNotReady()
+        {
+            _reader.Resets = false;
+            foreach (var s in new[] { ("MDBCOMPort", _reader.Port), ("MDBCashlessAddress", "10") })
+                Db.NonQuery("UpdateCustomMachineSettingByKey", ("in_key", s.Item1), ("in_value", s.Item2));
+            Assert.False(new TSVMgr().CheckoutManager.MdbReady);
+        }
     }
 }

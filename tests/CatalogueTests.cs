@@ -20,6 +20,7 @@ namespace TSV.Tests
             var category = Db.Sql("INSERT INTO productcategory (categoryName, parentCategoryID) VALUES ('Cola', @p)", ("@p", parent));
             var attribute = Db.Sql("INSERT INTO attribute (attributeName) VALUES ('Flavour')");
             var product = Db.SeedProduct("701", 1.50m, 3);
+            var plain = Db.SeedProduct("702", 1m, 1);
             Db.Sql("UPDATE product SET productCategoryID = @c WHERE productID = @p", ("@c", category), ("@p", product));
             Db.Sql("INSERT INTO productattribute VALUES (@p, @a, 'Cherry')", ("@p", product), ("@a", attribute));
             var group = Db.Sql("INSERT INTO product (productName, IsGroup) VALUES ('Pair', 1)");
@@ -35,6 +36,8 @@ namespace TSV.Tests
             var found = tsv.Product.SearchProduct("%", tsv.Product.FetchAttributeIdByAttributeName("flavour").ToString(), "Cherry",
                 "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%");
             Assert.Equal(new[] { product }, found);
+            Assert.Contains(plain, tsv.Product.SearchProduct("%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%",
+                "%", "%", "%", "%", "%", "%", "%", "%", "%", "%"));
             var byCoil = tsv.Product.ValidateProductByCoil("701");
             Assert.Equal((ProductValidationResultEnums.AVAILABLE, product, 3), (byCoil.Result, byCoil.ProductId, byCoil.InventoryCount));
             Assert.Equal("701", tsv.Product.ValidateProductByProductId(product).CoilNumber);

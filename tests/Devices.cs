@@ -142,6 +142,9 @@ namespace TSV.Tests
         private readonly List<string> _requests = new List<string>();
         private int _funds;
 
+        /// <summary>False: the reader never reports its reset.</summary>
+        public bool Resets = true;
+
         public MdbReader()
         {
             _in = new FileStream(Device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
@@ -190,7 +193,7 @@ namespace TSV.Tests
                         continue;
                     }
                     Send(0x00);
-                    if (request == "10") Polled(0x00); // just reset
+                    if (request == "10" && Resets) Polled(0x00); // just reset
                     else if (request == "13-04") Polled(0x07); // end session
                     else if (request.StartsWith("13-00"))
                     {

@@ -266,10 +266,10 @@ namespace Aardvark
         /// what the native side expects to write.
         /// </summary>
         [DllImport("aesimhei.dll", EntryPoint = "_BarcodeInEscrow@4")]
-        public static extern int BarcodeInEscrow(char[] Barcode);
+        public static extern int BarcodeInEscrow([In, Out] char[] Barcode);
 
         [DllImport("aesimhei.dll", EntryPoint = "_BarcodeStacked@4")]
-        public static extern int BarcodeStacked(char[] Barcode);
+        public static extern int BarcodeStacked([In, Out] char[] Barcode);
 
         [DllImport("aesimhei.dll", EntryPoint = "_BarcodeAccept@0")]
         public static extern void BarcodeAccept();

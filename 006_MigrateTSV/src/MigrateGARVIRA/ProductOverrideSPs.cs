@@ -556,23 +556,24 @@ namespace MigrateGARVIRA {
             Execute.Sql("DROP PROCEDURE IF EXISTS `garvira`.`SearchProduct`");
 
             // A product must match the name pattern and all ten key/value LIKE pairs. Callers pass
-            // '%' for any pair that should not filter.
+            // '%' for any pair that should not filter; such a pair also passes a product with no
+            // attributes.
             Execute.Sql("CREATE DEFINER=`root`@`localhost` PROCEDURE `SearchProduct`(in_productNameSearchString varchar(100), in_key1 varchar(100), in_value1 varchar(100), in_key2 varchar(100), in_value2 varchar(100), in_key3 varchar(100), in_value3 varchar(100), in_key4 varchar(100), in_value4 varchar(100), in_key5 varchar(100), in_value5 varchar(100), in_key6 varchar(100), in_value6 varchar(100), in_key7 varchar(100), in_value7 varchar(100), in_key8 varchar(100), in_value8 varchar(100), in_key9 varchar(100), in_value9 varchar(100), in_key10 varchar(100), in_value10 varchar(100))\r\n" +
                 "BEGIN\r\n\r\n" +
                 "CALL RefreshEffectiveProduct();\r\n" +
                 " \r\n" +
                 "SELECT P.ProductID FROM viewproducts P\r\n" +
                 "WHERE P.ProductName LIKE in_productNameSearchString\r\n" +
-                "AND P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key1 AND PA.Value LIKE in_value1)\r\n" +
-                "AND P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key2 AND PA.Value LIKE in_value2)\r\n" +
-                "AND P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key3 AND PA.Value LIKE in_value3)\r\n" +
-                "AND P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key4 AND PA.Value LIKE in_value4)\r\n" +
-                "AND P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key5 AND PA.Value LIKE in_value5)\r\n" +
-                "AND P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key6 AND PA.Value LIKE in_value6)\r\n" +
-                "AND P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key7 AND PA.Value LIKE in_value7)\r\n" +
-                "AND P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key8 AND PA.Value LIKE in_value8)\r\n" +
-                "AND P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key9 AND PA.Value LIKE in_value9)\r\n" +
-                "AND P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key10 AND PA.Value LIKE in_value10)\r\n" +
+                "AND (in_key1 = '%' AND in_value1 = '%' OR P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key1 AND PA.Value LIKE in_value1))\r\n" +
+                "AND (in_key2 = '%' AND in_value2 = '%' OR P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key2 AND PA.Value LIKE in_value2))\r\n" +
+                "AND (in_key3 = '%' AND in_value3 = '%' OR P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key3 AND PA.Value LIKE in_value3))\r\n" +
+                "AND (in_key4 = '%' AND in_value4 = '%' OR P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key4 AND PA.Value LIKE in_value4))\r\n" +
+                "AND (in_key5 = '%' AND in_value5 = '%' OR P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key5 AND PA.Value LIKE in_value5))\r\n" +
+                "AND (in_key6 = '%' AND in_value6 = '%' OR P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key6 AND PA.Value LIKE in_value6))\r\n" +
+                "AND (in_key7 = '%' AND in_value7 = '%' OR P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key7 AND PA.Value LIKE in_value7))\r\n" +
+                "AND (in_key8 = '%' AND in_value8 = '%' OR P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key8 AND PA.Value LIKE in_value8))\r\n" +
+                "AND (in_key9 = '%' AND in_value9 = '%' OR P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key9 AND PA.Value LIKE in_value9))\r\n" +
+                "AND (in_key10 = '%' AND in_value10 = '%' OR P.ProductID IN (SELECT PA.ProductID FROM viewproductattributes PA WHERE PA.AttributeID LIKE in_key10 AND PA.Value LIKE in_value10))\r\n" +
                 "UNION\r\n" +
                 "SELECT ProductCategoryID *-1 AS ProductID FROM productcategory WHERE categoryName LIKE in_productNameSearchString AND CategoryDescription LIKE in_value1;\r\n" +
                 "END");

@@ -738,9 +738,8 @@ namespace GARVIDEX.TSV.BusinessLogicComponents
         {
             _log.Info("BLCreditCardMgr: AuthorizeCreditCard");
 
-            // This also fires in TENDER_RETAIL_API reader mode when the processor setting is
-            // TENDER_RETAIL, because the check runs before the reader switch.
-            if(_processor==null)
+            // The TENDER_RETAIL_API reader authorizes through _tender, so it needs no processor.
+            if(_processor==null && MachineSettingsMgr.CcReaderType != CCReaderTypeEnums.TENDER_RETAIL_API)
             {
                 throw new Exception(String.Format("Attempt to AuthorizeCreditCard before {0} processor is instantiated", _parent.MachineSettings.CcProcessor));
             }

@@ -50,11 +50,11 @@ namespace GARVIDEX.TSV.DatabaseComponents
 	    // Only the first row is used; any more rows are ignored.
 	    if(dt.Rows.Count > 0)
  	    {
-	      Result.Result = CoilValidationResultEnums.AVAILABLE;
 	      Result.ProductName = dt.Rows[0]["productName"].ToString();
-	      // Convert.ToDecimal throws on DBNull, which is caught above and leaves Result partly
-	      // filled with AVAILABLE and the product name.
+	      // Convert.ToDecimal throws on DBNull, which is caught below and leaves Result UNKNOWN
+	      // with the product name.
 	      Result.Price = Convert.ToDecimal(dt.Rows[0]["price"]);
+	      Result.Result = CoilValidationResultEnums.AVAILABLE;
 	    }
 	   else
 	   {

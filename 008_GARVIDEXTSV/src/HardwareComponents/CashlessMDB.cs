@@ -107,8 +107,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             {
                 // Makes up to 3 attempts at Reset followed by waiting for the asynchronous
                 // JustReset. An attempt that throws is logged and the next one starts. If all 3
-                // fail, the state stays as it was and configuration is skipped, but the state
-                // still moves to Disabled below.
+                // fail, the last failure is thrown, so the device is not left unconfigured.
                 for (var tries = 0; tries < 3; ++tries)
                 {
                     try
@@ -123,6 +122,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                     catch (Exception e)
                     {
                         _log.Error("Failed to reset cashless device..." + e.Message, e);
+                        if (tries == 2) throw;
                         continue;
                     }
                     break;

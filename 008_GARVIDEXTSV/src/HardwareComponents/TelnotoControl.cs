@@ -531,14 +531,14 @@ namespace GARVIDEX.TSV.HardwareComponents
 
                 DoorLockState rval;
 
-                // Disabled maps to Secured and Enabled maps to Unsecured. SecureDoor reports
-                // Secured only when the status reads Enabled. Any other status throws.
+                // Enabled maps to Secured and Disabled maps to Unsecured, as in SecureDoor. Any
+                // other status throws.
                 switch (doorLockNode.GetLockStatus())
                 {
-                    case LockStatus.Disabled:
+                    case LockStatus.Enabled:
                         rval = DoorLockState.Secured;
                         break;
-                    case LockStatus.Enabled:
+                    case LockStatus.Disabled:
                         rval = DoorLockState.Unsecured;
                         break;
                     default:

@@ -48,6 +48,7 @@ namespace GARVIDEX.TSV.HardwareComponents {
         private readonly object _protectVmsEvent = new object();
         private const int SpinPollDelay = 200;
         private const int MicrowaveDoorTimeout = 8000;
+        private const int CoilSpinTimeout = 6000;
         private const int MaxCookTime = 90000;
         private const int DropSensorTimeout = 10000;
         private const int DropSensorPollDelay = 100;
@@ -398,7 +399,7 @@ namespace GARVIDEX.TSV.HardwareComponents {
                 } else {
                     // Spin the coil until the product passes the sensor
                     RefreshDropTrigger();
-                    SpinCoil(motorId);
+                    SpinCoil(motorId, CoilSpinTimeout);
                     // This relies on the background poll having latched the drop during the spin.
                     // A fast product that passed between polls reads as not dropped.
                     _productDropped = _dropSensorTriggered;
@@ -437,7 +438,7 @@ namespace GARVIDEX.TSV.HardwareComponents {
 
             // The bottom door must be closed before the spin so the product lands inside the oven.
             CloseBottomDoor(true);
-            SpinCoil(motorId);
+            SpinCoil(motorId, CoilSpinTimeout);
 
             // Our drink motors fling product hard enough to escape the machine
             // So we'll let the product arrive and trigger the sensor.
